@@ -1,7 +1,7 @@
-using com.torrimex.gatewaytypes;
-using com.torrimex.gatewaytypes.data;
-using com.torrimex.util;
-using util.com.torrimex.util;
+using com.magicsoftware.gatewaytypes;
+using com.magicsoftware.gatewaytypes.data;
+using com.magicsoftware.util;
+using util.com.magicsoftware.util;
 using AlraVik.src.utilSqlite;
 using System;
 using System.Collections.Generic;
@@ -180,7 +180,7 @@ namespace AlraVik.src
                                 if (!first)
                                     this.Statement += ",";
 
-                                if (((field.Storage == FldStorage.FLD_PIC) && (Sql3DateType(dSrc, field) != DateType.DATE_TO_SQLCHAR)) ||
+                                if (((field.Storage == FldStorage.FLD_DATETIME) && (Sql3DateType(dSrc, field) != DateType.DATE_TO_SQLCHAR)) ||
                                     ((field.Storage == FldStorage.FLD_TIME) && (Sql3DateType(dSrc, field) == DateType.DATE_TO_DATE)))
                                 {
                                     if (field.PartOfDateTime != 0)
@@ -227,7 +227,7 @@ namespace AlraVik.src
             int fldCount = 0;
 
             Logger.Instance.WriteDevToLog("BuildWhereViewStmt(): >>>>> ");
-            if (dbCrsr.CursorType == CursorType.INS)
+            if (dbCrsr.CursorType == CursorType.Exist)
             {
                 dynaPref = this.SQL3PrefixBuf;
                 dynaPref += String.Format("{0}.", gwCursor.DbhPrefix[0]);
@@ -276,7 +276,7 @@ namespace AlraVik.src
                     else
                     {
                         Logger.Instance.WriteDevToLog(String.Format("BuildWhereViewStmt(): doing a NON NULL segment {0}", fldname));
-                        if (((field.Storage == FldStorage.FLD_PIC) && (Sql3DateType(dSrc, seg.Field) != DateType.DATE_TO_SQLCHAR)) ||
+                        if (((field.Storage == FldStorage.FLD_DATETIME) && (Sql3DateType(dSrc, seg.Field) != DateType.DATE_TO_SQLCHAR)) ||
                             ((field.Storage == FldStorage.FLD_TIME) && (Sql3DateType(dSrc, seg.Field) == DateType.DATE_TO_DATE)))
                         {
                             if (field.PartOfDateTime != 0)
@@ -324,7 +324,7 @@ namespace AlraVik.src
 
             Logger.Instance.WriteDevToLog("BuildWhereAllViewStmt(): >>>>> ");
 
-            if (dbCrsr.CursorType == CursorType.INS)
+            if (dbCrsr.CursorType == CursorType.Exist)
             {
                 prefix = SQL3PrefixBuf;
                 prefix += String.Format("{0}.", gwCursor.DbhPrefix[0]);
@@ -379,7 +379,7 @@ namespace AlraVik.src
                     continue;
                 }
 
-                if (((field.Storage == FldStorage.FLD_PIC) && (Sql3DateType(dSrc, field) != DateType.DATE_TO_SQLCHAR)) ||
+                if (((field.Storage == FldStorage.FLD_DATETIME) && (Sql3DateType(dSrc, field) != DateType.DATE_TO_SQLCHAR)) ||
                     ((field.Storage == FldStorage.FLD_TIME) && (Sql3DateType(dSrc, field) == DateType.DATE_TO_DATE)))
                     dTime = true;
                 else

@@ -1,16 +1,11 @@
 namespace AlraVik.src
 {
-   using com.torrimex.gatewaytypes;
-   using com.torrimex.gatewaytypes.data;
-   using com.torrimex.util;
-   using com.torrimex.gatewaytypes.util;
+   using com.magicsoftware.gatewaytypes;
+   using com.magicsoftware.gatewaytypes.data;
+   using com.magicsoftware.util;
    using System;
    using System.Collections.Generic;
-   using util.com.torrimex.util; 
-   using com.torrimex.unipaas;
-   using RemoteCommands;
-   using System.Linq;
-   using com.torrimex.gatewaytypes.command;
+   using util.com.magicsoftware.util; 
 
 
 
@@ -19,17 +14,8 @@ namespace AlraVik.src
    {
       public char Sql3GetFieldRangeType(GatewayAdapterCursor dbCrsr, RangeData range, DBField fld, bool dateFl, char datetimeRange)
       {
-         const char DATE_QUOTES = '\u0001';
-         const char RANGE_SEARCH_GE = '\u0001';
-         const char RANGE_SEARCH_LE = '\u0002';
-         const char RANGE_SEARCH_BETWEEN = '\u0003';
-         const char RANGE_SEARCH_EQ = '\u0004';
-         const char RANGE_SEARCH_NULL = '\u0005';
-         const char RANGE_SEARCH_MAX_NULL = '\u0006';
-         const char RANGE_SEARCH_MIN_NULL = '\u0007';
-         const char RANGE_SEARCH_NONE = '\u0008';
 
-         char rangeType = RANGE_SEARCH_NONE;
+         char rangeType = RANGE_TYPE_EMPTY;
          int rangeLen = fld.StorageFldSize();
          bool checkEqual = false;
          System.Collections.Generic.List<RangeData> rangesVec;
@@ -44,7 +30,7 @@ namespace AlraVik.src
          {
             if (range.Min.Value.Value.Equals(range.Max.Value.Value) && range.Min.Value.IsNull == range.Min.Value.IsNull)
             {
-               if (!dateFl || datetimeRange != DATE_QUOTES || fld.Storage != FldStorage.DateString)
+               if (!dateFl || datetimeRange != (char)DT_CONSTR.SET_CONSTR || fld.Storage != FldStorage.FLD_DATETIME)
                {
                   checkEqual = true;
                }
@@ -66,7 +52,7 @@ namespace AlraVik.src
          
          if (fld.PartOfDateTime > 0)
          {
-            if (fld.Storage == FldStorage.DateString)
+            if (fld.Storage == FldStorage.FLD_DATETIME)
             {
                if (checkEqual)
                {
@@ -78,7 +64,7 @@ namespace AlraVik.src
                   }
                }
             }
-            if (fld.Storage == FldStorage.TimeString)
+            if (fld.Storage == FldStorage.FLD_TIME)
             {
                rangesVec = dbCrsr.Ranges;
                for (int i = 0; i < dbCrsr.Ranges.Count; i++)
@@ -104,53 +90,53 @@ namespace AlraVik.src
          }
 
          if (range.Min.Type == RangeType.RANGE_PARAM && 
-             (!dateFl || datetimeRange != DATE_QUOTES) && 
+             (!dateFl || datetimeRange != (char)DT_CONSTR.SET_CONSTR) && 
               (! range.Min.Discard))
          {
             if (range.Min.Value.IsNull)
             {
-               rangeType = RANGE_SEARCH_NULL;
+               rangeType = RANGE_TYPE_NULL;
             }
             else
             {
-               rangeType = RANGE_SEARCH_EQ;
+               rangeType = RANGE_TYPE_CONST;
             }
          } 
          else if (((range.Min.Type == RangeType.RANGE_VALUE && range.Max.Type == RangeType.RANGE_VALUE) || 
-             (range.Min.Type == RangeType.RANGE_PARAM && dateFl == true && datetimeRange == DATE_QUOTES)) &&
+             (range.Min.Type == RangeType.RANGE_PARAM && dateFl == true && datetimeRange == (char)DT_CONSTR.SET_CONSTR)) &&
              (! range.Min.Discard) && (! range.Max.Discard))
          {
             if (!range.Min.Value.IsNull && !range.Max.Value.IsNull)
             {
                if (checkEqual)
                {
-                  rangeType = RANGE_SEARCH_EQ;
+                  rangeType = RANGE_TYPE_CONST;
                } 
                else if (fld.IsString() && !string.IsNullOrEmpty(range.Min.Value.Value.ToString()) && string.IsNullOrEmpty(range.Max.Value.Value.ToString()))
                {
-                  rangeType = RANGE_SEARCH_GE;
+                  rangeType = RANGE_TYPE_ASCENDING;
                }
                else if (fld.IsString() && string.IsNullOrEmpty(range.Min.Value.Value.ToString()) && !string.IsNullOrEmpty(range.Max.Value.Value.ToString()))
                {
-                  rangeType = RANGE_SEARCH_LE;
+                  rangeType = RANGE_TYPE_DESCENDING;
                }
                else
                {
-                  rangeType = RANGE_SEARCH_BETWEEN;
+                  rangeType = RANGE_TYPE_BETWEEN;
                }
             } else
             {
                if (range.Min.Value.IsNull && !range.Max.Value.IsNull)
                {
-                  rangeType = RANGE_SEARCH_MIN_NULL;
+                  rangeType = RANGE_TYPE_SET_CONSTR_CONST;
                }
                else if (!range.Min.Value.IsNull && range.Max.Value.IsNull)
                {
-                  rangeType = RANGE_SEARCH_MAX_NULL;
+                  rangeType = RANGE_TYPE_SET_TIME_CONST;
                }
                else
                {
-                  rangeType = RANGE_SEARCH_NULL;
+                  rangeType = RANGE_TYPE_NULL;
                }
             }
          }
@@ -161,11 +147,11 @@ namespace AlraVik.src
          {
             if (range.Min.Value.IsNull)
             {
-               rangeType = RANGE_SEARCH_NULL;
+               rangeType = RANGE_TYPE_NULL;
             } 
             else
             {
-               rangeType = RANGE_SEARCH_GE;
+               rangeType = RANGE_TYPE_ASCENDING;
             }
          }
          else if (range.Max.Type == RangeType.RANGE_VALUE && (! range.Max.Discard) && 
@@ -173,11 +159,11 @@ namespace AlraVik.src
          {
             if (range.Max.Value.IsNull)
             {
-               rangeType = RANGE_SEARCH_NULL;
+               rangeType = RANGE_TYPE_NULL;
             } 
             else
             {
-               rangeType = RANGE_SEARCH_LE;
+               rangeType = RANGE_TYPE_DESCENDING;
             }
          }
 
@@ -256,7 +242,7 @@ namespace AlraVik.src
             sqlField.AllowNull = pDmlFld.AllowNull;
             if (pDmlFld.PartOfDateTime != 0)
             {
-               if (pDmlFld.Storage == FldStorage.TimeString)
+               if (pDmlFld.Storage == FldStorage.FLD_TIME)
                {
                   sqlField.PartOfDateTime = TIME_BIND;
                }
@@ -287,8 +273,8 @@ namespace AlraVik.src
             {
                bool fldIsDate;
 
-               if ((pDmlFld.Storage == FldStorage.DateString && Sql3DateType(pDta, pDmlFld) != DateType.DATE_TO_SQLCHAR) ||
-                        (pDmlFld.Storage == FldStorage.TimeString && Sql3DateType(pDta, pDmlFld) == DateType.DATE_TO_DATE))
+               if ((pDmlFld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(pDta, pDmlFld) != DateType.DATE_TO_SQLCHAR) ||
+                        (pDmlFld.Storage == FldStorage.FLD_TIME && Sql3DateType(pDta, pDmlFld) == DateType.DATE_TO_DATE))
                {
                   fldIsDate = true;
                }
@@ -311,7 +297,7 @@ namespace AlraVik.src
                   {
                      Sql3DateToInternal((string)sqlField.Buf, out tmpStr, pDmlFld.StorageFldSize());
                   }
-                  else if (pDmlFld.Storage == FldStorage.TimeString)
+                  else if (pDmlFld.Storage == FldStorage.FLD_TIME)
                   {
                      Sql3TimeToInternal((string)sqlField.Buf, out tmpStr);
                   }
@@ -436,7 +422,7 @@ namespace AlraVik.src
             sql3Field.SqlVar.SqlLen++;
          }
          
-         if (sql3Field.Storage == FldStorage.TimeString && sql3Field.PartOfDateTime == TIME_BIND)
+         if (sql3Field.Storage == FldStorage.FLD_TIME && sql3Field.PartOfDateTime == TIME_BIND)
          {
             sql3Field.SqlVar.SqlData = new String(' ', fldSignatureSize);
          }
@@ -457,7 +443,7 @@ namespace AlraVik.src
          {
             SqlvarFill(ref pSQL3Field, true, true, false);
          }
-         if (Logger.Instance.LogLevel >= Logger.LogLevels.FIFTH && Logger.Instance.LogLevel != Logger.LogLevels.SIXTH) 
+         if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic) 
             SQLLogging.SQL3LogNumberFld(sqlVar); 
          Sql3AddValSqldata(out sqlVar.SqlData, sqlVar.SqlLen, sqlVar.SqlType, sqlVar.SqlLen, pSQL3Field.Fld, pSQL3Field.Buf.ToString(), SQL_FREE, sqlVar.IsMinRange);
          Logger.Instance.WriteDevToLog(String.Format("SqlvarValFill(): <<<<< ind - {0}" , pSQL3Field.SqlVar.NullIndicator));
@@ -494,7 +480,7 @@ namespace AlraVik.src
          {
             pFld = dataSourceDefinition.Fields[i];
       
-            if ((pFld.Storage != FldStorage.TimeString) || (pFld.PartOfDateTime == 0))
+            if ((pFld.Storage != FldStorage.FLD_TIME) || (pFld.PartOfDateTime == 0))
             {
                fldName = dataSourceDefinition.Fields[i].DbName;
                
@@ -703,7 +689,7 @@ namespace AlraVik.src
                for (segNumber = 0; segNumber < key.Segments.Count; segNumber++)
                {
                   seg = key.Segments[segNumber];
-                  if (seg.Field.Storage != FldStorage.TimeString || seg.Field.PartOfDateTime == 0)
+                  if (seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0)
                   {
                      if (segNumber > 0)
                      {
@@ -743,7 +729,7 @@ namespace AlraVik.src
                for (segNumber = 0; segNumber < key.Segments.Count; segNumber++)
                {
                   seg = key.Segments[segNumber];
-                  if (seg.Field.Storage != FldStorage.TimeString || seg.Field.PartOfDateTime == 0)
+                  if (seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0)
                   {
                      if (segNumber > 0)
                      {

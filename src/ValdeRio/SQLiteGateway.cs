@@ -1,12 +1,12 @@
 namespace AlraVik.src
 {
-    using com.torrimex.gatewaytypes;
-    using com.torrimex.gatewaytypes.data;
+    using com.magicsoftware.gatewaytypes;
+    using com.magicsoftware.gatewaytypes.data;
     using System;
     using System.Collections.Generic;
-    using util.com.torrimex.util;
-    using DatabaseOperations = com.torrimex.util.DatabaseOperations;
-    using StorageAttribute = com.torrimex.util.StorageAttribute;
+    using util.com.magicsoftware.util;
+    using DatabaseOperations = com.magicsoftware.util.DatabaseOperations;
+    using StorageAttribute = com.magicsoftware.util.StorageAttribute;
 
     public partial class SQLiteGateway: ISQLGateway
     {
@@ -600,7 +600,7 @@ namespace AlraVik.src
 
             if (string.IsNullOrEmpty(databaseLocation))
             {
-                error_code = (int)SQL3ErrorCode.SQL3_ERROR;
+                error_code = (int)SQLiteErrorCode.SQL3_ERROR;
             }
             else
             {
@@ -660,10 +660,10 @@ namespace AlraVik.src
             int rc = 0;
             GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
 
-            SQL3ErrorCode connect = this.ConnectDb(dbDefinition);
-            if (connect == SQL3ErrorCode.SQL3_ERROR)
+            int connect = this.ConnectDb(dbDefinition);
+            if (connect == (int)SQLiteErrorCode.SQL3_ERROR)
             {
-                rc = (int)SQL3ErrorCode.SQL3_ERROR;
+                rc = (int)SQLiteErrorCode.SQL3_ERROR;
                 Logger.Instance.WriteSupportToLog("SQLExecute(): <<<<< no database name given", true);
                 return GatewayErrorCode.SQL_EXECUTION_FAILED;
             }

@@ -46,7 +46,7 @@ namespace AlraVik.src
 
             this.Statement = string.Empty;
 
-            if (dbCrsr.CursorType == CursorType.SQL_CURSOR_FORWARD_ONLY)
+            if (dbCrsr.CursorType == CursorType.Exist)
             {
                 prefix_tmp = SQL3PrefixBuf;
             }
@@ -61,7 +61,7 @@ namespace AlraVik.src
             {
                 max_date = string.Empty; // we have to ensure that if not explicitly set it's found empty in this variable's cycle phases
                 range = dbCrsr.Ranges[i];
-                if (Logger.Instance.LogLevel >= Logger.Layer.SQL)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Development)
                     SQLLogging.LogRngSlct(range);
 
                 dt_constr_state = (char) DT_CONSTR.NO_CONSTR;
@@ -94,8 +94,8 @@ namespace AlraVik.src
 
                             if (dbCrsr.Definition.FieldsDefinition[r.FieldIndex].Isn == fld.PartOfDateTime)
                             {
-                                if ((r.Min.Type == RangeType.RANGE_TYPE_CONST && emptyRange.Min.Type == RangeType.RANGE_TYPE_ASCENDING ||
-                                    r.Max.Type == RangeType.RANGE_TYPE_CONST && emptyRange.Max.Type == RangeType.RANGE_TYPE_ASCENDING))
+                                if ((r.Min.Type == RangeType.RANGE_VALUE && emptyRange.Min.Type == RangeType.RANGE_UNBOUND ||
+                                    r.Max.Type == RangeType.RANGE_VALUE && emptyRange.Max.Type == RangeType.RANGE_UNBOUND))
                                 {
                                     dt_constr_state = (char) DT_CONSTR.SET_TIME;
                                     correlated = true;
@@ -121,7 +121,7 @@ namespace AlraVik.src
                 // link, so is RL, so source_dbh indicates a link like for any other link. anyway, we want this cursor's field.
                 if ((crsrHdl == -1) || gc.SourceDbh == null || gc.SourceDbh[dbcIdx] == crsrHdl)
                 {
-                    if (dbCrsr.CursorType == CursorType.SQL_CURSOR_FORWARD_ONLY)
+                    if (dbCrsr.CursorType == CursorType.Exist)
                     {
                         if (onlyLinks && gc.SourceDbh[dbcIdx] == 0)
                         {
@@ -728,7 +728,7 @@ namespace AlraVik.src
             // get info about the key from SQL3_dbd_tbl table
             DbdTbl.TryGetValue(dsd, out dbd);
 
-            if (dbCrsr.CursorType == CursorType.SQL_CURSOR_FORWARD_ONLY)
+            if (dbCrsr.CursorType == CursorType.Exist)
             {
                 prefix_tmp = SQL3PrefixBuf;
                 prefix_needed = true;
@@ -744,7 +744,7 @@ namespace AlraVik.src
                 if (dbCrsr.Definition.Key != null)
                 {
                     key = dbCrsr.Definition.Key;
-                    key_is_asc = key.CheckMask(KeyMasks.KEY_ASC);
+                    key_is_asc = key.CheckMask(KeyMasks.KEY_UNIQUE);
                     key_nullable = CheckKeyNullable(dbCrsr, true);
                 }
                 else
@@ -899,7 +899,7 @@ namespace AlraVik.src
                                         {
                                             segment_is_asc = true;
 
-                                            if (dbCrsr.CursorType == CursorType.SQL_CURSOR_FORWARD_ONLY)
+                                            if (dbCrsr.CursorType == CursorType.Exist)
                                             {
                                                 prefix_tmp = string.Format ("{0}.", gc.DbhPrefix[0]);
                                             }

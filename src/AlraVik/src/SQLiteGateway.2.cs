@@ -326,7 +326,7 @@ namespace AlraVik.src
 					sql3Csr.OutputSqlda = gatewayCursor.Output;
 					sql3Csr.InputSqlda = gatewayCursor.StartPos;
 					retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], sStrt, sql3Csr);
-					if (Logger.Instance.LogLevel >= Logger.LogLevels.logSUPPORT)
+					if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
 					{
 						int retCode2 = SQL3StmtBuildWithValues(sStrt.Buf, dbCrsr.Definition.DataSourceDefinition, sql3Csr.InputSqlda, sStrt, false);
 						Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}", sStrt.StmtWithValues), true);
@@ -571,7 +571,7 @@ namespace AlraVik.src
 							gatewayCursor.Ranges.SqlVars[gatewayCursor.Rngs], false);
 
 				if (gatewayCursor.Ranges != null &&
-					(Logger.Instance.LogLevel >= Logger.LogLevels.logMG && Logger.Instance.LogLevel != Logger.LogLevels.logSQL))
+					(Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic))
 				{
 					SQLLogging.SQL3LogSqlda(gatewayCursor.Ranges, "parameter sqlda for ranges");
 				}
@@ -605,7 +605,7 @@ namespace AlraVik.src
 			if (retCode == 0)
 			{
 				retCode = SQLiteLow.LibExecuteWithParams(sql3Cursor.InputSqlda, rangeStmt, ConnectionTbl[sql3Dbd.DatabaseName], out changes, DatabaseOperations.ExecuteRangeFetch);
-				if (Logger.Instance.LogLevel >= Logger.LogLevels.logSUPPORT)
+				if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
 				{
 					int retCode2 = SQL3StmtBuildWithValues(
 						rangeStmt.Buf,
@@ -647,7 +647,7 @@ namespace AlraVik.src
 					for (i = 0; i < dbKey.Segments.Count; i++)
 					{
 						DBField field = dbKey.Segments[i].Field;
-						if (field.Storage != FldStorage.Date ||
+						if (field.Storage != FldStorage.FLD_TIME ||
 							field.PartOfDateTime == 0)
 							if (!Sql3IsDbCrsrField(dbCrsr, field))
 								extraSortkey++;
@@ -712,10 +712,10 @@ namespace AlraVik.src
 					int length =
 						(!field.DefaultStorage) ? (short)segment.Field.Length : (short)field.Length;
 					sql3Dbd.posLen += 2; // B+S
-					if ((field.Storage == FldStorage.Num
+					if ((field.Storage == FldStorage.FLD_DATETIME
 							&& Sql3DateType(dataSourceDefinition, field) != DateType.DATE_TO_SQLCHAR)
 						||
-						(field.Storage == FldStorage.Date
+						(field.Storage == FldStorage.FLD_TIME
 							&& Sql3DateType(dataSourceDefinition, field) == DateType.DATE_TO_DATE))
 					{
 						// for date/time values with given nanoseconds
@@ -724,7 +724,7 @@ namespace AlraVik.src
 						else
 							sql3Dbd.posLen += 10; // datetime field
 					}
-					else if (field.Storage == FldStorage.Logical)
+					else if (field.Storage == FldStorage.ALPHA_LSTRING)
 						sql3Dbd.posLen += (length + 1); // terminating null
 					else
 						sql3Dbd.posLen += length;

@@ -154,7 +154,7 @@ namespace AlraVik.src
                     {
                         dbCrsr.Definition.Key = crsr.PosKey;
                     }
-                    retcode = StartPosOpen(dbCrsr, more: false, dir: dirIsOrig);
+                    retcode = StartPosOpen(dbCrsr, lastPos: false, dirOrig: dirIsOrig);
                     dbCrsr.Definition.Key = tempKey2;
                 }
             }
@@ -169,7 +169,7 @@ namespace AlraVik.src
                     break;
                 default:
                     if (ServerErrCode > 0)
-                        mgRetcode = GatewayErrorCode.kServerSpecific;
+                        mgRetcode = GatewayErrorCode.DATABASE_ERROR;
                     break;
             }
 
@@ -295,7 +295,7 @@ namespace AlraVik.src
                     dbCrsr.Definition.Key = crsr.PosKey;
                 }
                 // open cursor with start pos
-                retcode = StartPosOpen(dbCrsr, more: true, dir: dir);
+                retcode = StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
                 dbCrsr.Definition.Key = tempKey;
                 if (rangeExist)
                     cursor = CursorTbl[crsr.CRange];
@@ -313,7 +313,7 @@ namespace AlraVik.src
                 // second fetch after open with no start pos
                 if (!posExist && retcode == 0)
                 {
-                    if ((dbCrsr.CursorType != CursorType.kClientSide))
+                    if ((dbCrsr.CursorType != CursorType.Exist))
                     {
                         if (! crsr.FirstFetchAfterOpen)
                         {
@@ -334,7 +334,7 @@ namespace AlraVik.src
                 if (retcode == -2)
                 {
                     dbCrsr.Definition.StartPosition.Set(crsr.LastPos.Get());
-                    StartPosOpen(dbCrsr, more: true, dir: dir);
+                    StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
                     if (rangeExist)
                         cursor = CursorTbl[crsr.CRange];
                     else
@@ -345,7 +345,7 @@ namespace AlraVik.src
 
                 if (retcode == 0)
                 {
-                    if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.DUMP_SQL && Logger.Instance.LogLevel != Logger.LogLevels.LOG_SUPPORT)
+                    if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                         SQLLogging.SQL3LogSqlda(crsr.Output, "crsr->output - output of fetch");
 
                     // in case of SMARTBLOB, we do a query for each row, so results are not pending
@@ -380,7 +380,7 @@ namespace AlraVik.src
                     break;
                 case 5:
                 case 6:
-                    mgRetcode = GatewayErrorCode.kDbWriteConflict; // Conflict Error (SQL3 Busy Error)
+                    mgRetcode = GatewayErrorCode.GENERAL; // Conflict Error (SQL3 Busy Error)
                     break;
                 case 101: // no more rows
                     cursor.DoOpen = true;
@@ -426,10 +426,10 @@ namespace AlraVik.src
                     break;
                 case 1:
                     SQLiteLow.LibErrorhandler(conn);
-                    mgRetcode = GatewayErrorCode.kServerSpecific;
+                    mgRetcode = GatewayErrorCode.DATABASE_ERROR;
                     break;
                 default:  // -1 error
-                    mgRetcode = GatewayErrorCode.kServerSpecific;
+                    mgRetcode = GatewayErrorCode.DATABASE_ERROR;
                     break;
             }
             Logger.Instance.WriteSupportToLog(String.Format("CrsrFetch(): <<<<< returnCode = {0}\n", mgRetcode), logSupport: true);
@@ -492,7 +492,7 @@ namespace AlraVik.src
             if (!TransToOpen)
                 isOpenTrans = true;
 
-            if (dbCrsr.CursorType == CursorType.kClientSide && dbCrsr.Ranges.Count > 0)        // if we have ranges or requested an explicit outer join, need to add joins
+            if (dbCrsr.CursorType == CursorType.Exist && dbCrsr.Ranges.Count > 0)        // if we have ranges or requested an explicit outer join, need to add joins
             {
                 if (crsr.OuterJoin || crsr.JoinStmtBuiltWithInnerJoin)
                 { 
@@ -569,7 +569,7 @@ namespace AlraVik.src
 
                     if (!string.IsNullOrEmpty(crsr.StmtExtraFields))
                     {
-                        if (dbCrsr.CursorType == CursorType.kClientSide)
+                        if (dbCrsr.CursorType == CursorType.Exist)
                             Statement = string.Format("SELECT {0},{1} FROM {2} WHERE", crsr.StmtFields, crsr.StmtExtraFields, crsr.StmtAllTablesUpdLock);
                         else
                             Statement = string.Format("SELECT {0},{1} FROM {2} WHERE", crsr.StmtFields, crsr.StmtExtraFields, crsr.StmtAllTables);
@@ -580,7 +580,7 @@ namespace AlraVik.src
                         Statement = string.Format("SELECT {0}{1} FROM {2} WHERE", crsr.StmtFields, crsr.StmtExtraFields, crsr.StmtAllTables);
                     }
 
-                    if (dbCrsr.CursorType == CursorType.kClientSide && crsr.StmtJoinRanges != null)
+                    if (dbCrsr.CursorType == CursorType.Exist && crsr.StmtJoinRanges != null)
                     {
                         Statement += string.Format(" ({0}) AND ({1})", crsr.StmtJoinRanges, crsr.StmtWhereKey);
                     }
@@ -589,7 +589,7 @@ namespace AlraVik.src
                         Statement += string.Format(" ({0})", crsr.StmtWhereKey);
                     }
 
-                    if (dbCrsr.CursorType == CursorType.kClientSide && crsr.StmtJoinCond != null)
+                    if (dbCrsr.CursorType == CursorType.Exist && crsr.StmtJoinCond != null)
                     {
                         Statement += string.Format(" AND ({0})", crsr.StmtJoinCond);
                     }
@@ -597,7 +597,7 @@ namespace AlraVik.src
                 }
                 else    // table
                 {
-                    if (dbCrsr.CursorType == CursorType.kClientSide)
+                    if (dbCrsr.CursorType == CursorType.Exist)
                         crsr.GcurrOutput.SQL3SqldaAlloc(dbCrsr.Definition.FieldsDefinition.Count);
                     else
                         crsr.GcurrOutput.SQL3SqldaAlloc(dbCrsr.Definition.FieldsDefinition.Count);
@@ -607,14 +607,14 @@ namespace AlraVik.src
                     cursor.InputSqlda = crsr.GcurrInput;
                     cursor.InputSqlda.SqlVars[numRanges].SQL3SqlvarTid();
                     // build up the complicated SELECT statement
-                    if (dbCrsr.CursorType == CursorType.kClientSide)
+                    if (dbCrsr.CursorType == CursorType.Exist)
                     {
                         stmtExtraTableAlias = SQL3PrefixBuf;
                         stmtExtraTableAlias = string.Format("{0}.",crsr.DbhPrefix[0]);
                     }
                     if (!string.IsNullOrEmpty(crsr.StmtExtraFields))
                     {
-                        if (dbCrsr.CursorType == CursorType.kClientSide)
+                        if (dbCrsr.CursorType == CursorType.Exist)
                             Statement = string.Format("SELECT {0},{1} FROM {2} WHERE", crsr.StmtFields, crsr.StmtExtraFields, crsr.StmtAllTablesUpdLock);
                         else
                             Statement = string.Format("SELECT {0},{1} FROM {2} WHERE", crsr.StmtFields, crsr.StmtExtraFields, crsr.StmtAllTables);
@@ -624,7 +624,7 @@ namespace AlraVik.src
                         Statement = string.Format("SELECT {0} FROM {1} WHERE",crsr.StmtFields,crsr.StmtAllTables, stmtExtraTableAlias);
                     }
 
-                    if (dbCrsr.CursorType == CursorType.kClientSide && crsr.StmtJoinRanges != null)
+                    if (dbCrsr.CursorType == CursorType.Exist && crsr.StmtJoinRanges != null)
                     {   
                         Statement += string.Format(" ({0}) AND {1}rowid = ?",crsr.StmtJoinRanges,stmtExtraTableAlias);
                     }
@@ -633,7 +633,7 @@ namespace AlraVik.src
                         Statement += string.Format(" {0}rowid = ?", stmtExtraTableAlias);
                     }
 
-                    if (dbCrsr.CursorType == CursorType.kClientSide && crsr.StmtJoinCond != null)
+                    if (dbCrsr.CursorType == CursorType.Exist && crsr.StmtJoinCond != null)
                     { 
                         Statement += string.Format(" AND ({0})", crsr.StmtJoinCond);
                     }
@@ -679,9 +679,9 @@ namespace AlraVik.src
                     cursor.StmtIdx = crsr.SGCurr;
                 }
 
-                retcode = SQLiteLow.LibExecuteWithParams(cursor.InputSqlda, stmt, ConnectionTbl[db.DatabaseName],out changes, DatabaseOperations.Insert);
+                retcode = SQLiteLow.LibExecuteWithParams(cursor.InputSqlda, stmt, ConnectionTbl[db.DatabaseName],out changes, DatabaseOperations.ExecuteRangeFetch);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.LOG_DEBUG)
+                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(stmt.Buf, dbCrsr.Definition.DataSourceDefinition, cursor.InputSqlda, stmt, isClientCursor:false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}",stmt.StmtWithValues), logSupport: true);
@@ -732,8 +732,8 @@ namespace AlraVik.src
                 }
             }
             if (ServerErrCode == 5 || ServerErrCode == 6) 
-                mgRetcode = GatewayErrorCode.kDbWriteConflict;
-            if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.DUMP_SQL  && Logger.Instance.LogLevel != Logger.LogLevels.LOG_SUPPORT &&retcode==0)
+                mgRetcode = GatewayErrorCode.GENERAL;
+            if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
                 SQLLogging.SQL3LogSqlda(crsr.Output, " output sqlda for get current");
             Logger.Instance.WriteSupportToLog(String.Format("CrsrGetCurr(): <<<<< returnCode = {0}\n", mgRetcode), logSupport: true);
             return mgRetcode;

@@ -1,16 +1,14 @@
 using System;
 using System.Collections.Generic;
-using com.torrimex.gatewaytypes;
-using com.torrimex.gatewaytypes.data;
-using com.torrimex.util;
-using System.Data.SQLite;
-using System.Data.Common;
-using com.torrimex.util.debugUtils;
+using com.magicsoftware.gatewaytypes;
+using com.magicsoftware.gatewaytypes.data;
+using com.magicsoftware.util;
+using util.com.magicsoftware.util;
 using System.Text;
 
 namespace AlraVik.src
 {
-	public class SQLiteGateway : ISQLGateway
+	public partial class SQLiteGateway : ISQLGateway
 	{
 		#region Properties
 		internal SQLiteLow SQLiteLow;
@@ -86,7 +84,7 @@ namespace AlraVik.src
 		public GatewayErrorCode FileRename(DataSourceDefinition sourceDbh, DataSourceDefinition destinationDbh, DatabaseDefinition dbDefinition)
 		{
 			int retcode = 0;
-			GatewayErrorCode result = GatewayErrorCode.OK;
+			GatewayErrorCode result = GatewayErrorCode.NO_ERRORS;
 			SQL3Dbd sql3Dbd = new SQL3Dbd();
 			SQL3Connection sql3Connect = null;
 			string statement = string.Empty;
@@ -105,7 +103,7 @@ namespace AlraVik.src
 						Logger.Instance.WriteSupportToLog(string.Format("sql3_fil_rename(): <<<<< retcode = {0}\n", retcode), true);
 						return GatewayErrorCode.INDEX_ERROR;  // INDEX_ERROR                
 					}
-				case (int)DB.GENERAL_ERROR:
+				case (int)SQLiteErrorCode.SQL3_ERROR:
 					// no less than 3 legal parameters serve to connect. if # less - general_error
 					Logger.Instance.WriteSupportToLog("FilRename(): <<<<< no database name given\n", true);
 					return GatewayErrorCode.GENERAL_ERROR;       //general error
@@ -142,7 +140,7 @@ namespace AlraVik.src
 				retcode = AddIndexes(sql3Dbd, IndexingMode.CREATE_MODE, false);
 				switch (retcode)
 				{
-					case (int)DB.DB_OK:
+					case (int)SQLiteErrorCode.SQL3_OK:
 					case (int)DB.DUPLICATE_ERROR:
 						break;
 					default:
@@ -155,7 +153,7 @@ namespace AlraVik.src
 				retcode = Sql3DropObject(ConnectionTbl[sql3Dbd.DatabaseName], destinationFileName);
 				switch (retcode)
 				{
-					case (int)DB.DB_OK:
+					case (int)SQLiteErrorCode.SQL3_OK:
 					case (int)DB.DSC_DOESNT_EXIST:
 						{
 							retcode = FilCreate(sql3Dbd, null, dbDefinition);
@@ -168,7 +166,7 @@ namespace AlraVik.src
 						}
 				}
 
-				if (retcode == (int)DB.DB_OK) // built statement
+				if (retcode == (int)SQLiteErrorCode.SQL3_OK) // built statement
 				{
 					//build copy/index stuff
 					// SELECT col1, col2 FROM _source INSERT destination plone col1, col2
@@ -179,14 +177,14 @@ namespace AlraVik.src
 					result = GatewayErrorCode.LOCATION_ERROR;       //location ERROR
 				}
 				// copy source to destination
-				if (retcode == (int)DB.DB_OK)
+				if (retcode == (int)SQLiteErrorCode.SQL3_OK)
 				{
 					// move data from 
 					retcode = SQLiteLow.LibExecuteStatement(Statement, sql3Connect);
 					switch (retcode)
 					{
-						case (int)DB.DB_OK:
-						case (int)DB.NO_CURRENT_ROW:
+						case (int)SQLiteErrorCode.SQL3_OK:
+						case (int)SQLiteErrorCode.SQL3_DONE:
 							break;
 						default:
 							{
@@ -194,7 +192,7 @@ namespace AlraVik.src
 								break;
 							}
 					}
-					if (retcode == (int)DB.DB_OK || retcode == (int)DB.NO_CURRENT_ROW)
+					if (retcode == (int)SQLiteErrorCode.SQL3_OK || retcode == (int)SQLiteErrorCode.SQL3_DONE)
 					{
 						// here after, dbd and table is valid pointring to new file spec
 						// kill source changing it to destination
@@ -202,13 +200,13 @@ namespace AlraVik.src
 
 					}
 					// finish him
-					if (retcode == (int)DB.DB_OK)
+					if (retcode == (int)SQLiteErrorCode.SQL3_OK)
 					{
 						// build indexes as well
 						retcode = AddIndexes(sql3Dbd, IndexingMode.CREATE_MODE, false);
 						switch (retcode)
 						{
-							case (int)DB.DB_OK:
+							case (int)SQLiteErrorCode.SQL3_OK:
 							case (int)DB.DUPLICATE_ERROR:
 								break;
 							default:
@@ -218,13 +216,13 @@ namespace AlraVik.src
 								}
 						}
 
-						if (retcode == (int)DB.DB_OK)
+						if (retcode == (int)SQLiteErrorCode.SQL3_OK)
 						{
 							// build foreign keys
 							retcode = AddForKeys(sql3Dbd, null, dbDefinition);
 							switch (retcode)
 							{
-								case (int)DB.DB_OK:
+								case (int)SQLiteErrorCode.SQL3_OK:
 								case (int)DB.DUPLICATE_ERROR:
 									break;
 								default:
@@ -259,7 +257,7 @@ namespace AlraVik.src
 			for (i = 0; i < dbh.Fields.Count; i++)
 			{
 				DBField dbf = dbh.Fields[i];
-				if ((dbf.Storage == FldStorage.TIME)
+				if ((dbf.Storage == FldStorage.FLD_TIME)
 					&& (dbf.PartOfDateTime != 0))
 				{
 					continue;
@@ -370,7 +368,7 @@ namespace AlraVik.src
 					{
 						if (value is string) // date from old PLAIN:
 						{
-							dbFieldStorage = FldStorage.STRING;
+							dbFieldStorage = FldStorage.FLD_DATETIME;
 						}
 						else     // new (DateTime) or no value
 						{
@@ -382,7 +380,7 @@ namespace AlraVik.src
 					{
 						if (value is string) // time from old PLAIN:
 						{
-							dbFieldStorage = FldStorage.TIME;
+							dbFieldStorage = FldStorage.FLD_TIME;
 						}
 						else     // new (DateTime) or no value
 						{
@@ -406,7 +404,7 @@ namespace AlraVik.src
 			int result = 0;
 			if (TransToOpen && !sql3Connection.InTransaction)
 			{
-				if (SQLiteLow.LibBeginTransaction(sql3Connection) != (int)DB.DB_OK)
+				if (SQLiteLow.LibBeginTransaction(sql3Connection) != (int)SQLiteErrorCode.SQL3_OK)
 					result = (int)DB.TRANSACTION_ERROR;
 				else
 					sql3Connection.InTransaction = true;

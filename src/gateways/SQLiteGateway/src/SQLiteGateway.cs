@@ -2,7 +2,6 @@ using com.magicsoftware.gatewaytypes;
 using com.magicsoftware.gatewaytypes.data;
 using com.magicsoftware.util;
 using System;
-using System.Data.SqlTypes;
 using System.Collections.Generic;
 using util.com.magicsoftware.util;
 
@@ -92,7 +91,7 @@ namespace AlraVik.src
                         if ((object)(segment.Field) == sql3Dbd.identityFld && isInsert == true)
                             Sql3GetNewIdentity(dbCrsr, (string)data, segment.Field, segment.Field.Length);
 
-                        if( Logger.Instance.LogLevel >= Logger.LogLevels.LEVEL_LOG_FULL )
+                        if( Logger.Instance.LogLevel >= Logger.LogLevels.Development )
                         {
                             Logger.Instance.WriteDevToLog(String.Format("SQL3DbposBuildFromBuf(): using field {0}", dbCrsr.GetFieldIndex(segment.Field)));
                             if( fld.IsNumber() )
@@ -128,15 +127,15 @@ namespace AlraVik.src
                             else
                                 slen = (short)fld.Length;
 
-                            if( (fld.Storage == FldStorage.DATE_STRING && Sql3DateType(dbh, fld) != DateType.DATE_TO_SQLCHAR) ||
-                                (fld.Storage == FldStorage.TIME_STRING && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE) )
+                            if( (fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dbh, fld) != DateType.DATE_TO_SQLCHAR) ||
+                                (fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE) )
                             {
                                 if( fld.PartOfDateTime > 0 || fld.DbType != null && fld.DbType == "DATETIME" )
                                     slen = 19;
                                 else
                                     slen = 10;
 
-                                if (fld.Storage == FldStorage.DATE_STRING)
+                                if (fld.Storage == FldStorage.FLD_DATETIME)
                                     Sql3DateToInternal((string)data, out dbTypeConvertedVal, fld.Length);
                                 else
                                     Sql3TimeToInternal((string)data, out dbTypeConvertedVal);
@@ -147,7 +146,7 @@ namespace AlraVik.src
                                 byte[] bytes = ConvertBytes(dbTypeConvertedVal);
                                 CopyBytes(bytes, dbpos_buf, pos);
                             }
-                            else if(fld.Storage == FldStorage.TIME_STRING && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE)
+                            else if(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE)
                             {
                                 Sql3DateToInternal((string)data, out dbTypeConvertedVal, fld.Length);
                                 slen = 19;
@@ -338,7 +337,7 @@ namespace AlraVik.src
                 endvar = gCrsrData.PosKey.Segments.Count;
             }
 
-            if (dbCrsr.CursorType == CursorType.MainPartOfJoin)
+            if (dbCrsr.CursorType == CursorType.Exist)
                 prefix += String.Format("{0}.", gCrsrData.DbhPrefix[0]);
             else
                 prefix += String.Format("{0}", viewOrZero);
@@ -352,7 +351,7 @@ namespace AlraVik.src
             if (dbCrsr.Definition.Key != null)
             {
                 sortkey = dbCrsr.Definition.Key;
-                keyHasDesc = sortkey.CheckMask(KeyMasks.KEY_DESCENDING);
+                keyHasDesc = sortkey.CheckMask(KeyMasks.KEY_UNIQUE);
                 keyIsNullable = CheckKeyNullable(dbCrsr, true);
 
                 if (!sql3Dbd.IsView)
@@ -416,27 +415,27 @@ namespace AlraVik.src
                     gCrsrData.StmtWhereKey = this.Statement;
                     this.Statement = string.Format("SELECT {0} FROM {1} WHERE", gCrsrData.StmtKeyFields, gCrsrData.StmtAllTables);
 
-                    if( dbCrsr.CursorType == CursorType.MainPartOfJoin
+                    if( dbCrsr.CursorType == CursorType.Exist
                        && string.IsNullOrEmpty(gCrsrData.StmtJoinRanges)==false)
                         this.Statement += string.Format(" {0} AND ({1})", gCrsrData.StmtJoinRanges,
                             gCrsrData.StmtWhereKey);
                     else
                         this.Statement += string.Format(" ({0})", gCrsrData.StmtWhereKey);
 
-                    if (dbCrsr.CursorType == CursorType.MainPartOfJoin 
+                    if (dbCrsr.CursorType == CursorType.Exist 
                         && string.IsNullOrEmpty(gCrsrData.StmtJoinCond)==false)
                         this.Statement += string.Format(" AND ({0})", gCrsrData.StmtJoinCond);
                 }
                 else  // not a view
                 {
                     string wherefld = String.Format("{0}{1}", prefix, "rowid");
-                    if (dbCrsr.CursorType == CursorType.MainPartOfJoin && !String.IsNullOrEmpty(gCrsrData.StmtJoinCond))
+                    if (dbCrsr.CursorType == CursorType.Exist && !String.IsNullOrEmpty(gCrsrData.StmtJoinCond))
                         this.Statement = String.Format("SELECT {0} FROM {1} WHERE {2} = ? AND {3}", gCrsrData.StmtKeyFields,
                            gCrsrData.StmtAllTables, wherefld, gCrsrData.StmtJoinCond);
                     else
                         this.Statement = String.Format("SELECT {0} FROM {1} WHERE {2} = ?", gCrsrData.StmtKeyFields,
                             gCrsrData.StmtAllTables, wherefld);
-                    if (dbCrsr.CursorType == CursorType.MainPartOfJoin && string.IsNullOrEmpty(gCrsrData.StmtJoinRanges)==false)
+                    if (dbCrsr.CursorType == CursorType.Exist && string.IsNullOrEmpty(gCrsrData.StmtJoinRanges)==false)
                         this.Statement += string.Format(" AND ({0})", gCrsrData.StmtJoinRanges);
                     inputIdx++;
                 }
@@ -474,7 +473,7 @@ namespace AlraVik.src
                         else
                             inputIdx = pSQL3Cursor.InputSqlda.SQL3SqldaFromDbpos(dbCrsr, joinRngs, dbCrsr.Definition.StartPosition, false, false);
                     }
-                    else if (dbCrsr.CursorType == CursorType.MainPartOfJoin && string.IsNullOrEmpty(gCrsrData.StmtJoinRanges)==false)
+                    else if (dbCrsr.CursorType == CursorType.Exist && string.IsNullOrEmpty(gCrsrData.StmtJoinRanges)==false)
                     {
                         pSQL3Cursor.InputSqlda.SQL3SqldaAlloc(1 + gCrsrData.JoinRngs);
                         if( lastPos )
@@ -506,7 +505,7 @@ namespace AlraVik.src
                 /* execute, skip over nulls in the output, and check that only one row has been fetched */
                 ret_val = this.SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], pSQL3Stmt, pSQL3Cursor);
 
-                if (ret_val == 0 && Logger.Instance.LogLevel >= Logger.LogLevels.LEVEL_LOG_SUPPORT)
+                if (ret_val == 0 && Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(pSQL3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, pSQL3Cursor.InputSqlda, pSQL3Stmt, false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}", pSQL3Stmt.StmtWithValues), true);
@@ -526,8 +525,8 @@ namespace AlraVik.src
                     gCrsrData.Key.Sqld += nNullVars;
                     gCrsrData.Key.Sqln += nNullVars;
 
-                    if (Logger.Instance.LogLevel >= Logger.LogLevels.LEVEL_LOG_FULL
-                       && Logger.Instance.LogLevel != Logger.LogLevels.LEVEL_SQLDA_ONLY && ret_val == 0)
+                    if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
+                       && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
                         SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
                     if (pSQL3Stmt.IsOpen)
@@ -548,8 +547,8 @@ namespace AlraVik.src
                     gCrsrData.Key.Sqld = gCrsrData.Key.SQL3SqldaFromDbpos(dbCrsr, 0, dbCrsr.Definition.StartPosition, true, false);
             }
 
-            if (Logger.Instance.LogLevel >= Logger.LogLevels.LEVEL_LOG_FULL
-                && Logger.Instance.LogLevel != Logger.LogLevels.LEVEL_SQLDA_ONLY && ret_val == 0)
+            if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
+                && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
                 SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): <<<<< retcode = {0}", mainRet));
@@ -577,12 +576,12 @@ namespace AlraVik.src
             {
                 if (gCrsrData.Key.SqlVars[cnt].PartOfDateTime != -2)
                     i++;
-                if (gCrsrData.Key.SqlVars[cnt].NullIndicator != 1)
+                if (gCrsrData.Key.SqlVars[cnt].NullIndicator != Sql3BufNullStates.NULL_IS)
                     count++;
                 cnt++;
             }
             if (endvar > 0 && cnt < gCrsrData.Key.Sqld && gCrsrData.Key.SqlVars[cnt].PartOfDateTime == -2
-                 && gCrsrData.Key.SqlVars[cnt].NullIndicator != 1)
+                 && gCrsrData.Key.SqlVars[cnt].NullIndicator != Sql3BufNullStates.NULL_IS)
                 count++;
             Logger.Instance.WriteDevToLog(String.Format("SQL3StartposCountParams(): <<<<< cnt = {0}", count));
             return count;
@@ -626,13 +625,13 @@ namespace AlraVik.src
         {
             string table = String.Empty;
             TableType objectType;
-            int retVal = ErrorCode.OK;
+            int retVal = (int)SQLiteErrorCode.SQL3_OK;
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3DropObject(): >>>>> object name is {0} ", objectName));
 
             Sql3SeperateTable(objectName, out table);
             retVal = this.SQLiteLow.LibTableType(connection, table, out objectType);
-            if (retVal == ErrorCode.OK)
+            if (retVal == (int)SQLiteErrorCode.SQL3_OK)
             {
                 Logger.Instance.WriteDevToLog(String.Format("Sql3DropObject(): object type is {0} ", objectType));
                 if (objectType == TableType.TABLE)
@@ -728,12 +727,12 @@ namespace AlraVik.src
             for (i = 0; i < dbCrsr.Definition.FieldsDefinition.Count; i++)
             {
                 fld = dbCrsr.Definition.FieldsDefinition[i];
-                if (fld.Storage == FldStorage.TIME_STRING && fld.PartOfDateTime != 0)
+                if (fld.Storage == FldStorage.FLD_TIME && fld.PartOfDateTime != 0)
                     continue;
-                if (Sql3CheckDbtype(dbh, fld, "INTEGER PRIMARY KEY"))
+                if (Sql3CheckDbtype(fld, "INTEGER PRIMARY KEY"))
                     pkeyFlag = true;
                 else if (!dbCrsr.Definition.IsFieldUpdated[i] ||
-                    Sql3CheckDbtype(dbh, fld, "TIMESTAMP"))
+                    Sql3CheckDbtype(fld, "TIMESTAMP"))
                 {
                     /* skip timestamp fields - they will be handled by the database */
                     continue;
@@ -746,8 +745,8 @@ namespace AlraVik.src
                         uniqueKey = Sql3GetUniqueKey();
                     else if (!dbCrsr.CurrentRecord.IsNull(i))
                     {
-                        if ((fld.Storage == FldStorage.DATE_STRING && Sql3DateType(dbh, fld) != DateType.DATE_TO_SQLCHAR)
-                            || (fld.Storage == FldStorage.TIME_STRING && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE))
+                        if ((fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dbh, fld) != DateType.DATE_TO_SQLCHAR)
+                            || (fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dbh, fld) == DateType.DATE_TO_DATE))
                         {
                             if (fld.PartOfDateTime != 0)
                             {
@@ -764,7 +763,7 @@ namespace AlraVik.src
                                 strTimeVal = (string)dbCrsr.CurrentRecord.GetValue(index1);
                                 Sql3DateTimeToInternal(strDateVal, strTimeVal, out dbTypeConvertedVal, fld.Length);
                             }
-                            else if (fld.Storage == FldStorage.TIME_STRING)
+                            else if (fld.Storage == FldStorage.FLD_TIME)
                                 Sql3TimeToInternal((string)dbCrsr.CurrentRecord.GetValue(i), out dbTypeConvertedVal);
                             else
                                 Sql3DateToInternal((string)dbCrsr.CurrentRecord.GetValue(i), out dbTypeConvertedVal,
@@ -793,15 +792,15 @@ namespace AlraVik.src
             ServerErrCode = 0;
 
             retCode = this.SQLiteLow.LibExecuteWithParams(sqlda, pSQL3Stmt,
-                                ConnectionTbl[Sql3Dbd.DatabaseName], out nrowsp, DatabaseOperations.INSERT); 
+                                ConnectionTbl[Sql3Dbd.DatabaseName], out nrowsp, DatabaseOperations.Insert); 
 
-            if (retCode != ErrorCode.SQLITE_DONE)
+            if (retCode != (int)SQLiteErrorCode.SQL3_DONE)
             {
                 Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): sqlite3_step() FAILED");
                 this.SQLiteLow.LibErrorhandler(connection);
                 return retCode;
             }
-            if (pkeyFlag == true && retCode == ErrorCode.SQLITE_DONE)
+            if (pkeyFlag == true && retCode == (int)SQLiteErrorCode.SQL3_DONE)
             {
                 retCode = 44;
             }
