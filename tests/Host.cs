@@ -45,8 +45,8 @@ namespace AlraVik.Tests
 			DBField id = Field(table, "id", FldStorage.INTEGER, 4, "INTEGER");
 			DBField nm = Field(table, "name", FldStorage.ALPHA, 20, "VARCHAR(20)");
 			Field(table, "born", FldStorage.FLD_DATETIME, 8, "DATE");
-			Key(table, "pk_" + name, KeyMasks.KEY_UNIQUE | KeyMasks.KEY_PRIM | KeyMasks.KEY_CONSTRAINT, id);
-			Key(table, "ix_" + name, KeyMasks.SECONDARY, nm);
+			Key(table, "pk_" + name, KeyMasks.KEY_UNIQUE | KeyMasks.KEY_PRIM | KeyMasks.KEY_STATIC, id);
+			Key(table, "ix_" + name, KeyMasks.SECONDARY | KeyMasks.KEY_STATIC, nm);
 			return table;
 		}
 

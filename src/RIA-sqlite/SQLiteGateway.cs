@@ -1,6 +1,5 @@
 using com.magicsoftware.gatewaytypes;
 using com.magicsoftware.gatewaytypes.data;
-using com.magicsoftware.util;
 using util.com.magicsoftware.util;
 using AlraVik.src.utilSqlite;
 using System;

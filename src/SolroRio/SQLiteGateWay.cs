@@ -2,7 +2,6 @@ namespace AlraVik.src
 {
    using com.magicsoftware.gatewaytypes;
    using com.magicsoftware.gatewaytypes.data;
-   using com.magicsoftware.util;
    using System;
    using System.Collections.Generic;
    using util.com.magicsoftware.util; 

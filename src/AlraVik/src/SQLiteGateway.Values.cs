@@ -323,8 +323,8 @@ namespace AlraVik.src
 
 		// The SQL value of a host value given as text, in the var's Sql3Type: integers, the rowid and booleans
 		// as long, reals as double, decimals as long or double, SQL dates/times as their text, BLOBs as bytes,
-		// strings as they are (a range's min without its trailing blanks, as the max is filled up by
-		// SQL3ChangeToMaxSortChar). The lengths and quoting served C's buffers: a bound value needs neither.
+		// strings as they are. The lengths and quoting served C's buffers, a bound value needs neither; a range's
+		// min is bound as it is (its max was filled up by SQL3ChangeToMaxSortChar before).
 		public void Sql3AddValSqldata(out object sqlData, int sqlLen, Sql3Type sqlType, int len, DBField fld, string value, int quotes, bool isMinRange)
 		{
 			long l;
@@ -387,10 +387,10 @@ namespace AlraVik.src
 					sqlData = Encoding.UTF8.GetBytes(value);
 					break;
 				default:    // STR, WSTR
-					sqlData = isMinRange ? value.TrimEnd(' ') : value;
+					sqlData = value;
 					break;
 			}
-			Logger.Instance.WriteDevToLog(String.Format("Sql3AddValSqldata(): field = {0}, type = {1}, value = {2}", fld != null ? fld.DbName : "-", sqlType, sqlData));
+			Logger.Instance.WriteDevToLog(String.Format("Sql3AddValSqldata(): field = {0}, type = {1}, value = {2}{3}", fld != null ? fld.DbName : "-", sqlType, sqlData, isMinRange ? " (range min)" : string.Empty));
 		}
 
 		static bool ParseLong(string value, out long l)

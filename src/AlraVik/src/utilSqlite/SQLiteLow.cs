@@ -105,6 +105,9 @@ namespace AlraVik.src.utilSqlite
 				return SQL3_DONE;
 			});
 			rows = changes;
+			// a command that failed can't run again: make it anew for the next call
+			if (rc != SQL3_OK && rc != SQL3_DONE && stmt.Command != null)
+				Prepare(conn, stmt);
 			Logger.Instance.WriteDevToLog(String.Format("LibExecuteWithParams(): <<<<< {0}: {1}, rows = {2}, rc = {3}", operation, stmt.Buf, rows, rc));
 			return rc;
 		}
@@ -246,6 +249,12 @@ namespace AlraVik.src.utilSqlite
 		public long LibGetLastInsertRowId(SQL3Connection conn)
 		{
 			return conn.Connection.LastInsertRowId;
+		}
+
+		// rows changed by the connection's last statement
+		public int LibTotalChanges(SQL3Connection conn)
+		{
+			return conn.Connection.Changes;
 		}
 
 		// runs body; an exception becomes SQLite's primary result code, kept on the connection and in the gateway
