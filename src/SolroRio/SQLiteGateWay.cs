@@ -794,7 +794,7 @@ namespace AlraVik.src
          Logger.Instance.WriteDevToLog(String.Format("DropIndex(): >>>>> key to drop = {0}", idx));
          if (sql3Dbd.DataSourceDefinition.Keys[idx].CheckMask(KeyMasks.KEY_CONSTRAINT) || (sql3Dbd.mode != DbOpen.REINDEX))
          {
-            ixName = sql3Dbd.DataSourceDefinition.Keys[idx].KeyDBName;
+            ixName = Sql3GetKeyName(sql3Dbd.DataSourceDefinition.Name, sql3Dbd.DataSourceDefinition.Keys[idx]);
             Sql3SeperateTable(sql3Dbd.FullName, out tableName);
              
             if (!String.IsNullOrEmpty(ixName))

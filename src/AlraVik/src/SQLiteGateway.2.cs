@@ -530,7 +530,7 @@ namespace AlraVik.src
 						// join. each table has its own subfield rowid.
 						Statement += String.Format(" {0}{1} ", string.IsNullOrEmpty(rowidField) ? "" : ",", rowidField);
 				}
-				Statement += String.Format("FROM {0} ", gatewayCursor.StmtAllTablesWithOtimizer);
+				Statement += String.Format(" FROM {0} ", gatewayCursor.StmtAllTablesWithOtimizer);
 				if (noParams)
 				{
 					Statement += String.Format("{0} {1} {2} {3} ", whereClause, gatewayCursor.StmtRanges, andClause, gatewayCursor.StmtJoinCond);

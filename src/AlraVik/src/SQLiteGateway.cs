@@ -187,7 +187,7 @@ namespace AlraVik.src
 
             bool posExist = !dbCsr.Definition.StartPosition.IsZero;
             bool rangeExist = (dbCsr.Ranges.Count > 0);
-            bool doRanges = rangeExist && !posExist;
+            bool doRanges = (dbCsr.Ranges.Count > 0) || (dbCsr.SqlRng != null);
             GatewayErrorCode retcode = 0;
 
             Logger.Instance.WriteSupportToLog("CrsrClose(): >>>>>", logSupport: true);
@@ -207,10 +207,10 @@ namespace AlraVik.src
                     }
                     else
                     {
-                        crsr.CRead = Sql3CursorAlloc("Range", crsr.CRead);
+                        crsr.CRead = Sql3CursorAlloc("Read", crsr.CRead);
                         crsrTmp = CursorTbl[crsr.CRead];
                     }
-                    if (crsrTmp.StmtIdx > 0)
+                    if (crsrTmp.StmtIdx != 9999)
                     {
                         Sql3Stmt stmt1 = StmtTbl[crsrTmp.StmtIdx];
                         if (stmt1.IsOpen)
@@ -518,6 +518,7 @@ namespace AlraVik.src
                 }
             }
 
+            Statement = string.Empty;
             if (db.IsView)
                 k = BuildWhereViewStmt(dbCrsr, dbCrsr.Definition.CurrentPosition, 0);
             else

@@ -125,7 +125,8 @@ namespace AlraVik.src.utilSqlite
 			return rc;
 		}
 
-		// runs a statement; with getRow the first row's values (null for NULL) come back in values, else an empty array
+		// runs a statement; with getRow the first row's values (null for NULL) come back in values, else an empty array;
+		// an integer that fits an int comes back as int (SQLExecute's callers take int as the host's INTEGER and BOOLEAN), a larger one as long
 		public int LibExecuteStatement(string statement, SQL3Connection conn, bool getRow, out object[] values)
 		{
 			object[] row = new object[0];
@@ -142,7 +143,11 @@ namespace AlraVik.src.utilSqlite
 							{
 								row = new object[reader.FieldCount];
 								for (int i = 0; i < row.Length; i++)
+								{
 									row[i] = RawValue(reader, i);
+									if (row[i] is long && (long)row[i] >= int.MinValue && (long)row[i] <= int.MaxValue)
+										row[i] = (int)(long)row[i];
+								}
 							}
 						}
 				}

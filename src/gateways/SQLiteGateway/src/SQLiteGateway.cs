@@ -454,7 +454,7 @@ namespace AlraVik.src
                 {
                     if (sql3Dbd.IsView)
                     {
-                        countDbFlds = Sql3NullSegsCountInDbpos(dbCrsr, gCrsrData.LastPos);
+                        countDbFlds = Sql3NullSegsCountInDbpos(dbCrsr, lastPos ? gCrsrData.LastPos : dbCrsr.Definition.StartPosition);
                         if (lastPos)
                             endvar -= countDbFlds;
                         else
