@@ -387,9 +387,14 @@ namespace AlraVik.src
 
             rc = this.BeginTransactionIfNeeded(sql3Connection);
 
-            if (!sql3Stmt.IsPrepared)
+            // the fields to insert (IsFieldUpdated) may differ from the prepared statement's
+            int cntSqlVar = this.BuildInsertStmt(dbCrsr);
+            if (!sql3Stmt.IsPrepared || gatewayCursor.StmtInsert != this.Statement)
             {
-                int cntSqlVar = this.BuildInsertStmt(dbCrsr);
+                if (sql3Stmt.IsPrepared)
+                {
+                    SQLiteLow.LibReleaseStmt(sql3Stmt);
+                }
                 gatewayCursor.StmtInsert = this.Statement;
 
                 sql3Stmt.Buf = string.Empty;
@@ -504,11 +509,6 @@ namespace AlraVik.src
                     break;
             }
             this.ServerErrCode = 0;
-
-            if (ret == GatewayErrorCode.NO_ERRORS && rc == (int)SQLiteErrorCode.SQL3_DUPLICATE)
-            {
-                ret = GatewayErrorCode.DUPLICATE_RECORD;
-            }
 
             Logger.Instance.WriteSupportToLog(string.Format("CrsrInsert(): <<<<< retcode = {0}\n", ret), true);
             return ret;

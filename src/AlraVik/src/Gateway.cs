@@ -144,7 +144,7 @@ namespace AlraVik.src
 
                         if (fld.PartOfDateTime != 0)
                         {
-                            qmarks = string.Format("{0} ", "DATETIME(?)");
+                            qmarks = string.Format("{0} ", fld.Storage == FldStorage.FLD_TIME ? "TIME(?)" : "DATETIME(?)");
                         }
                         else
                         {
@@ -463,7 +463,7 @@ namespace AlraVik.src
                                     }
                                     else
                                     {
-                                        this.Statement += string.Format ("{0}{1} BETWEEN {2} AND {3} ", prefix_tmp, complname, qmarks, qmarks);
+                                        this.Statement += string.Format ("TIME({0}{1}) BETWEEN {2} AND {3} ", prefix_tmp, complname, qmarks, qmarks);
                                     }
                                 }
                                 else
@@ -1119,9 +1119,9 @@ namespace AlraVik.src
                                                 {
                                                     if (fld_null)
                                                     {
-                                                        continue;
+                                                        Statement += string.Format ("{0} {1} IS NOT NULL ", search_stmt_str, stmt_tmp);
                                                     }
-
+                                                    else
                                                     Statement += string.Format ("{0} {1} > {2}", search_stmt_str, stmt_tmp, qMarks);
                                                 }
                                                 else

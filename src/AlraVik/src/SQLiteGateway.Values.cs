@@ -105,33 +105,16 @@ namespace AlraVik.src
 			return idx;
 		}
 
-		// The gateway's error for the last SQLite error (ServerErrCode, LastErr): a UNIQUE or PRIMARY KEY
-		// constraint is a duplicate key, a busy or locked database a write conflict.
+		// The gateway's error for an SQLite constraint error (LastErr): a UNIQUE or PRIMARY KEY constraint
+		// is a duplicate key, any other a database error.
 		public GatewayErrorCode Sql3GetDbError()
 		{
-			GatewayErrorCode ret;
+			GatewayErrorCode ret = GatewayErrorCode.DATABASE_ERROR;
 
 			Logger.Instance.WriteDevToLog(String.Format("Sql3GetDbError(): >>>>> server error = {0}, {1}", ServerErrCode, LastErr));
-			switch (ServerErrCode)
-			{
-				case (int)SQLiteErrorCode.SQL3_OK:
-					ret = GatewayErrorCode.NO_ERRORS;
-					break;
-				case (int)SQLiteErrorCode.SQL3_CONSTRAINT:
-					if (LastErr != null && (LastErr.IndexOf("UNIQUE", StringComparison.OrdinalIgnoreCase) >= 0 ||
-						LastErr.IndexOf("PRIMARY KEY", StringComparison.OrdinalIgnoreCase) >= 0))
-						ret = GatewayErrorCode.DUPLICATE_KEY;
-					else
-						ret = GatewayErrorCode.DATABASE_ERROR;
-					break;
-				case (int)SQLiteErrorCode.SQL3_BUSY:
-				case (int)SQLiteErrorCode.SQL3_LOCKED:
-					ret = GatewayErrorCode.GENERAL;
-					break;
-				default:
-					ret = GatewayErrorCode.DATABASE_ERROR;
-					break;
-			}
+			if (LastErr != null && (LastErr.IndexOf("UNIQUE", StringComparison.OrdinalIgnoreCase) >= 0 ||
+				LastErr.IndexOf("PRIMARY KEY", StringComparison.OrdinalIgnoreCase) >= 0))
+				ret = GatewayErrorCode.DUPLICATE_KEY;
 			Logger.Instance.WriteDevToLog(String.Format("Sql3GetDbError(): <<<<< error = {0}", ret));
 			return ret;
 		}
