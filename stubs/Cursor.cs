@@ -63,11 +63,6 @@ namespace com.magicsoftware.gatewaytypes
 		{
 			flags |= flag;
 		}
-
-		public void ClearFlag(CursorProperties flag)
-		{
-			flags &= ~flag;
-		}
 	}
 
 	// a row's values and null flags, by field index

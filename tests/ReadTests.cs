@@ -106,6 +106,20 @@ namespace AlraVik.Tests
 			}
 		}
 
+		// the host's SQL range text joins the field ranges in the WHERE
+		[Fact]
+		public void An_SQL_range_selects_with_the_field_ranges()
+		{
+			using (Host host = new Host())
+			{
+				DataSourceDefinition table = Fill(host);
+				GatewayAdapterCursor crsr = host.Cursor(table, table.Keys[0]);
+				crsr.Ranges.Add(Range(0, 2L, 7L));
+				crsr.SqlRng = "name <> 'bob'";
+				Assert.Equal("2,4,6", Ids(host.Read(crsr)));
+			}
+		}
+
 		// Sql3GetFieldRangeType's types (CONST, BETWEEN, ASCENDING, DESCENDING, NULL; a discarded max date) as BuildRangesStmt words them
 		[Theory]
 		[InlineData(0, 2L, 4L, false, false, 0, "2,3,4")]

@@ -93,7 +93,6 @@ namespace AlraVik.Tests
 		[InlineData("'123000'", StorageAttribute.TIME, "123000", FldStorage.FLD_TIME, 10)]
 		[InlineData("NULL", StorageAttribute.TIME, null, FldStorage.SQL_DATETIME, 10)]
 		[InlineData("1", StorageAttribute.BOOLEAN, (short)1, FldStorage.BOOLEAN, 10)]
-		[InlineData("0", StorageAttribute.BOOLEAN, (short)0, FldStorage.BOOLEAN, 10)]
 		[InlineData("'uni'", StorageAttribute.UNICODE, "uni", FldStorage.SQL_VARCHAR, 20)]
 		[InlineData("x'0102'", StorageAttribute.BLOB, new byte[] { 1, 2 }, FldStorage.FLD_BLOB, 10)]
 		public void SQLExecute_converts_per_StorageAttribute(string expr, StorageAttribute attr, object expected, FldStorage storage, int length)

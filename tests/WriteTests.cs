@@ -77,6 +77,18 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
+		public void With_TransToOpen_an_insert_runs_in_a_transaction_the_file_does_not_show_yet()
+		{
+			using (Host host = new Host())
+			{
+				((AlraVik.src.SQLiteGateway)host.Gw).TransToOpen = true;
+				var crsr = host.Open(Host.People());
+				host.Assert(host.Insert(crsr, 1L, "ann", null));
+				Assert.Empty(host.Query("SELECT id FROM people"));
+			}
+		}
+
+		[Fact]
 		public void CrsrInsert_writes_only_the_updated_fields_of_each_row()
 		{
 			using (Host host = new Host())
