@@ -302,23 +302,8 @@ namespace AlraVik.src
 		// describe an output sqlvar for its field, as SQL3SqldaGetKey does for a key segment
 		private void SqlvarDescribe(GatewayAdapterCursor dbCrsr, Sql3SqlVar sqlVar, DBField fld, int partOfDateTime)
 		{
-			Sql3Field sqlField = new Sql3Field();
+			Sql3Field sqlField = Sql3Sqldata.NewField(sqlVar, dbCrsr, fld, partOfDateTime, null, SQL3NotNull);
 
-			sqlField.Name = fld.DbName;
-			sqlField.FieldLen = fld.Length;
-			if (fld.Storage == FldStorage.AlphaZString)
-				sqlField.FieldLen--;
-			if (fld.Storage == FldStorage.UnicodeZString)
-				sqlField.FieldLen -= 2;
-			sqlField.SqlVar = sqlVar;
-			sqlField.Fld = fld;
-			sqlField.GatewayAdapterCursor = dbCrsr;
-			sqlField.DataSourceDefinition = dbCrsr.Definition.DataSourceDefinition;
-			sqlField.Storage = fld.Storage;
-			sqlField.Whole = fld.Whole;
-			sqlField.Dec = fld.Dec;
-			sqlField.AllowNull = fld.AllowNull;
-			sqlField.PartOfDateTime = partOfDateTime;
 			SqlvarFill(ref sqlField, false, false, false);
 		}
 	}

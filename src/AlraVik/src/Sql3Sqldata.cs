@@ -436,7 +436,8 @@ namespace AlraVik.src
 			gateway.SqlvarFill(ref f, true, true, forInsert);
 		}
 
-		Sql3Field NewField(Sql3SqlVar v, GatewayAdapterCursor dbCrsr, DBField fld, int partOfDateTime, object buf, Sql3BufNullStates ind)
+		// a field description for var v (CrsrPrepare describes its output vars with it too)
+		internal static Sql3Field NewField(Sql3SqlVar v, GatewayAdapterCursor dbCrsr, DBField fld, int partOfDateTime, object buf, Sql3BufNullStates ind)
 		{
 			Sql3Field f = new Sql3Field();
 			f.Name = fld.DbName;
