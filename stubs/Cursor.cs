@@ -8,11 +8,10 @@ namespace com.magicsoftware.gatewaytypes
 	// a cursor over one table, as the host hands it to the gateway
 	public class GatewayAdapterCursor
 	{
-		// a cursor over the given fields of the table (all its fields when none are given);
-		// its records and per-field flags are sized for those fields
-		public GatewayAdapterCursor(DataSourceDefinition dataSourceDefinition, List<DBField> fields = null)
+		// a cursor over all the fields of the table; its records and per-field flags are sized for them
+		public GatewayAdapterCursor(DataSourceDefinition dataSourceDefinition)
 		{
-			Definition = new CursorDefinition(dataSourceDefinition, fields ?? new List<DBField>(dataSourceDefinition.Fields));
+			Definition = new CursorDefinition(dataSourceDefinition, new List<DBField>(dataSourceDefinition.Fields));
 			CurrentRecord = new Record(Definition.FieldsDefinition.Count);
 			OldRecord = new Record(Definition.FieldsDefinition.Count);
 		}

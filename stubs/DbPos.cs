@@ -4,14 +4,14 @@ using System;
 
 namespace com.magicsoftware.gatewaytypes.data
 {
-	public class DbPos : IEquatable<DbPos>
+	public class DbPos
 	{
 		private byte[] buf;
 
-		// alloc: start with an empty buffer (Get returns no bytes); otherwise with none (Get returns null until Set)
+		// starts with an empty buffer (Get returns no bytes); the host and the gateway create it with alloc true
 		public DbPos(bool alloc)
 		{
-			buf = alloc ? new byte[0] : null;
+			buf = new byte[0];
 		}
 
 		// no position: no bytes, or all bytes zero
@@ -19,8 +19,6 @@ namespace com.magicsoftware.gatewaytypes.data
 		{
 			get
 			{
-				if (buf == null)
-					return true;
 				foreach (byte b in buf)
 					if (b != 0)
 						return false;
@@ -31,43 +29,27 @@ namespace com.magicsoftware.gatewaytypes.data
 		// a copy of the position's bytes
 		public byte[] Get()
 		{
-			return buf == null ? null : (byte[])buf.Clone();
+			return (byte[])buf.Clone();
 		}
 
 		// keeps a copy of the bytes
 		public void Set(byte[] bytes)
 		{
-			buf = bytes == null ? null : (byte[])bytes.Clone();
+			buf = (byte[])bytes.Clone();
 		}
 
 		// zeroes the bytes, keeping their length
 		public void SetZero()
 		{
-			if (buf != null)
-				Array.Clear(buf, 0, buf.Length);
+			Array.Clear(buf, 0, buf.Length);
 		}
 
-		// the same bytes (no bytes and an empty buffer are the same)
+		// the same bytes
 		public bool Equals(DbPos other)
 		{
 			if (other == null)
 				return false;
-			byte[] a = buf ?? new byte[0];
-			byte[] b = other.buf ?? new byte[0];
-			return a.AsSpan().SequenceEqual(b);
-		}
-
-		public override bool Equals(object obj)
-		{
-			return Equals(obj as DbPos);
-		}
-
-		public override int GetHashCode()
-		{
-			HashCode hash = new HashCode();
-			if (buf != null)
-				hash.AddBytes(buf);
-			return hash.ToHashCode();
+			return buf.AsSpan().SequenceEqual(other.buf);
 		}
 	}
 }

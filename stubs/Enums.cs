@@ -116,7 +116,6 @@ namespace com.magicsoftware.gatewaytypes
 		GENERAL_ERROR = 2,
 		RECORD_ALREADY_UPDATED = 3,
 		DUPLICATE_KEY = 4,
-		DUPLICATE_RECORD = 5,
 		SQL_ERROR = 6,
 		DATABASE_ERROR = 7,
 		SQL_EXECUTION_FAILED = 8,

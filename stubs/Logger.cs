@@ -1,7 +1,6 @@
 // Stands in for the host program's logger (the host program is not available here).
 // Holds only what the gateway calls: it writes the lines its level lets through.
 using System;
-using System.IO;
 
 namespace util.com.magicsoftware.util
 {
@@ -16,8 +15,6 @@ namespace util.com.magicsoftware.util
 		}
 
 		private static readonly Logger instance = new Logger();
-		private readonly object writeLock = new object();
-		private TextWriter output;
 
 		private Logger()
 		{
@@ -30,13 +27,6 @@ namespace util.com.magicsoftware.util
 
 		// nothing is written at None, the default
 		public LogLevels LogLevel { get; set; } = LogLevels.None;
-
-		// where the lines go; Console.Error unless set
-		public TextWriter Output
-		{
-			get { return output ?? Console.Error; }
-			set { output = value; }
-		}
 
 		// a development line: written at Development and above
 		public void WriteDevToLog(string msg)
@@ -53,13 +43,10 @@ namespace util.com.magicsoftware.util
 				Write(msg);
 		}
 
+		// the lines go to Console.Error
 		private void Write(string msg)
 		{
-			lock (writeLock)
-			{
-				Output.WriteLine(msg);
-				Output.Flush();
-			}
+			Console.Error.WriteLine(msg);
 		}
 	}
 }

@@ -43,6 +43,7 @@ namespace AlraVik.Tests
 		{
 			DataSourceDefinition table = new DataSourceDefinition { Name = name };
 			DBField id = Field(table, "id", FldStorage.INTEGER, 4, "INTEGER");
+			id.AllowNull = false;
 			DBField nm = Field(table, "name", FldStorage.ALPHA, 20, "VARCHAR(20)");
 			Field(table, "born", FldStorage.FLD_DATETIME, 8, "DATE");
 			Key(table, "pk_" + name, KeyMasks.KEY_UNIQUE | KeyMasks.KEY_PRIM | KeyMasks.KEY_STATIC, id);

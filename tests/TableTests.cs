@@ -140,6 +140,7 @@ namespace AlraVik.Tests
 				host.Gw.SQLExecute(host.Db, "SELEC 1", new[] { StorageAttribute.ALPHA }, out values, ref flds);
 				int code = 0;
 				string buf = null;
+				host.Assert(host.Gw.LastError(host.Db, false, ref code, ref buf));
 				host.Assert(host.Gw.LastError(host.Db, true, ref code, ref buf));
 				Assert.Equal("near \"SELEC\": syntax error", buf);
 				Assert.Equal(1, code);

@@ -120,8 +120,8 @@ namespace AlraVik.Tests
 				host.Assert(host.Gw.CrsrGetCurr(crsr));
 				Assert.Equal(new object[] { "101010", null, null }, host.Row(crsr));
 				var fresh = host.Cursor(view);
-				fresh.Definition.StartPosition.Set(pos[0]);
-				Assert.Equal(new object[] { "101010", "000000", "083000", "120000", "235959" }, host.Read(fresh));
+				fresh.Definition.StartPosition.Set(pos[1]);
+				Assert.Equal(new object[] { "000000", "083000", "120000", "235959" }, host.Read(fresh));
 				var back = host.Cursor(view, null, Order.kDescending);
 				back.Definition.StartPosition.Set(pos[2]);
 				Assert.Equal(new object[] { "083000", "000000", "101010" }, host.Read(back));

@@ -187,7 +187,7 @@ namespace AlraVik.src
                         {
                             // save the original SQL3 max string so that later he will be possible to restore it
                             max_date = (string)range.Max.Value.Value;
-                            SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, flag);
+                            range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, flag);
                         }
                     }
 

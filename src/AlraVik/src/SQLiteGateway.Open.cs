@@ -34,6 +34,13 @@ namespace AlraVik.src
 				case (int)SQLiteErrorCode.SQL3_ERROR:
 					Logger.Instance.WriteSupportToLog("FileOpen(): <<<<< no database name given\n", true);
 					return GatewayErrorCode.GENERAL_ERROR;
+				default:
+					if (retcode != (int)SQLiteErrorCode.SQL3_OK)
+					{
+						Logger.Instance.WriteSupportToLog(String.Format("FileOpen(): <<<<< connection failed, retcode = {0}\n", retcode), true);
+						return GatewayErrorCode.CONNECTION_FAILED;
+					}
+					break;
 			}
 
 			sql3Connect = ConnectionTbl[dbDefinition.Location];
@@ -43,7 +50,6 @@ namespace AlraVik.src
 			sql3Dbd.TableName = dataSourceDefinition.Name;
 			sql3Dbd.FullName = fullTableName;
 			sql3Dbd.share = DbShare.Write;
-			sql3Dbd.mode = DbOpen.NORMAL;
 
 			// a view is read by its position key instead of the rowid
 			Sql3SeperateTable(sql3Dbd.FullName, out table);
@@ -155,18 +161,8 @@ namespace AlraVik.src
 						fldName = partner.DbName;
 					column = String.Format("TIME({0}{1})", prefix, fldName);
 				}
-				else if ((fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
-					(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE))
-				{
-					if (fld.PartOfDateTime != 0)
-						column = String.Format("DATETIME({0}{1})", prefix, fldName);
-					else if (fld.Storage == FldStorage.FLD_TIME)
-						column = String.Format("TIME({0}{1})", prefix, fldName);
-					else
-						column = String.Format("DATE({0}{1})", prefix, fldName);
-				}
 				else
-					column = String.Format("{0}{1}", prefix, fldName);
+					column = Sql3ColumnExpr(dbCrsr, gc, fld);
 
 				if (i > 0)
 					gc.StmtFields += ",";
@@ -178,12 +174,10 @@ namespace AlraVik.src
 			gc.StmtAllTablesUpdLock = dbd.FullName;
 			gc.StmtAllTablesWithOtimizer = dbd.FullName;
 
-			// extra fields: key fields not among the cursor's fields, rowid for a table
+			// extra fields: key fields not among the cursor's fields, rowid for a table (a view's KeyArray is made here too)
 			extraCnt = CountExtraFlds(dbCrsr);
 			BuildExtraFieldsStmt(dbCrsr, dbCrsr.CursorType == CursorType.Exist ? gc.DbhPrefix[0] : null);
 			gc.StmtExtraFields = Statement;
-			if (dbd.IsView && gc.KeyArray == null)
-				Sql3MakeDbpoSegArray(dbCrsr);
 
 			// output sqlda: one var per field, then one per extra field
 			gc.Output = new Sql3Sqldata(this);
@@ -195,7 +189,7 @@ namespace AlraVik.src
 					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, TIME_BIND);
 				else if (fld.PartOfDateTime != 0)
 				{
-					varIdx = fields.FindIndex(f => f.Isn == fld.PartOfDateTime);
+					varIdx = Sql3Sqldata.PartnerIndex(fields, fld);
 					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, varIdx >= 0 ? varIdx : NO_DATE_TIME_BIND);
 				}
 				else
@@ -211,7 +205,7 @@ namespace AlraVik.src
 					foreach (DBSegment seg in dbCrsr.Definition.Key.Segments)
 					{
 						if ((seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0) &&
-							!Sql3IsDbCrsrField(dbCrsr, seg.Field) && varIdx < gc.Output.SqlVars.Count)
+							!Sql3IsDbCrsrField(dbCrsr, seg.Field))
 							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], seg.Field, NO_DATE_TIME_BIND);
 					}
 				}
@@ -220,13 +214,12 @@ namespace AlraVik.src
 					for (i = 0; i < gc.PosKey.Segments.Count; i++)
 					{
 						fld = gc.PosKey.Segments[i].Field;
-						if (gc.KeyArray[i] >= fields.Count && (fld.Storage != FldStorage.FLD_TIME || fld.PartOfDateTime == 0) &&
-							varIdx < gc.Output.SqlVars.Count)
+						if (gc.KeyArray[i] >= fields.Count && (fld.Storage != FldStorage.FLD_TIME || fld.PartOfDateTime == 0))
 							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], fld, NO_DATE_TIME_BIND);
 					}
 				}
 			}
-			else if (varIdx < gc.Output.SqlVars.Count)
+			else
 			{
 				// the rowid, as SQL3SqldaGetKey describes it
 				Sql3Field sqlField = new Sql3Field();
@@ -248,7 +241,6 @@ namespace AlraVik.src
 
 			// positions and buffers
 			gc.LastPos = new DbPos(true);
-			gc.CurrPos = new DbPos(true);
 			gc.DbPosBuf = new byte[dbd.posLen];
 			gc.NullIndicator = new Sql3BufNullStates[fields.Count];
 			gc.Ranges = new Sql3Sqldata(this);

@@ -60,7 +60,7 @@ namespace AlraVik.src
 		}
 
 		/// <summary>
-		/// Returns the ORDER BY list with every direction reversed (ASC &lt;-&gt; DESC, no direction = ASC).
+		/// Returns the ORDER BY list with every direction reversed (ASC &lt;-&gt; DESC).
 		/// </summary>
 		/// <param name="orderBy">list as BuildOrderByStmt builds it</param>
 		public string SQL3StmtReverseOrder(string orderBy)
@@ -77,8 +77,6 @@ namespace AlraVik.src
 					item = item.Substring(0, item.Length - 5) + " ASC";
 				else if (item.EndsWith(" ASC", StringComparison.OrdinalIgnoreCase))
 					item = item.Substring(0, item.Length - 4) + " DESC";
-				else
-					item += " DESC";
 
 				if (i > 0)
 					reversed += ", ";
@@ -209,11 +207,8 @@ namespace AlraVik.src
 				return true;
 			if (fld.PartOfDateTime != 0)
 			{
-				for (int i = 0; i < dbCrsr.Definition.FieldsDefinition.Count; i++)
-				{
-					if (dbCrsr.Definition.FieldsDefinition[i].Isn == fld.PartOfDateTime)
-						return dbCrsr.Definition.IsFieldUpdated[i];
-				}
+				int partner = Sql3Sqldata.PartnerIndex(dbCrsr.Definition.FieldsDefinition, fld);
+				return partner >= 0 && dbCrsr.Definition.IsFieldUpdated[partner];
 			}
 			return false;
 		}
@@ -280,9 +275,6 @@ namespace AlraVik.src
 			{
 				DBKey key = gc.PosKey;
 
-				if (gc.KeyArray == null)
-					Sql3MakeDbpoSegArray(dbCrsr);
-
 				for (int segIdx = 0; segIdx < key.Segments.Count; segIdx++)
 				{
 					DBField fld = key.Segments[segIdx].Field;
@@ -295,8 +287,7 @@ namespace AlraVik.src
 						pos += 2;
 						Logger.Instance.WriteDevToLog(String.Format("BuildDbPos(): NULL dbpos field {0}, psize = {1}", gc.KeyArray[segIdx], pos));
 					}
-					else if ((fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
-						(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE))
+					else if (Sql3IsSqlDateTime(dsd, fld))
 					{
 						string value = Convert.ToString(column.SqlData, CultureInfo.InvariantCulture);
 
@@ -394,22 +385,13 @@ namespace AlraVik.src
 		/// </summary>
 		/// <param name="dbCrsr">the cursor</param>
 		/// <param name="stmtBuf">the statement buffer of the C code; the text goes to the Statement field</param>
-		/// <returns>number of its parameters (`?` outside quoted text)</returns>
+		/// <returns>number of its parameters (`?` outside quotes and brackets, as the statement is bound)</returns>
 		public int SQL3StmtBuildSqlRngs(GatewayAdapterCursor dbCrsr, string stmtBuf)
 		{
-			int cnt = 0;
-			bool inQuotes = false;
-
 			Logger.Instance.WriteDevToLog(String.Format("SQL3StmtBuildSqlRngs(): >>>>> sql range = {0}", dbCrsr.SqlRng));
 
 			Statement = dbCrsr.SqlRng;
-			foreach (char c in Statement)
-			{
-				if (c == '\'')
-					inQuotes = !inQuotes;
-				else if (c == '?' && !inQuotes)
-					cnt++;
-			}
+			int cnt = SQLiteLow.CountMarks(Statement);
 
 			Logger.Instance.WriteDevToLog(String.Format("SQL3StmtBuildSqlRngs(): <<<<< params = {0}", cnt));
 			return cnt;
@@ -455,8 +437,7 @@ namespace AlraVik.src
 			DataSourceDefinition dsd = dbCrsr.Definition.DataSourceDefinition;
 			string column = String.Format("{0}{1}", Sql3FieldPrefix(dbCrsr, gc, fld), fld.DbName);
 
-			if ((fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
-				(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE))
+			if (Sql3IsSqlDateTime(dsd, fld))
 			{
 				if (fld.PartOfDateTime != 0)
 					column = String.Format("DATETIME({0})", column);
@@ -471,8 +452,7 @@ namespace AlraVik.src
 		// a parameter as the statements bind it: DATETIME(?)/TIME(?)/DATE(?) for SQL dates and times (as BuildInsertStmt)
 		private string Sql3ParamExpr(DataSourceDefinition dsd, DBField fld)
 		{
-			if ((fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
-				(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE))
+			if (Sql3IsSqlDateTime(dsd, fld))
 			{
 				if (fld.PartOfDateTime != 0)
 					return "DATETIME(?)";
@@ -510,6 +490,8 @@ namespace AlraVik.src
 			{
 				case FldStorage.BOOLEAN:
 					return Convert.ToInt64(data) != 0;
+				case FldStorage.REAL:
+					return Convert.ToDouble(data, CultureInfo.InvariantCulture);
 				case FldStorage.NumericString:
 					return Convert.ToString(data, CultureInfo.InvariantCulture);
 				default:

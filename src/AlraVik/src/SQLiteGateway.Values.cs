@@ -50,10 +50,7 @@ namespace AlraVik.src
 					SQLiteLow.LibDisconnect(sql3Connection);
 			}
 			if (retcode == (int)SQLiteErrorCode.SQL3_OK)
-			{
-				sql3Connection.DbName = dbDefinition.Location;
 				ConnectionTbl[dbDefinition.Location] = sql3Connection;
-			}
 
 			Logger.Instance.WriteDevToLog(String.Format("ConnectDb(): <<<<< retcode = {0}, connections = {1}", retcode, ConnectionTbl.Count));
 			return retcode;
@@ -137,6 +134,13 @@ namespace AlraVik.src
 			if (dbType.StartsWith("DATE", StringComparison.OrdinalIgnoreCase) || dbType.StartsWith("TIME", StringComparison.OrdinalIgnoreCase))
 				return DateType.DATE_TO_DATE;
 			return DateType.DATE_TO_SQLCHAR;
+		}
+
+		// a date or time the database keeps as an SQL date/time (read and bound through DATE(), TIME(), DATETIME())
+		internal bool Sql3IsSqlDateTime(DataSourceDefinition dsd, DBField fld)
+		{
+			return (fld.Storage == FldStorage.FLD_DATETIME && Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
+				(fld.Storage == FldStorage.FLD_TIME && Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE);
 		}
 
 		// The SQL description of a field: the column signature for CREATE TABLE and its size (characters of a
@@ -307,13 +311,14 @@ namespace AlraVik.src
 		// The SQL value of a host value given as text, in the var's Sql3Type: integers, the rowid and booleans
 		// as long, reals as double, decimals as long or double, SQL dates/times as their text, BLOBs as bytes,
 		// strings as they are. The lengths and quoting served C's buffers, a bound value needs neither; a range's
-		// min is bound as it is (its max was filled up by SQL3ChangeToMaxSortChar before).
+		// min is bound as it is (an alpha max was filled up by SQL3ChangeToMaxSortChar before, in FillRanges).
 		public void Sql3AddValSqldata(out object sqlData, int sqlLen, Sql3Type sqlType, int len, DBField fld, string value, int quotes, bool isMinRange)
 		{
 			long l;
 			double d;
 			string str;
 
+			Logger.Instance.WriteDevToLog(String.Format("Sql3AddValSqldata(): >>>>> field = {0}, type = {1}, value = {2}", fld != null ? fld.DbName : "-", sqlType, value));
 			switch (sqlType)
 			{
 				case Sql3Type.SQL3TYPE_I2:
@@ -373,7 +378,7 @@ namespace AlraVik.src
 					sqlData = value;
 					break;
 			}
-			Logger.Instance.WriteDevToLog(String.Format("Sql3AddValSqldata(): field = {0}, type = {1}, value = {2}{3}", fld != null ? fld.DbName : "-", sqlType, sqlData, isMinRange ? " (range min)" : string.Empty));
+			Logger.Instance.WriteDevToLog(String.Format("Sql3AddValSqldata(): <<<<< {0}{1}", sqlData, isMinRange ? " (range min)" : string.Empty));
 		}
 
 		static bool ParseLong(string value, out long l)
@@ -418,9 +423,11 @@ namespace AlraVik.src
 		public void Sql3DateTimeToInternal(string date, string time, out string internalDateTime, int len)
 		{
 			string d, t;
+			Logger.Instance.WriteDevToLog(String.Format("Sql3DateTimeToInternal(): >>>>> date = {0}, time = {1}", date, time));
 			Sql3DateToInternal(date, out d, len);
 			Sql3TimeToInternal(string.IsNullOrEmpty(time) ? "000000" : time, out t);
 			internalDateTime = String.Format("{0} {1}", d, t);
+			Logger.Instance.WriteDevToLog(String.Format("Sql3DateTimeToInternal(): <<<<< {0}", internalDateTime));
 		}
 
 		// The highest value of a range's max on a string: the value without its trailing blanks, filled up to
@@ -517,9 +524,7 @@ namespace AlraVik.src
 
 			Logger.Instance.WriteDevToLog(String.Format("InitializeCrsrNullIndicator(): >>>>> fields = {0}, {1} record", cnt, isRecord ? "current" : "old"));
 
-			if (gc.NullIndicator == null || gc.NullIndicator.Length != cnt)
-				gc.NullIndicator = new Sql3BufNullStates[cnt];
-
+			// gc.NullIndicator: one per field, allocated by CrsrPrepare
 			anyNull = false;
 			for (int i = 0; i < cnt; i++)
 			{
@@ -739,11 +744,7 @@ namespace AlraVik.src
 							dbCrsr.CurrentRecord.SetNull(i, true);
 							continue;
 						}
-						object data = sv.SqlData;
-						// SQLite keeps text as UTF-8: a text BLOB goes back as a string
-						if (data is byte[] && (flds[i].BlobContent == BlobContent.Ansi || flds[i].BlobContent == BlobContent.Unicode))
-							data = Encoding.UTF8.GetString((byte[])data);
-						dbCrsr.CurrentRecord.SetValue(i, new GatewayBlob(data, flds[i].BlobContent));
+						dbCrsr.CurrentRecord.SetValue(i, Sql3FetchedBlob(flds[i], sv.SqlData));
 						dbCrsr.CurrentRecord.SetNull(i, false);
 					}
 				}
@@ -752,6 +753,14 @@ namespace AlraVik.src
 
 			Logger.Instance.WriteDevToLog(String.Format("Sql3ReadAllBlobs(): <<<<< blobs = {0}, retcode = {1}", blobIdx.Count, retcode));
 			return retcode;
+		}
+
+		// a fetched BLOB value as the record's GatewayBlob; SQLite keeps text as UTF-8: a text BLOB goes back as a string
+		internal static GatewayBlob Sql3FetchedBlob(DBField fld, object data)
+		{
+			if (data is byte[] bytes && (fld.BlobContent == BlobContent.Ansi || fld.BlobContent == BlobContent.Unicode))
+				data = Encoding.UTF8.GetString(bytes);
+			return new GatewayBlob(data, fld.BlobContent);
 		}
 
 		#endregion

@@ -95,7 +95,7 @@ namespace AlraVik.src
 						{
 							partOfDateTime = partner;
 							// DATETIME(?) takes the date and the time of the pair
-							if (IsSqlDateTime(dsd, fld) && val is string date && date.Length == 10 && vals[partner] != null)
+							if (gateway.Sql3IsSqlDateTime(dsd, fld) && val is string date && date.Length == 10 && vals[partner] != null)
 							{
 								string time = (string)vals[partner];
 								if (time.IndexOf(':') < 0)
@@ -108,7 +108,7 @@ namespace AlraVik.src
 					Sql3SqlVar v = VarAt(startIdx + cnt++);
 					Sql3BufNullStates ind = isNull ? Sql3BufNullStates.NULL_IS : gateway.SQL3NotNull;
 					if (!prepared)
-						Describe(v, dbCrsr, fld, partOfDateTime, val, ind, false);
+						Describe(v, dbCrsr, fld, partOfDateTime, val, ind);
 					v.NullIndicator = ind;
 					v.SqlData = val;
 				}
@@ -215,7 +215,7 @@ namespace AlraVik.src
 				if (fld.Storage == FldStorage.FLD_TIME && fld.PartOfDateTime != 0 && PartnerIndex(flds, fld) >= 0)
 					continue;  // taken from its date's column
 
-				if (IsSqlDateTime(dsd, fld))
+				if (gateway.Sql3IsSqlDateTime(dsd, fld))
 				{
 					if (fld.Storage == FldStorage.FLD_TIME)
 						rec.SetValue(i, SqlTimeToHost(data));
@@ -239,16 +239,10 @@ namespace AlraVik.src
 						rec.SetValue(i, Convert.ToDouble(data, CultureInfo.InvariantCulture));
 						break;
 					case FldStorage.BOOLEAN:
-						if (data is string str)
-							rec.SetValue(i, str == "1" || str.Equals("true", StringComparison.OrdinalIgnoreCase));
-						else
-							rec.SetValue(i, Convert.ToInt64(data, CultureInfo.InvariantCulture) != 0);
+						rec.SetValue(i, Convert.ToInt64(data, CultureInfo.InvariantCulture) != 0);
 						break;
 					case FldStorage.FLD_BLOB:
-						// SQLite keeps text as UTF-8: a text BLOB goes back as a string
-						if (data is byte[] bytes && (fld.BlobContent == BlobContent.Ansi || fld.BlobContent == BlobContent.Unicode))
-							data = Encoding.UTF8.GetString(bytes);
-						rec.SetValue(i, new GatewayBlob(data, fld.BlobContent));
+						rec.SetValue(i, SQLiteGateway.Sql3FetchedBlob(fld, data));
 						break;
 					default:
 						rec.SetValue(i, Convert.ToString(data, CultureInfo.InvariantCulture));
@@ -258,29 +252,20 @@ namespace AlraVik.src
 			Logger.Instance.WriteDevToLog("SQL3SqldaToBuff(): <<<<<");
 		}
 
-		// the vars' null indicators into the record's null flags: an output sqlda has var i for field i,
-		// an input sqlda the vars SQL3SqldaInput lays out
+		// the output vars' null indicators (var i for field i) into the record's null flags; its callers
+		// pass only an output sqlda (isOutput true)
 		public void SQL3SqlindToBuff(GatewayAdapterCursor dbCrsr, bool isOutput)
 		{
 			List<DBField> flds = dbCrsr.Definition.FieldsDefinition;
 			Record rec = dbCrsr.CurrentRecord;
-			int idx = 0;
 
 			Logger.Instance.WriteDevToLog(String.Format("SQL3SqlindToBuff(): >>>>> output = {0}", isOutput));
 			for (int i = 0; i < flds.Count; i++)
 			{
-				int varIdx;
-				if (isOutput)
-				{
-					varIdx = i;
-					// the time half of a date+time pair is NULL with its date
-					if (flds[i].Storage == FldStorage.FLD_TIME && flds[i].PartOfDateTime != 0 && PartnerIndex(flds, flds[i]) >= 0)
-						varIdx = PartnerIndex(flds, flds[i]);
-				}
-				else if (IsInsertField(dbCrsr, i))
-					varIdx = idx++;
-				else
-					continue;
+				int varIdx = i;
+				// the time half of a date+time pair is NULL with its date
+				if (flds[i].Storage == FldStorage.FLD_TIME && flds[i].PartOfDateTime != 0 && PartnerIndex(flds, flds[i]) >= 0)
+					varIdx = PartnerIndex(flds, flds[i]);
 				if (varIdx < SqlVars.Count)
 					rec.SetNull(i, SqlVars[varIdx].NullIndicator == Sql3BufNullStates.NULL_IS);
 			}
@@ -312,14 +297,13 @@ namespace AlraVik.src
 
 		// CrsrUpdate's input: for each field that BuildUpdateStmt sets (and isSet) the new value, then the WHERE values:
 		// the rowid for a table; for a view the position's segments and the old values of the other fields
-		// (BuildWhereAllViewStmt). Returns 0, or SQL3_ERROR when the vars are not the allocated number.
+		// (BuildWhereAllViewStmt), as many as BuildUpdateStmt counted. Returns 0.
 		public int SQL3SqldaUpdate(GatewayAdapterCursor dbCrsr, int[] isSet, bool prepared)
 		{
 			GatewayCursor gc;
 			SQL3Dbd dbd;
 			List<DBField> flds = dbCrsr.Definition.FieldsDefinition;
 			int idx = 0;
-			int rc = 0;
 
 			gateway.GatewayCursorTbl.TryGetValue(dbCrsr, out gc);
 			gateway.DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out dbd);
@@ -337,8 +321,6 @@ namespace AlraVik.src
 			if (dbd.IsView)
 			{
 				bool[] used = new bool[flds.Count];
-				if (gc.KeyArray == null)
-					gateway.Sql3MakeDbpoSegArray(dbCrsr);
 				foreach (int k in gc.KeyArray)
 					if (k < flds.Count)
 						used[k] = true;
@@ -360,13 +342,8 @@ namespace AlraVik.src
 				}
 			}
 
-			if (idx != Sqld)
-			{
-				Logger.Instance.WriteDevToLog(String.Format("SQL3SqldaUpdate(): {0} values for {1} vars", idx, Sqld));
-				rc = (int)SQLiteErrorCode.SQL3_ERROR;
-			}
-			Logger.Instance.WriteDevToLog(String.Format("SQL3SqldaUpdate(): <<<<< rc = {0}", rc));
-			return rc;
+			Logger.Instance.WriteDevToLog(String.Format("SQL3SqldaUpdate(): <<<<< vars = {0}", idx));
+			return 0;
 		}
 
 		#region helpers
@@ -404,15 +381,8 @@ namespace AlraVik.src
 			to.IsMinRange = from.IsMinRange;
 		}
 
-		// a date or time the database keeps as an SQL date/time (DATE(?), TIME(?), DATETIME(?))
-		bool IsSqlDateTime(DataSourceDefinition dsd, DBField fld)
-		{
-			return (fld.Storage == FldStorage.FLD_DATETIME && gateway.Sql3DateType(dsd, fld) != DateType.DATE_TO_SQLCHAR) ||
-				(fld.Storage == FldStorage.FLD_TIME && gateway.Sql3DateType(dsd, fld) == DateType.DATE_TO_DATE);
-		}
-
 		// the index of the other field of a date+time pair, -1 when it is not among the fields
-		static int PartnerIndex(List<DBField> flds, DBField fld)
+		internal static int PartnerIndex(List<DBField> flds, DBField fld)
 		{
 			return flds.FindIndex(f => f.Isn == fld.PartOfDateTime);
 		}
@@ -429,11 +399,11 @@ namespace AlraVik.src
 
 		// describes var v as a bound value of fld (as SQL3SqldaGetKey does)
 		void Describe(Sql3SqlVar v, GatewayAdapterCursor dbCrsr, DBField fld, int partOfDateTime, object buf,
-			Sql3BufNullStates ind, bool forInsert)
+			Sql3BufNullStates ind)
 		{
 			Sql3Field f = NewField(v, dbCrsr, fld, partOfDateTime, buf, ind);
 			v.SqlType = Sql3Type.SQL3TYPE_STR;  // a field's var, not the rowid
-			gateway.SqlvarFill(ref f, true, true, forInsert);
+			gateway.SqlvarFill(ref f, true, true, false);
 		}
 
 		// a field description for var v (CrsrPrepare describes its output vars with it too)
@@ -485,7 +455,7 @@ namespace AlraVik.src
 				return;
 			}
 
-			if (IsSqlDateTime(dsd, fld))
+			if (gateway.Sql3IsSqlDateTime(dsd, fld))
 			{
 				string sqlVal;
 				string str = Convert.ToString(val, CultureInfo.InvariantCulture);
@@ -545,7 +515,7 @@ namespace AlraVik.src
 				if (dbCrsr.CursorType == CursorType.Exist && onlyLinks && gc.SourceDbh[dbcIdx] == 0)
 					continue;
 
-				if (IsSqlDateTime(dsd, fld))
+				if (gateway.Sql3IsSqlDateTime(dsd, fld))
 				{
 					ntType = true;
 					if (fld.PartOfDateTime == 0)
@@ -553,6 +523,16 @@ namespace AlraVik.src
 				}
 				else
 					ntType = false;
+
+				// as BuildRangesStmt, an alpha max is filled up with the highest sort character for the type
+				// and the bound, and restored after
+				string maxSaved = null;
+				if ((!dsd.CheckMask(DbhMask.DBH_OPTIMIZED_CHAR_COMPARE) || dbCrsr.GetFieldIndex(fld) == 0) &&
+					fld.Attr == 'A' && range.Max.Value.Value != null)
+				{
+					maxSaved = (string)range.Max.Value.Value;
+					range.Max.Value.Value = gateway.SQL3ChangeToMaxSortChar(maxSaved, fld.StorageFldSize());
+				}
 
 				// BuildRangesStmt merges a pair's date type with prvRngType, which it has just set to the same
 				// type: the bounds with a '?' follow from the type alone
@@ -572,6 +552,9 @@ namespace AlraVik.src
 						FillBound(VarAt(idx + cnt++), dbCrsr, range, fld, false, prepared);
 						break;
 				}
+
+				if (maxSaved != null)
+					range.Max.Value.Value = maxSaved;
 			}
 			return cnt;
 		}
@@ -591,7 +574,7 @@ namespace AlraVik.src
 			v.NullIndicator = gateway.SQL3NotNull;
 			v.IsMinRange = isMin;
 
-			if (IsSqlDateTime(dsd, fld))
+			if (gateway.Sql3IsSqlDateTime(dsd, fld))
 			{
 				string sqlVal;
 				string str = Convert.ToString(val, CultureInfo.InvariantCulture);
@@ -624,7 +607,7 @@ namespace AlraVik.src
 		// a position segment's bytes as the SQL value (dates/times are kept there in their SQL forms)
 		object DecodeSegment(DataSourceDefinition dsd, DBField fld, byte[] bytes)
 		{
-			if (IsSqlDateTime(dsd, fld))
+			if (gateway.Sql3IsSqlDateTime(dsd, fld))
 				return gateway.ConvertFromBytes(bytes, StorageAttribute.ALPHA);
 			if (gateway.Sql3FieldInfoFlag(dsd, fld, "MAGICKEY"))
 				return Convert.ToInt64(gateway.ConvertFromBytes(bytes, StorageAttribute.NUMERIC));
@@ -645,8 +628,6 @@ namespace AlraVik.src
 		// "YYYY-MM-DD[ HH:MM:SS]" -> "YYYYMMDD"
 		static string SqlDateToHost(object data)
 		{
-			if (data is DateTime dt)
-				return dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 			string s = Convert.ToString(data, CultureInfo.InvariantCulture);
 			if (s.Length >= 10 && s[4] == '-')
 				s = s.Substring(0, 10).Replace("-", "");
@@ -656,8 +637,6 @@ namespace AlraVik.src
 		// "[YYYY-MM-DD ]HH:MM:SS[.SSS]" -> "HHMMSS"; a date alone -> "000000"
 		static string SqlTimeToHost(object data)
 		{
-			if (data is DateTime dt)
-				return dt.ToString("HHmmss", CultureInfo.InvariantCulture);
 			string s = Convert.ToString(data, CultureInfo.InvariantCulture);
 			if (s.Length >= 10 && s[4] == '-')
 				s = s.Length > 11 ? s.Substring(11) : "00:00:00";

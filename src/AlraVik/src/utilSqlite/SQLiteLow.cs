@@ -28,6 +28,7 @@ namespace AlraVik.src.utilSqlite
 		// opens the SQLite file dbName (created when missing) on conn
 		public int LibConnect(SQL3Connection conn, string dbName)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibConnect(): >>>>> database = {0}", dbName));
 			int rc = Run(conn, "LibConnect", () =>
 			{
 				SQLiteConnectionStringBuilder csb = new SQLiteConnectionStringBuilder();
@@ -49,10 +50,11 @@ namespace AlraVik.src.utilSqlite
 		// closes the connection: its statements first, an open transaction is rolled back
 		public int LibDisconnect(SQL3Connection conn)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibDisconnect(): >>>>> database = {0}", conn.DbName));
 			int rc = Run(conn, "LibDisconnect", () =>
 			{
 				foreach (Sql3Stmt stmt in gateway.StmtTbl)
-					if (stmt != null && stmt.DbName == conn.DbName)
+					if (stmt.DbName == conn.DbName)
 						Release(stmt);
 				if (conn.Transaction != null)
 					conn.Transaction.Dispose();
@@ -70,6 +72,7 @@ namespace AlraVik.src.utilSqlite
 		// creates the command for stmt.Buf (the cursor's sqldas are bound when it runs)
 		public int LibPrepare(SQL3Connection conn, Sql3Stmt stmt, SQL3Cursor cursor)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibPrepare(): >>>>> cursor = {0}, stmt = {1}", cursor != null ? cursor.Name : "-", stmt.Name));
 			int rc = Run(conn, "LibPrepare", () => Prepare(conn, stmt));
 			Logger.Instance.WriteDevToLog(String.Format("LibPrepare(): <<<<< cursor = {0}, stmt = {1}, rc = {2}", cursor != null ? cursor.Name : "-", stmt.Buf, rc));
 			return rc;
@@ -78,6 +81,7 @@ namespace AlraVik.src.utilSqlite
 		// prepares stmt.Buf, binds the cursor's input sqlda and opens the reader
 		public int LibPrepareAndExecute(SQL3Connection conn, Sql3Stmt stmt, SQL3Cursor cursor)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibPrepareAndExecute(): >>>>> cursor = {0}, stmt = {1}", cursor.Name, stmt.Name));
 			int rc = Run(conn, "LibPrepareAndExecute", () =>
 			{
 				Prepare(conn, stmt);
@@ -92,10 +96,10 @@ namespace AlraVik.src.utilSqlite
 		public int LibExecuteWithParams(Sql3Sqldata sqlda, Sql3Stmt stmt, SQL3Connection conn, out int rows, DatabaseOperations operation)
 		{
 			int changes = 0;
+			Logger.Instance.WriteDevToLog(String.Format("LibExecuteWithParams(): >>>>> {0}: stmt = {1}, vars = {2}", operation, stmt.Name, sqlda != null ? sqlda.Sqld : 0));
+			// the callers prepare the statement first
 			int rc = Run(conn, "LibExecuteWithParams", () =>
 			{
-				if (stmt.Command == null)
-					Prepare(conn, stmt);
 				if (operation == DatabaseOperations.ExecuteRangeFetch)
 					return Open(conn, stmt, sqlda);
 				CloseReader(stmt);
@@ -106,7 +110,7 @@ namespace AlraVik.src.utilSqlite
 			});
 			rows = changes;
 			// a command that failed can't run again: make it anew for the next call
-			if (rc != SQL3_OK && rc != SQL3_DONE && stmt.Command != null)
+			if (rc != SQL3_OK && rc != SQL3_DONE)
 				Prepare(conn, stmt);
 			Logger.Instance.WriteDevToLog(String.Format("LibExecuteWithParams(): <<<<< {0}: {1}, rows = {2}, rc = {3}", operation, stmt.Buf, rows, rc));
 			return rc;
@@ -115,6 +119,7 @@ namespace AlraVik.src.utilSqlite
 		// runs a statement without parameters
 		public int LibExecuteStatement(string statement, SQL3Connection conn)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibExecuteStatement(): >>>>> database = {0}", conn.DbName));
 			int rc = Run(conn, "LibExecuteStatement", () =>
 			{
 				using (SQLiteCommand cmd = NewCommand(conn, statement))
@@ -130,6 +135,7 @@ namespace AlraVik.src.utilSqlite
 		public int LibExecuteStatement(string statement, SQL3Connection conn, bool getRow, out object[] values)
 		{
 			object[] row = new object[0];
+			Logger.Instance.WriteDevToLog(String.Format("LibExecuteStatement(): >>>>> database = {0}, get row = {1}", conn.DbName, getRow));
 			int rc = Run(conn, "LibExecuteStatement", () =>
 			{
 				using (SQLiteCommand cmd = NewCommand(conn, statement))
@@ -163,6 +169,7 @@ namespace AlraVik.src.utilSqlite
 		{
 			Sql3Stmt stmt = null;
 			SQL3Connection conn = null;
+			Logger.Instance.WriteDevToLog(String.Format("LibFetch(): >>>>> cursor = {0}, vars = {1}", cursor.Name, sqlda.Sqln));
 			int rc = Run(null, "LibFetch", () =>
 			{
 				stmt = gateway.StmtTbl[cursor.StmtIdx];
@@ -183,6 +190,7 @@ namespace AlraVik.src.utilSqlite
 		// closes the statement's reader; the statement stays prepared
 		public int LibClose(SQL3Connection conn, Sql3Stmt stmt)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibClose(): >>>>> stmt = {0}", stmt.Name));
 			int rc = Run(conn, "LibClose", () => { CloseReader(stmt); return SQL3_OK; });
 			Logger.Instance.WriteDevToLog(String.Format("LibClose(): <<<<< stmt = {0}, rc = {1}", stmt.Name, rc));
 			return rc;
@@ -191,6 +199,7 @@ namespace AlraVik.src.utilSqlite
 		// frees the statement's command
 		public int LibReleaseStmt(Sql3Stmt stmt)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibReleaseStmt(): >>>>> stmt = {0}", stmt.Name));
 			int rc = Run(ConnOf(stmt), "LibReleaseStmt", () => { Release(stmt); return SQL3_OK; });
 			Logger.Instance.WriteDevToLog(String.Format("LibReleaseStmt(): <<<<< stmt = {0}, rc = {1}", stmt.Name, rc));
 			return rc;
@@ -199,6 +208,7 @@ namespace AlraVik.src.utilSqlite
 		// begins a (deferred) transaction on the connection; commands run on it from now on
 		public int LibBeginTransaction(SQL3Connection conn)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibBeginTransaction(): >>>>> database = {0}", conn.DbName));
 			int rc = Run(conn, "LibBeginTransaction", () =>
 			{
 				conn.Transaction = conn.Connection.BeginTransaction(IsolationLevel.ReadCommitted);
@@ -211,6 +221,7 @@ namespace AlraVik.src.utilSqlite
 		// hands the connection's last SQLite error to the gateway
 		public void LibErrorhandler(SQL3Connection conn)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibErrorhandler(): >>>>> database = {0}", conn.DbName));
 			gateway.ServerErrCode = conn.ErrCode;
 			gateway.LastErrCode = conn.ErrCode;
 			gateway.LastErr = conn.ErrMsg ?? string.Empty;
@@ -221,6 +232,7 @@ namespace AlraVik.src.utilSqlite
 		public int LibTableType(SQL3Connection conn, string name, out TableType tableType)
 		{
 			string type;
+			Logger.Instance.WriteDevToLog(String.Format("LibTableType(): >>>>> {0}", name));
 			int rc = ObjectType(conn, name, out type);
 			tableType = type == "view" ? TableType.VIEW : TableType.TABLE;
 			Logger.Instance.WriteDevToLog(String.Format("LibTableType(): <<<<< {0} is {1}, rc = {2}", name, type ?? "-", rc));
@@ -230,6 +242,7 @@ namespace AlraVik.src.utilSqlite
 		// drops a table or an index; SQLite keeps a primary key with its table, so there is nothing to drop for it
 		public int LibDrop(SQL3Connection conn, string name, DropObject dropObject)
 		{
+			Logger.Instance.WriteDevToLog(String.Format("LibDrop(): >>>>> {0} {1}", dropObject, name));
 			switch (dropObject)
 			{
 				case DropObject.SQL3_DROP_TABLE:
@@ -246,6 +259,7 @@ namespace AlraVik.src.utilSqlite
 		public int LibFilExist(SQL3Connection conn, string name)
 		{
 			string type;
+			Logger.Instance.WriteDevToLog(String.Format("LibFilExist(): >>>>> {0}", name));
 			int rc = ObjectType(conn, name, out type);
 			Logger.Instance.WriteDevToLog(String.Format("LibFilExist(): <<<<< {0}, rc = {1}", name, rc));
 			return rc;
@@ -341,7 +355,7 @@ namespace AlraVik.src.utilSqlite
 		private SQL3Connection ConnOf(Sql3Stmt stmt)
 		{
 			SQL3Connection conn = null;
-			if (stmt.DbName != null && gateway.ConnectionTbl != null)
+			if (stmt.DbName != null)
 				gateway.ConnectionTbl.TryGetValue(stmt.DbName, out conn);
 			return conn;
 		}
@@ -366,7 +380,7 @@ namespace AlraVik.src.utilSqlite
 		}
 
 		// number of '?' outside quotes and brackets
-		private static int CountMarks(string sql)
+		internal static int CountMarks(string sql)
 		{
 			int cnt = 0;
 			char quote = '\0';
@@ -429,8 +443,8 @@ namespace AlraVik.src.utilSqlite
 				case Sql3Type.SQL3TYPE_R8:
 				case Sql3Type.SQL3TYPE_DECIMAL:
 				case Sql3Type.SQL3TYPE_NUMERIC:
-					// double when read as a number, the text when kept as text
-					var.SqlData = raw is long ? (double)(long)raw : raw is byte[] ? ToText(raw) : raw;
+					// the number as read (long or double, an integer keeps its digits), the text when kept as text
+					var.SqlData = raw is byte[] ? ToText(raw) : raw;
 					break;
 				case Sql3Type.SQL3TYPE_BLOB:
 					var.SqlData = raw is byte[] ? raw : Encoding.UTF8.GetBytes(ToText(raw));

@@ -48,7 +48,7 @@ namespace AlraVik.src
             GatewayCursorTbl.TryGetValue(dbCrsr, out gCrsrData);
             DbdTbl.TryGetValue(dbh, out sql3Dbd);
 
-            byte[] dbpos_buf = gCrsrData.DbPosBuf;
+            byte[] dbpos_buf = new byte[sql3Dbd.posLen];
             int pos_len = sql3Dbd.posLen;
 
             if (gCrsrData.PosKey != null)
