@@ -87,6 +87,26 @@ namespace AlraVik.Tests
 			}
 		}
 
+		// an insert through a view (INSTEAD OF trigger) gets a position of its own, not written over the last one
+		[Fact]
+		public void An_insert_through_a_view_is_re_read_by_its_own_position()
+		{
+			using (Host host = new Host())
+			{
+				host.Open(Host.People());
+				host.Query("CREATE VIEW w AS SELECT name FROM people");
+				host.Query("CREATE TRIGGER w_ins INSTEAD OF INSERT ON w BEGIN INSERT INTO people (id, name) VALUES ((SELECT count(*) + 1 FROM people), NEW.name); END");
+				var view = new DataSourceDefinition { Name = "w" };
+				Host.Key(view, "w_name", KeyMasks.KEY_UNIQUE, Host.Field(view, "name", FldStorage.ALPHA, 20, "VARCHAR(20)"));
+				host.Assert(host.Gw.FileOpen(view, host.Db));
+				var crsr = host.Cursor(view);
+				host.Assert(host.Insert(crsr, "muller"));
+				host.Assert(host.Insert(crsr, "al"));
+				host.Assert(host.Gw.CrsrGetCurr(crsr));
+				Assert.Equal(new object[] { "al" }, host.Row(crsr));
+			}
+		}
+
 		// a view whose position key is a date+time pair (one DATETIME column), one row with it NULL; a row
 		// inserted through the view (INSTEAD OF trigger) gets its position from the record (SQL3DbposBuildFromBuf)
 		[Fact]

@@ -57,6 +57,14 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
+		public void FileOpen_on_a_file_that_cannot_be_made_gives_CONNECTION_FAILED()
+		{
+			var gw = new AlraVik.src.SQLiteGateway();
+			var db = new DatabaseDefinition { Name = "nowhere", Location = "/nonexistent-dir/x.db" };
+			Assert.Equal(GatewayErrorCode.CONNECTION_FAILED, gw.FileOpen(Host.People(), db));
+		}
+
+		[Fact]
 		public void J2_CrsrInsert_writes_the_row_and_its_position()
 		{
 			using (Host host = new Host())
