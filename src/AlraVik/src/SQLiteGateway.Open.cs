@@ -220,24 +220,7 @@ namespace AlraVik.src
 				}
 			}
 			else
-			{
-				// the rowid, as SQL3SqldaGetKey describes it
-				Sql3Field sqlField = new Sql3Field();
-				sqlField.SqlVar = gc.Output.SqlVars[varIdx];
-				sqlField.Name = "rowid";
-				sqlField.Storage = default(FldStorage);
-				sqlField.GatewayAdapterCursor = dbCrsr;
-				sqlField.DataSourceDefinition = dsd;
-				sqlField.AllowNull = false;
-				sqlField.FieldLen = 4;
-				sqlField.PartOfDateTime = NO_DATE_TIME_BIND;
-				sqlField.NullIndicator = SQL3NotNull;
-				sqlField.SqlVar.SqlType = Sql3Type.SQL3TYPE_ROWID;
-				sqlField.SqlVar.IsBlob = false;
-				sqlField.SqlVar.DataSourceType = Convert.ToString(Sql3Type.SQL3TYPE_ROWID);
-				sqlField.SqlVar.typeAffinity = TypeAffinity.TYPE_AFFINITY_INTEGER;
-				SqlvarFill(ref sqlField, false, false, false);
-			}
+				gc.Output.SqlVars[varIdx].SQL3SqlvarTid();   // the rowid
 
 			// positions and buffers
 			gc.LastPos = new DbPos(true);
