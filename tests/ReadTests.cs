@@ -104,6 +104,16 @@ namespace AlraVik.Tests
 				crsr.Ranges.Add(Range(0, 1L, 7L));
 				crsr.Ranges.Add(Range(1, "b", "d"));
 				Assert.Equal("4,1,7,3", Ids(host.Read(crsr)));
+
+				// read ascending, then new ranges read one way and the other: each direction takes the new ranges
+				crsr.Definition.Direction = Order.kAscending;
+				Assert.Equal("3,7,1,4", Ids(host.Read(crsr)));
+				crsr.Ranges.Clear();
+				crsr.Ranges.Add(Range(0, 6L, null));
+				crsr.Definition.Direction = Order.kDescending;
+				Assert.Equal("6,7,8", Ids(host.Read(crsr)));
+				crsr.Definition.Direction = Order.kAscending;
+				Assert.Equal("8,7,6", Ids(host.Read(crsr)));
 			}
 		}
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using com.magicsoftware.gatewaytypes;
 using com.magicsoftware.gatewaytypes.data;
+using com.magicsoftware.util;
 using Xunit;
 
 namespace AlraVik.Tests
@@ -17,12 +18,19 @@ namespace AlraVik.Tests
 			var id = Host.Field(table, "id", FldStorage.INTEGER, 4, "INTEGER");
 			Host.Field(table, "d", FldStorage.FLD_DATETIME, 8, "DATE");
 			Host.Field(table, "t", FldStorage.FLD_TIME, 6, "TIME");
-			var date = Host.Field(table, "at", FldStorage.FLD_DATETIME, 8, "DATETIME");
-			var time = Host.Field(table, "at", FldStorage.FLD_TIME, 6, "DATETIME");
-			date.PartOfDateTime = time.Isn;
-			time.PartOfDateTime = date.Isn;
+			Pair(table, "DATETIME");
 			Host.Key(table, "pk_events", KeyMasks.KEY_UNIQUE | KeyMasks.KEY_PRIM | KeyMasks.KEY_STATIC, id);
 			return table;
+		}
+
+		// a date and a time field joined as one column "at" of that type; returns the date field
+		private static DBField Pair(DataSourceDefinition table, string dbType)
+		{
+			var date = Host.Field(table, "at", FldStorage.FLD_DATETIME, 8, dbType);
+			var time = Host.Field(table, "at", FldStorage.FLD_TIME, 6, dbType);
+			date.PartOfDateTime = time.Isn;
+			time.PartOfDateTime = date.Isn;
+			return date;
 		}
 
 		private static GatewayAdapterCursor EventRows(Host host)
@@ -120,11 +128,8 @@ namespace AlraVik.Tests
 				host.Query("CREATE TRIGGER ev_ins INSTEAD OF INSERT ON ev BEGIN INSERT INTO events (id, t, at) VALUES (6, NEW.t, NEW.at); END");
 				var view = new DataSourceDefinition { Name = "ev" };
 				Host.Field(view, "t", FldStorage.FLD_TIME, 6, "TIME");
-				var date = Host.Field(view, "at", FldStorage.FLD_DATETIME, 8, "DATETIME");
-				var time = Host.Field(view, "at", FldStorage.FLD_TIME, 6, "DATETIME");
-				date.PartOfDateTime = time.Isn;
-				time.PartOfDateTime = date.Isn;
-				Host.Key(view, "ev_at", KeyMasks.KEY_UNIQUE, date, time);
+				var date = Pair(view, "DATETIME");
+				Host.Key(view, "ev_at", KeyMasks.KEY_UNIQUE, date, view.Fields[2]);
 				host.Assert(host.Gw.FileOpen(view, host.Db));
 				var crsr = host.Cursor(view);
 				var pos = new List<byte[]>();
@@ -154,6 +159,14 @@ namespace AlraVik.Tests
 			}
 		}
 
+		// a UNICODE text is read up to its terminating 0 character, not its first 0 byte
+		[Fact]
+		public void A_UNICODE_value_is_read_from_its_bytes_to_its_end()
+		{
+			byte[] bytes = Encoding.Unicode.GetBytes("bob\0x");
+			Assert.Equal("bob", new AlraVik.src.SQLiteGateway().ConvertFromBytes(bytes, StorageAttribute.UNICODE));
+		}
+
 		[Fact]
 		public void J15_dates_and_times_are_stored_as_SQL_text_and_read_back()
 		{
@@ -168,6 +181,27 @@ namespace AlraVik.Tests
 				host.Assert(host.Gw.CrsrFetch(crsr));
 				Assert.Equal(new object[] { 2L, "20240301", "235959", "20240301", "120000" }, host.Row(crsr));
 				host.Assert(host.Gw.CrsrClose(crsr));
+			}
+		}
+
+		// a date+time pair kept as text: a parameter range equal to one date selects that day, and the host's range
+		// keeps its bounds' types
+		[Fact]
+		public void J15_a_parameter_range_on_a_text_pair_keeps_its_types()
+		{
+			using (Host host = new Host())
+			{
+				var table = new DataSourceDefinition { Name = "ev" };
+				Host.Field(table, "id", FldStorage.INTEGER, 4, "INTEGER");
+				Pair(table, "CHAR(14)");
+				var crsr = host.Open(table);
+				host.Assert(host.Insert(crsr, 1L, "20240115", "083000"));
+				host.Assert(host.Insert(crsr, 2L, "20240116", "083000"));
+				var range = new RangeData { FieldIndex = 1, Min = Bound("20240115"), Max = Bound("20240115") };
+				range.Min.Type = range.Max.Type = RangeType.RANGE_PARAM;
+				crsr.Ranges.Add(range);
+				Assert.Equal(new object[] { 1L }, host.Read(crsr));
+				Assert.Equal(RangeType.RANGE_PARAM, range.Max.Type);
 			}
 		}
 

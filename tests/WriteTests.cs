@@ -57,11 +57,12 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void FileOpen_on_a_file_that_cannot_be_made_gives_CONNECTION_FAILED()
+		public void FileOpen_and_FileRename_on_a_file_that_cannot_be_made_give_CONNECTION_FAILED()
 		{
 			var gw = new AlraVik.src.SQLiteGateway();
 			var db = new DatabaseDefinition { Name = "nowhere", Location = "/nonexistent-dir/x.db" };
 			Assert.Equal(GatewayErrorCode.CONNECTION_FAILED, gw.FileOpen(Host.People(), db));
+			Assert.Equal(GatewayErrorCode.CONNECTION_FAILED, gw.FileRename(Host.People(), Host.People("staff"), db));
 		}
 
 		[Fact]
@@ -186,6 +187,39 @@ namespace AlraVik.Tests
 				Assert.Equal(new[] { "1", "3" }, Rows(host, "SELECT id FROM people ORDER BY id"));
 				Assert.Equal(GatewayErrorCode.RECORD_ALREADY_UPDATED, host.Gw.CrsrDelete(crsr));
 				Assert.Equal(new[] { "1", "3" }, Rows(host, "SELECT id FROM people ORDER BY id"));
+			}
+		}
+
+		// a view's row, changed and deleted by its INSTEAD OF triggers: its position key (differential update) moved
+		// from 2 to 20 gives the row a new position, by which it is re-read and deleted
+		[Fact]
+		public void A_view_row_is_updated_to_a_new_position_and_deleted_through_its_triggers()
+		{
+			using (Host host = new Host())
+			{
+				var people = host.Open(Host.People());
+				foreach (var row in new[] { new object[] { 1L, "ann", null }, new object[] { 2L, "bob", null }, new object[] { 3L, "cid", null } })
+					host.Assert(host.Insert(people, row));
+				host.Query("CREATE VIEW v AS SELECT id, name FROM people");
+				host.Query("CREATE TRIGGER v_upd INSTEAD OF UPDATE ON v BEGIN UPDATE people SET id = NEW.id WHERE id = OLD.id; END");
+				host.Query("CREATE TRIGGER v_del INSTEAD OF DELETE ON v BEGIN DELETE FROM people WHERE id = OLD.id; END");
+				var view = new DataSourceDefinition { Name = "v" };
+				Host.Key(view, "v_id", KeyMasks.KEY_UNIQUE, Host.Field(view, "id", FldStorage.INTEGER, 4, "INTEGER"));
+				Host.Field(view, "name", FldStorage.ALPHA, 20, "VARCHAR(20)");
+				host.Assert(host.Gw.FileOpen(view, host.Db));
+				var crsr = host.Cursor(view);
+				crsr.Definition.CurrentPosition.Set(new byte[] { 4, 0, 2, 0, 0, 0 });
+				crsr.OldRecord.SetValue(0, 2L);
+				crsr.OldRecord.SetValue(1, "bob");
+				crsr.CurrentRecord.SetValue(0, 20L);
+				crsr.Definition.IsFieldUpdated[0] = crsr.Definition.DifferentialUpdate[0] = true;
+				host.Assert(host.Gw.CrsrUpdate(crsr));
+				Assert.Equal(new byte[] { 4, 0, 20, 0, 0, 0 }, crsr.Definition.CurrentPosition.Get());
+				host.Assert(host.Gw.CrsrGetCurr(crsr));
+				Assert.Equal(new object[] { 20L, "bob" }, host.Row(crsr));
+				host.Assert(host.Gw.CrsrDelete(crsr));
+				Assert.Equal(new[] { "1", "3" }, Rows(host, "SELECT id FROM people ORDER BY id"));
+				Assert.Equal(GatewayErrorCode.RECORD_ALREADY_UPDATED, host.Gw.CrsrDelete(crsr));
 			}
 		}
 

@@ -124,7 +124,7 @@ namespace AlraVik.src
 
         public int BuildInsertStmt(GatewayAdapterCursor dbCrsr)
         {
-            DataSourceDefinition dSrc = null;
+            DataSourceDefinition dSrc = dbCrsr.Definition.DataSourceDefinition;
             SQL3Dbd dbd;
             DBField field = null;
             int fldIdx = 0;

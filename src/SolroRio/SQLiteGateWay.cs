@@ -173,7 +173,7 @@ namespace AlraVik.src
          }
          if (genFinalType)
          {
-            range.Min.Type = range.Min.Type = RangeType.RANGE_PARAM;
+            range.Min.Type = range.Max.Type = RangeType.RANGE_PARAM;
          }
          return (rangeType);
       }
@@ -601,7 +601,7 @@ namespace AlraVik.src
          {
             error = B_ILL;
          }
-
+         else
         error = SQLiteLow.LibExecuteStatement(this.Statement, SQLCON); 
    
          Logger.Instance.WriteDevToLog(String.Format("FilCreate(): <<<<< errcode = {0}", error));
@@ -804,7 +804,7 @@ namespace AlraVik.src
             if (sql3Dbd.DataSourceDefinition.Keys[idx].CheckMask(KeyMasks.KEY_PRIM))
             {
                
-               pStmt += string.Format("ALTER TABLE {0} DROP {1}", tableName, ixName);                  
+               pStmt = string.Format("ALTER TABLE {0} DROP {1}", tableName, ixName);                  
                error_code = SQLiteLow.LibDrop(ConnectionTbl[sql3Dbd.DatabaseName], pStmt, DropObject.SQL3_DROP_PRMKEY);
             } 
             else

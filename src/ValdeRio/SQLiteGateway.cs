@@ -125,7 +125,8 @@ namespace AlraVik.src
                             SQLLogging.SQL3LogSqlda(gatewayCursor.Update, "parameter sqlda for update");
                         }
                     }
-                    rc = SQLiteLow.LibPrepare(this.ConnectionTbl[sql3Dbd.DatabaseName], sql3Stmt, null);
+                    if (rc == 0)
+                        rc = SQLiteLow.LibPrepare(this.ConnectionTbl[sql3Dbd.DatabaseName], sql3Stmt, null);
                 }
                 else
                 {

@@ -799,6 +799,7 @@ namespace AlraVik.src
                 }
                 else
                 {
+                    sql3_vars = gc.Key.SqlVars;
                     tot_vars = posKey.Segments.Count; // do it on abstract
                 }
                

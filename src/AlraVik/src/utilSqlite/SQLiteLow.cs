@@ -105,7 +105,10 @@ namespace AlraVik.src.utilSqlite
 				CloseReader(stmt);
 				Bind(stmt.Command, sqlda);
 				stmt.Command.Transaction = conn.Transaction;
-				changes = stmt.Command.ExecuteNonQuery();
+				// counted as total_changes(), which also counts the rows a view's INSTEAD OF trigger changes
+				long before = TotalChanges(conn);
+				stmt.Command.ExecuteNonQuery();
+				changes = (int)(TotalChanges(conn) - before);
 				return SQL3_DONE;
 			});
 			rows = changes;
@@ -306,6 +309,12 @@ namespace AlraVik.src.utilSqlite
 				Logger.Instance.WriteSupportToLog(String.Format("{0}(): SQLite error {1}: {2}", name, code, msg), true);
 				return code;
 			}
+		}
+
+		private long TotalChanges(SQL3Connection conn)
+		{
+			using (SQLiteCommand cmd = NewCommand(conn, "SELECT total_changes()"))
+				return Convert.ToInt64(cmd.ExecuteScalar());
 		}
 
 		private SQLiteCommand NewCommand(SQL3Connection conn, string sql)

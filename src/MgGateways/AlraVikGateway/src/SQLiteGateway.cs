@@ -68,9 +68,9 @@ namespace AlraVik.src
 				case StorageAttribute.UNICODE:
 				{
 					int i = 0;
-					for (i = 0; i < byteValue.Length; ++i)
+					for (i = 0; i + 1 < byteValue.Length; i += 2)
 					{
-						if (byteValue[i] == 0)
+						if (byteValue[i] == 0 && byteValue[i + 1] == 0)
 							break;
 					}
 					value = Encoding.Unicode.GetString(byteValue, 0, i);
@@ -107,6 +107,13 @@ namespace AlraVik.src
 					// no less than 3 legal parameters serve to connect. if # less - general_error
 					Logger.Instance.WriteSupportToLog("FilRename(): <<<<< no database name given\n", true);
 					return GatewayErrorCode.GENERAL_ERROR;       //general error
+				default:
+					if (retcode != (int)SQLiteErrorCode.SQL3_OK)
+					{
+						Logger.Instance.WriteSupportToLog(String.Format("FilRename(): <<<<< connection failed, retcode = {0}\n", retcode), true);
+						return GatewayErrorCode.CONNECTION_FAILED;
+					}
+					break;
 			}
 
 		

@@ -76,7 +76,7 @@ namespace AlraVik.src
                             if (dbCrsr.Definition.DifferentialUpdate[gCrsrData.KeyArray[seg_idx]] && !isInsert)
                             {
                                 tempData = dbCrsr.OldRecord.GetValue(gCrsrData.KeyArray[seg_idx]);
-                                dbCrsr.CurrentRecord.GetValue(gCrsrData.KeyArray[seg_idx]);
+                                data = dbCrsr.CurrentRecord.GetValue(gCrsrData.KeyArray[seg_idx]);
                                 Sql3GetType(dbh, fld, out strDateVal, out qdts, out dbTypei, out datypei, out strOrigVal, false, true, out physTypeI);
                             }
                             else
@@ -390,7 +390,7 @@ namespace AlraVik.src
             }
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): view = {0}, poskey = {1}, sortkey = {2}",
                 sql3Dbd.IsView == true ? "TRUE" : "FALSE", poskey != null ? poskey.KeyDBName : "null",
-                sortkey.KeyDBName));
+                sortkey != null ? sortkey.KeyDBName : "null"));
 
             if (sql3Dbd.IsView == false || poskey != sortkey || dbCrsr.Definition.Key != null)
             {
