@@ -198,8 +198,9 @@ namespace AlraVik.Tests
 			using (Host host = new Host())
 			{
 				var people = host.Open(Host.People());
-				foreach (var row in new[] { new object[] { 1L, "ann", null }, new object[] { 2L, "bob", null }, new object[] { 3L, "cid", null } })
-					host.Assert(host.Insert(people, row));
+				host.Assert(host.Insert(people, 1L, "ann", null));
+				host.Assert(host.Insert(people, 2L, "bob", null));
+				host.Assert(host.Insert(people, 3L, "cid", null));
 				host.Query("CREATE VIEW v AS SELECT id, name FROM people");
 				host.Query("CREATE TRIGGER v_upd INSTEAD OF UPDATE ON v BEGIN UPDATE people SET id = NEW.id WHERE id = OLD.id; END");
 				host.Query("CREATE TRIGGER v_del INSTEAD OF DELETE ON v BEGIN DELETE FROM people WHERE id = OLD.id; END");

@@ -483,8 +483,9 @@ namespace AlraVik.src
 				if (rangeStmt.IsOpen)
 					this.SQLiteLow.LibClose(ConnectionTbl[sql3Dbd.DatabaseName], rangeStmt);
 				// the other direction's statement holds the ranges before: it is prepared anew when it is next used
-				if (stmtChanged && (dirOrig ? gatewayCursor.SRngD : gatewayCursor.SRngA) != 9999)
-					this.SQLiteLow.LibReleaseStmt(StmtTbl[dirOrig ? gatewayCursor.SRngD : gatewayCursor.SRngA]);
+				int otherStmt = dirOrig ? gatewayCursor.SRngD : gatewayCursor.SRngA;
+				if (stmtChanged && otherStmt != 9999)
+					this.SQLiteLow.LibReleaseStmt(StmtTbl[otherStmt]);
 
 				sql3Cursor.StmtIdx = rangeStmt.Idx;
 				if (string.IsNullOrEmpty(this.Statement) && // no ranges
