@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AlraVik.Tests
 {
-	// J3-J6: reading rows (all, ranges, from a start position, the current row), as the host calls the gateway
+	// Reading rows (all, ranges, from a start position, the current row), as the host calls the gateway
 	public class ReadTests
 	{
 		// id, name, born; ids 3 and 7 share a name, 5 and 8 have none, 3 has no date
@@ -71,7 +71,7 @@ namespace AlraVik.Tests
 		[InlineData(1, Order.kAscending, true, "6,4,1,7,3,2,8,5")]
 		[InlineData(-1, Order.kAscending, false, "1,2,3,4,5,6,7,8")]
 		[InlineData(-1, Order.kDescending, false, "8,7,6,5,4,3,2,1")]
-		public void J3_fetch_returns_every_row_with_its_values_in_order(int key, Order dir, bool reverseNatural, string ids)
+		public void Fetch_returns_every_row_with_its_values_in_order(int key, Order dir, bool reverseNatural, string ids)
 		{
 			using (Host host = new Host())
 			{
@@ -95,7 +95,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J4_ranges_on_fields_select_only_their_rows_in_key_order()
+		public void Ranges_on_fields_select_only_their_rows_in_key_order()
 		{
 			using (Host host = new Host())
 			{
@@ -169,7 +169,7 @@ namespace AlraVik.Tests
 		[InlineData(-1, Order.kDescending, true, "3,2")]
 		[InlineData(1, Order.kAscending, true, "3,4")]
 		[InlineData(1, Order.kDescending, true, "3,2,5")]
-		public void J5_fetch_starts_at_the_start_position_and_goes_on(int key, Order dir, bool range, string ids)
+		public void Fetch_starts_at_the_start_position_and_goes_on(int key, Order dir, bool range, string ids)
 		{
 			using (Host host = new Host())
 			{
@@ -260,7 +260,7 @@ namespace AlraVik.Tests
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
-		public void J6_get_current_rereads_the_row_another_cursor_changed(bool locked)
+		public void Get_current_rereads_the_row_another_cursor_changed(bool locked)
 		{
 			using (Host host = new Host())
 			{

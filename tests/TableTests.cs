@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AlraVik.Tests
 {
-	// J10 to J13: FileRename, SQLExecute, LastError, DbDisconnect
+	// Tables and statements: FileRename, SQLExecute, LastError, DbDisconnect
 	public class TableTests
 	{
 		// the people table with two rows, closed again
@@ -30,7 +30,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J10_FileRename_copies_the_rows_drops_the_old_table_and_indexes_the_new()
+		public void FileRename_copies_the_rows_drops_the_old_table_and_indexes_the_new()
 		{
 			using (Host host = new Host())
 			{
@@ -52,7 +52,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J10_FileRename_to_the_same_name_drops_and_rebuilds_the_indexes()
+		public void FileRename_to_the_same_name_drops_and_rebuilds_the_indexes()
 		{
 			using (Host host = new Host())
 			{
@@ -70,7 +70,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J11_SQLExecute_returns_the_first_row_converted_and_sets_the_fields_storage()
+		public void SQLExecute_returns_the_first_row_converted_and_sets_the_fields_storage()
 		{
 			using (Host host = new Host())
 			{
@@ -112,7 +112,7 @@ namespace AlraVik.Tests
 		[Theory]
 		[InlineData(true, "SELECT * FROM missing", "no such table: missing")]
 		[InlineData(false, "SELECT 1", "SQLite: Connection to database failed - No database name given")]
-		public void J11_J12_failed_SQLExecute_gives_SQL_EXECUTION_FAILED_and_LastError_the_reason(bool located, string sql, string text)
+		public void Failed_SQLExecute_gives_SQL_EXECUTION_FAILED_and_LastError_the_reason(bool located, string sql, string text)
 		{
 			using (Host host = new Host())
 			{
@@ -131,7 +131,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J12_LastError_gives_SQLites_message_and_code_then_nothing_after_clear()
+		public void LastError_gives_SQLites_message_and_code_then_nothing_after_clear()
 		{
 			using (Host host = new Host())
 			{
@@ -151,7 +151,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J13_DbDisconnect_refuses_while_a_table_is_open_then_closes_the_connection()
+		public void DbDisconnect_refuses_while_a_table_is_open_then_closes_the_connection()
 		{
 			using (Host host = new Host())
 			{

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AlraVik.Tests
 {
-	// J14 (views) and J15 (SQL dates and times), and the positions and date/time range rules they rest on
+	// Views and SQL dates and times, and the positions and date/time range rules they rest on
 	public class ViewDateTests
 	{
 		// events: id (key), d an SQL DATE, t an SQL TIME, and a date and a time joined as one DATETIME column "at"
@@ -50,7 +50,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J14_a_view_is_read_by_its_position_key_and_re_read_by_it()
+		public void A_view_is_read_by_its_position_key_and_re_read_by_it()
 		{
 			using (Host host = new Host())
 			{
@@ -168,7 +168,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J15_dates_and_times_are_stored_as_SQL_text_and_read_back()
+		public void Dates_and_times_are_stored_as_SQL_text_and_read_back()
 		{
 			using (Host host = new Host())
 			{
@@ -187,7 +187,7 @@ namespace AlraVik.Tests
 		// a date+time pair kept as text: a parameter range equal to one date selects that day, and the host's range
 		// keeps its bounds' types
 		[Fact]
-		public void J15_a_parameter_range_on_a_text_pair_keeps_its_types()
+		public void A_parameter_range_on_a_text_pair_keeps_its_types()
 		{
 			using (Host host = new Host())
 			{
@@ -219,7 +219,7 @@ namespace AlraVik.Tests
 		[InlineData(4, "080000", "120000", -1, null, null, "1,2")]
 		[InlineData(3, "20240115", "20240301", 4, "090000", "120000", "2,4")]
 		[InlineData(3, "20240115", null, 4, null, "090000", "1")]
-		public void J15_ranges_on_dates_and_times_select_the_right_rows(int fld, string min, string max, int timeFld, string timeMin, string timeMax, string ids)
+		public void Ranges_on_dates_and_times_select_the_right_rows(int fld, string min, string max, int timeFld, string timeMin, string timeMax, string ids)
 		{
 			using (Host host = new Host())
 			{

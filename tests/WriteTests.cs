@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AlraVik.Tests
 {
-	// J1, J2, J7, J8, J9: creating the table, inserting, updating and deleting rows, BLOBs
+	// Creating the table, inserting, updating and deleting rows, BLOBs
 	public class WriteTests
 	{
 		static string[] Rows(Host host, string sql)
@@ -41,7 +41,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J1_FileOpen_creates_the_table_its_key_and_index_once()
+		public void FileOpen_creates_the_table_its_key_and_index_once()
 		{
 			using (Host host = new Host())
 			{
@@ -66,7 +66,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J2_CrsrInsert_writes_the_row_and_its_position()
+		public void CrsrInsert_writes_the_row_and_its_position()
 		{
 			using (Host host = new Host())
 			{
@@ -114,7 +114,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J2_an_INTEGER_PRIMARY_KEY_field_gets_the_new_rowid()
+		public void An_INTEGER_PRIMARY_KEY_field_gets_the_new_rowid()
 		{
 			using (Host host = new Host())
 			{
@@ -136,7 +136,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J2_a_duplicate_primary_key_gives_DUPLICATE_KEY_and_SQLites_message()
+		public void A_duplicate_primary_key_gives_DUPLICATE_KEY_and_SQLites_message()
 		{
 			using (Host host = new Host())
 			{
@@ -155,7 +155,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J7_CrsrUpdate_changes_the_current_row_and_a_row_deleted_meanwhile_gives_RECORD_ALREADY_UPDATED()
+		public void CrsrUpdate_changes_the_current_row_and_a_row_deleted_meanwhile_gives_RECORD_ALREADY_UPDATED()
 		{
 			using (Host host = new Host())
 			{
@@ -178,7 +178,7 @@ namespace AlraVik.Tests
 		}
 
 		[Fact]
-		public void J8_CrsrDelete_removes_the_current_row_and_again_gives_RECORD_ALREADY_UPDATED()
+		public void CrsrDelete_removes_the_current_row_and_again_gives_RECORD_ALREADY_UPDATED()
 		{
 			using (Host host = new Host())
 			{
@@ -229,7 +229,7 @@ namespace AlraVik.Tests
 		[InlineData(BlobContent.Binary, "01-02-00-FF", "blob")]
 		[InlineData(BlobContent.Ansi, "héllo", "text")]
 		[InlineData(BlobContent.Binary, null, "null")]
-		public void J9_a_BLOB_comes_back_through_CrsrFetch_and_CrsrFetchBLOBs(BlobContent content, string value, string sqlType)
+		public void A_BLOB_comes_back_through_CrsrFetch_and_CrsrFetchBLOBs(BlobContent content, string value, string sqlType)
 		{
 			using (Host host = new Host())
 			{
