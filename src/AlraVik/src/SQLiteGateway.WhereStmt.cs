@@ -23,7 +23,7 @@ namespace AlraVik.src
         {
             int cnt = 0;
             int i;
-            int flag = 0;
+            int fldSize = 0;
             DBField fld;
             string complname;
             DataSourceDefinition dsd = dbCrsr.Definition.DataSourceDefinition;
@@ -180,14 +180,14 @@ namespace AlraVik.src
                         this.Statement = string.Format ("{0} AND ", this.Statement);
                     }
 
-                    flag = fld.StorageFldSize(); // the size of the field, according to its type
+                    fldSize = fld.StorageFldSize(); // the size of the field, according to its type
                     if (!dsd.CheckMask(DbhMask.DBH_OPTIMIZED_CHAR_COMPARE) || dbCrsr.GetFieldIndex(fld) == 0)
                     {
                         if (fld.Attr == 'A' && range.Max.Value.Value != null)
                         {
                             // save the original SQL3 max string so that later he will be possible to restore it
                             max_date = (string)range.Max.Value.Value;
-                            range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, flag);
+                            range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, fldSize);
                         }
                     }
 
