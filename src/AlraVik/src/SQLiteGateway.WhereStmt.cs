@@ -38,7 +38,7 @@ namespace AlraVik.src
             char rng_type;
             char prvRngType = '\u00FF';
             bool correlated;
-            string max_date;
+            string maxSaved;
             string qmarks = "?";
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out gc);
@@ -59,7 +59,7 @@ namespace AlraVik.src
             // set the filter parameter to the corresponding field and operator
             for (i = 0; i < dbCrsr.Ranges.Count; i++)
             {
-                max_date = string.Empty; // we have to ensure that if not explicitly set it's found empty in this variable's cycle phases
+                maxSaved = string.Empty; // we have to ensure that if not explicitly set it's found empty in this variable's cycle phases
                 range = dbCrsr.Ranges[i];
                 if (Logger.Instance.LogLevel >= Logger.LogLevels.Development)
                     SQLLogging.LogRngSlct(range);
@@ -186,7 +186,7 @@ namespace AlraVik.src
                         if (fld.Attr == 'A' && range.Max.Value.Value != null)
                         {
                             // save the original SQL3 max string so that later he will be possible to restore it
-                            max_date = (string)range.Max.Value.Value;
+                            maxSaved = (string)range.Max.Value.Value;
                             range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, fldSize);
                         }
                     }
@@ -660,9 +660,9 @@ namespace AlraVik.src
                     }
 
                     // restore max validator string back (if set)
-                    if (!string.IsNullOrEmpty(max_date))
+                    if (!string.IsNullOrEmpty(maxSaved))
                     {
-                        range.Max.Value.Value = max_date;
+                        range.Max.Value.Value = maxSaved;
                     }
                 }
             }
