@@ -691,7 +691,7 @@ namespace AlraVik.src
             DBKey key = null, posKey = null;
             DBSegment dbSeg = null;
             int seg;
-            bool key_is_asc = false;
+            bool key_is_unique = false;
             bool segment_is_asc = false;
             bool seg_is_asc_check = false;
             bool key_has_segs = false;
@@ -744,7 +744,7 @@ namespace AlraVik.src
                 if (dbCrsr.Definition.Key != null)
                 {
                     key = dbCrsr.Definition.Key;
-                    key_is_asc = key.CheckMask(KeyMasks.KEY_UNIQUE);
+                    key_is_unique = key.CheckMask(KeyMasks.KEY_UNIQUE);
                     key_nullable = CheckKeyNullable(dbCrsr, true);
                 }
                 else
@@ -759,7 +759,7 @@ namespace AlraVik.src
 
                     if (dbd.IsView)
                     {
-                        if (key_is_asc && !key_nullable)
+                        if (key_is_unique && !key_nullable)
                         {
                             tot_vars = key.Segments.Count;
                         }
@@ -767,7 +767,7 @@ namespace AlraVik.src
                         {
                             posKey = gc.PosKey;
 
-                            if (!key_is_asc)
+                            if (!key_is_unique)
                             {
                                 tot_vars = key.Segments.Count + posKey.Segments.Count;
                             }
@@ -787,7 +787,7 @@ namespace AlraVik.src
                         // to add a pConstraint the keys dbctx_vars[i] and dbctx_vars[i+1]
                         // (i.e. first not used column and rowid)
     
-                        if (key_is_asc && !key_nullable)
+                        if (key_is_unique && !key_nullable)
                         {
                             tot_vars = key.Segments.Count;
                         }
