@@ -704,7 +704,7 @@ namespace AlraVik.src
             string fld_name = string.Empty;
             int cnt = 0;
             int i = 0, j = 0;
-            int k = 0, l = 0;
+            int k = 0, last_lvl = 0;
             int first_lvl = 0;
             int segs = 0;
             int virtual_segs = 0;
@@ -820,7 +820,7 @@ namespace AlraVik.src
                 }
 
                 segs = tot_vars - virtual_segs;
-                l = segs - 1;
+                last_lvl = segs - 1;
                 j = first_lvl;
 
                 // We need to work from the END to the LEFT
@@ -997,7 +997,7 @@ namespace AlraVik.src
                                         Logger.Instance.WriteDevToLog("BuildStartPosStmt(): fld_name = " + fld_name + ", nullable = " + (nullable ? "TRUE" : "FALSE") +
                                                                     ", fld_null = " + (fld_null ? "TRUE" : "FALSE") + ", seg_asc = " + (segment_is_asc ? "TRUE" : "FALSE"));
 
-                                        if (j == l && j != first_lvl) /* last level */
+                                        if (j == last_lvl && j != first_lvl) /* last level */
                                         {
                                             if (!segment_is_asc)
                                             {
@@ -1056,7 +1056,7 @@ namespace AlraVik.src
                                                 {
                                                     if (fld_null)
                                                     {
-                                                        if (first_lvl != l)
+                                                        if (first_lvl != last_lvl)
                                                         {
                                                             continue;
                                                         }
