@@ -712,7 +712,7 @@ namespace AlraVik.src
             string prefix_tmp = string.Empty;
             bool prefix_needed;
             int dbc_index = 255;
-            string stmt = string.Empty;
+            string prev_stmt = string.Empty;
             bool nullable;
 
             string qMarks = "?";
@@ -1132,12 +1132,12 @@ namespace AlraVik.src
                                             }
                                         }
 
-                                        if (!Statement.Equals(stmt) && (j == first_lvl))
+                                        if (!Statement.Equals(prev_stmt) && (j == first_lvl))
                                         {
                                             cnt++;
                                         }
 
-                                        stmt = Statement;
+                                        prev_stmt = Statement;
 
                                         seg++;
                                     }
