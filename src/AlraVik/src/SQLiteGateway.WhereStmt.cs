@@ -23,7 +23,7 @@ namespace AlraVik.src
         {
             int cnt = 0;
             int i;
-            int flag = 0;
+            int fldSize = 0;
             DBField fld;
             string complname;
             DataSourceDefinition dsd = dbCrsr.Definition.DataSourceDefinition;
@@ -38,7 +38,7 @@ namespace AlraVik.src
             char rng_type;
             char prvRngType = '\u00FF';
             bool correlated;
-            string max_date;
+            string maxSaved;
             string qmarks = "?";
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out gc);
@@ -59,7 +59,7 @@ namespace AlraVik.src
             // set the filter parameter to the corresponding field and operator
             for (i = 0; i < dbCrsr.Ranges.Count; i++)
             {
-                max_date = string.Empty; // we have to ensure that if not explicitly set it's found empty in this variable's cycle phases
+                maxSaved = string.Empty; // we have to ensure that if not explicitly set it's found empty in this variable's cycle phases
                 range = dbCrsr.Ranges[i];
                 if (Logger.Instance.LogLevel >= Logger.LogLevels.Development)
                     SQLLogging.LogRngSlct(range);
@@ -180,14 +180,14 @@ namespace AlraVik.src
                         this.Statement = string.Format ("{0} AND ", this.Statement);
                     }
 
-                    flag = fld.StorageFldSize(); // the size of the field, according to its type
+                    fldSize = fld.StorageFldSize(); // the size of the field, according to its type
                     if (!dsd.CheckMask(DbhMask.DBH_OPTIMIZED_CHAR_COMPARE) || dbCrsr.GetFieldIndex(fld) == 0)
                     {
                         if (fld.Attr == 'A' && range.Max.Value.Value != null)
                         {
                             // save the original SQL3 max string so that later he will be possible to restore it
-                            max_date = (string)range.Max.Value.Value;
-                            range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, flag);
+                            maxSaved = (string)range.Max.Value.Value;
+                            range.Max.Value.Value = SQL3ChangeToMaxSortChar ((string)range.Max.Value.Value, fldSize);
                         }
                     }
 
@@ -660,9 +660,9 @@ namespace AlraVik.src
                     }
 
                     // restore max validator string back (if set)
-                    if (!string.IsNullOrEmpty(max_date))
+                    if (!string.IsNullOrEmpty(maxSaved))
                     {
-                        range.Max.Value.Value = max_date;
+                        range.Max.Value.Value = maxSaved;
                     }
                 }
             }
@@ -691,7 +691,7 @@ namespace AlraVik.src
             DBKey key = null, posKey = null;
             DBSegment dbSeg = null;
             int seg;
-            bool key_is_asc = false;
+            bool key_is_unique = false;
             bool segment_is_asc = false;
             bool seg_is_asc_check = false;
             bool key_has_segs = false;
@@ -704,7 +704,7 @@ namespace AlraVik.src
             string fld_name = string.Empty;
             int cnt = 0;
             int i = 0, j = 0;
-            int k = 0, l = 0;
+            int k = 0, last_lvl = 0;
             int first_lvl = 0;
             int segs = 0;
             int virtual_segs = 0;
@@ -712,7 +712,7 @@ namespace AlraVik.src
             string prefix_tmp = string.Empty;
             bool prefix_needed;
             int dbc_index = 255;
-            string stmt = string.Empty;
+            string prev_stmt = string.Empty;
             bool nullable;
 
             string qMarks = "?";
@@ -744,7 +744,7 @@ namespace AlraVik.src
                 if (dbCrsr.Definition.Key != null)
                 {
                     key = dbCrsr.Definition.Key;
-                    key_is_asc = key.CheckMask(KeyMasks.KEY_UNIQUE);
+                    key_is_unique = key.CheckMask(KeyMasks.KEY_UNIQUE);
                     key_nullable = CheckKeyNullable(dbCrsr, true);
                 }
                 else
@@ -759,7 +759,7 @@ namespace AlraVik.src
 
                     if (dbd.IsView)
                     {
-                        if (key_is_asc && !key_nullable)
+                        if (key_is_unique && !key_nullable)
                         {
                             tot_vars = key.Segments.Count;
                         }
@@ -767,7 +767,7 @@ namespace AlraVik.src
                         {
                             posKey = gc.PosKey;
 
-                            if (!key_is_asc)
+                            if (!key_is_unique)
                             {
                                 tot_vars = key.Segments.Count + posKey.Segments.Count;
                             }
@@ -787,7 +787,7 @@ namespace AlraVik.src
                         // to add a pConstraint the keys dbctx_vars[i] and dbctx_vars[i+1]
                         // (i.e. first not used column and rowid)
     
-                        if (key_is_asc && !key_nullable)
+                        if (key_is_unique && !key_nullable)
                         {
                             tot_vars = key.Segments.Count;
                         }
@@ -820,7 +820,7 @@ namespace AlraVik.src
                 }
 
                 segs = tot_vars - virtual_segs;
-                l = segs - 1;
+                last_lvl = segs - 1;
                 j = first_lvl;
 
                 // We need to work from the END to the LEFT
@@ -997,7 +997,7 @@ namespace AlraVik.src
                                         Logger.Instance.WriteDevToLog("BuildStartPosStmt(): fld_name = " + fld_name + ", nullable = " + (nullable ? "TRUE" : "FALSE") +
                                                                     ", fld_null = " + (fld_null ? "TRUE" : "FALSE") + ", seg_asc = " + (segment_is_asc ? "TRUE" : "FALSE"));
 
-                                        if (j == l && j != first_lvl) /* last level */
+                                        if (j == last_lvl && j != first_lvl) /* last level */
                                         {
                                             if (!segment_is_asc)
                                             {
@@ -1056,7 +1056,7 @@ namespace AlraVik.src
                                                 {
                                                     if (fld_null)
                                                     {
-                                                        if (first_lvl != l)
+                                                        if (first_lvl != last_lvl)
                                                         {
                                                             continue;
                                                         }
@@ -1132,12 +1132,12 @@ namespace AlraVik.src
                                             }
                                         }
 
-                                        if (!Statement.Equals(stmt) && (j == first_lvl))
+                                        if (!Statement.Equals(prev_stmt) && (j == first_lvl))
                                         {
                                             cnt++;
                                         }
 
-                                        stmt = Statement;
+                                        prev_stmt = Statement;
 
                                         seg++;
                                     }
