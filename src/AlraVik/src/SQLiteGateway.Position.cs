@@ -88,7 +88,7 @@ namespace AlraVik.src
                             data = gCrsrData.Output.SqlVars[gCrsrData.KeyArray[seg_idx]].SqlData;
 
                         // if this is an insert and this field from the buffer is an autoincrement then place in last_ai_value
-                        if ((object)(segment.Field) == sql3Dbd.identityFld && isInsert == true)
+                        if (segment.Field == sql3Dbd.identityFld && isInsert == true)
                             Sql3GetNewIdentity(dbCrsr, (string)data, segment.Field, segment.Field.Length);
 
                         if( Logger.Instance.LogLevel >= Logger.LogLevels.Development )
@@ -159,12 +159,12 @@ namespace AlraVik.src
                             {
                                 if (fld.Storage == FldStorage.ALPHA_LSTRING)
                                     slen++;
-                                byte[] bytes = ConvertBytes((Object)slen);
+                                byte[] bytes = ConvertBytes(slen);
                                 CopyBytes(bytes, dbpos_buf, pos);
                                 pos += 2;
                                 if (Sql3FieldInfoFlag(dbh, segment.Field, "MAGICKEY"))
                                 {
-                                    bytes = ConvertBytes((Object)magicKey);
+                                    bytes = ConvertBytes(magicKey);
                                     CopyBytes(bytes, dbpos_buf, pos);
                                 }
                                 else
@@ -322,7 +322,7 @@ namespace AlraVik.src
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out gCrsrData);
             DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out sql3Dbd);
-            connection = (SQL3Connection)ConnectionTbl[sql3Dbd.DatabaseName];
+            connection = ConnectionTbl[sql3Dbd.DatabaseName];
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): >>>>> database = %S, table name = %S, last_pos = %d",
                 connection.DbName, sql3Dbd.FullName, lastPos));
@@ -722,7 +722,7 @@ namespace AlraVik.src
 
             DbdTbl.TryGetValue(dbh, out Sql3Dbd);
             Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): >>>>>");
-            connection = (SQL3Connection)ConnectionTbl[Sql3Dbd.DatabaseName];
+            connection = ConnectionTbl[Sql3Dbd.DatabaseName];
             /* fill in value sqldata */
             for (i = 0; i < dbCrsr.Definition.FieldsDefinition.Count; i++)
             {
