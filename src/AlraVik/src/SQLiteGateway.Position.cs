@@ -505,13 +505,13 @@ namespace AlraVik.src
                 /* execute, skip over nulls in the output, and check that only one row has been fetched */
                 ret_val = this.SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], pSQL3Stmt, pSQL3Cursor);
 
-                if (ret_val == 0 && Logger.Instance.LogLevel >= Logger.LogLevels.Support)
+                if (ret_val == (int)SQLiteErrorCode.SQL3_OK && Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(pSQL3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, pSQL3Cursor.InputSqlda, pSQL3Stmt, false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}", pSQL3Stmt.StmtWithValues), true);
                 }
 
-                if (ret_val == 0)
+                if (ret_val == (int)SQLiteErrorCode.SQL3_OK)
                 {
                     ret_val = this.SQLiteLow.LibFetch(pSQL3Cursor, gCrsrData.Key);
 
@@ -526,7 +526,7 @@ namespace AlraVik.src
                     gCrsrData.Key.Sqln += nNullVars;
 
                     if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
-                       && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
+                       && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == (int)SQLiteErrorCode.SQL3_OK)
                         SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
                     if (pSQL3Stmt.IsOpen)
@@ -548,7 +548,7 @@ namespace AlraVik.src
             }
 
             if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
-                && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
+                && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == (int)SQLiteErrorCode.SQL3_OK)
                 SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): <<<<< retcode = {0}", mainRet));
@@ -802,7 +802,7 @@ namespace AlraVik.src
             }
             if (pkeyFlag == true && retCode == (int)SQLiteErrorCode.SQL3_DONE)
             {
-                retCode = 44;
+                retCode = (int)SQLiteErrorCode.SQL3_DUPLICATE;
             }
             Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): <<<<<");
             return retCode;
