@@ -309,14 +309,14 @@ namespace AlraVik.src
             Sql3Stmt pSQL3Stmt = null;
             DBKey sortkey = null;
             DBKey poskey = null;
-            bool keyHasDesc = false;
+            bool keyIsUnique = false;
             bool keyIsNullable = false;
             SQL3Connection connection = null;
             int sqldaPos = 0;
             int ret_val = 0;
             int endvar = 0;
             int nNullVars = 0;
-            int countDbFlds = 0;
+            int nullSegsCnt = 0;
             string viewOrZero = "";
             String prefix = String.Empty;
 
@@ -351,22 +351,22 @@ namespace AlraVik.src
             if (dbCrsr.Definition.Key != null)
             {
                 sortkey = dbCrsr.Definition.Key;
-                keyHasDesc = sortkey.CheckMask(KeyMasks.KEY_UNIQUE);
+                keyIsUnique = sortkey.CheckMask(KeyMasks.KEY_UNIQUE);
                 keyIsNullable = CheckKeyNullable(dbCrsr, true);
 
                 if (!sql3Dbd.IsView)
                 {
-                    if (keyHasDesc == true && keyIsNullable == false)
+                    if (keyIsUnique == true && keyIsNullable == false)
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
                     else
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count + 1);
                 }
                 else  // it's a view
                 {
-                    if (keyHasDesc == true && keyIsNullable == false)
+                    if (keyIsUnique == true && keyIsNullable == false)
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
                     else
-                        if (keyHasDesc == true)
+                        if (keyIsUnique == true)
                     {
                         if (sortkey == poskey)
                             gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
@@ -454,11 +454,11 @@ namespace AlraVik.src
                 {
                     if (sql3Dbd.IsView)
                     {
-                        countDbFlds = Sql3NullSegsCountInDbpos(dbCrsr, lastPos ? gCrsrData.LastPos : dbCrsr.Definition.StartPosition);
+                        nullSegsCnt = Sql3NullSegsCountInDbpos(dbCrsr, lastPos ? gCrsrData.LastPos : dbCrsr.Definition.StartPosition);
                         if (lastPos)
-                            endvar -= countDbFlds;
+                            endvar -= nullSegsCnt;
                         else
-                            endvar -= countDbFlds;
+                            endvar -= nullSegsCnt;
 
                         pSQL3Cursor.InputSqlda.SQL3SqldaAlloc(endvar + joinRngs);
 
@@ -750,17 +750,17 @@ namespace AlraVik.src
                         {
                             if (fld.PartOfDateTime != 0)
                             {
-                                int index1;
-                                for (index1 = 0; index1 < dbCrsr.Definition.FieldsDefinition.Count; index1++)
+                                int timeFldIdx;
+                                for (timeFldIdx = 0; timeFldIdx < dbCrsr.Definition.FieldsDefinition.Count; timeFldIdx++)
                                 {
-                                    if (dbh.Fields[dbCrsr.Definition.FieldsDefinition[index1].IndexInRecord].Isn
+                                    if (dbh.Fields[dbCrsr.Definition.FieldsDefinition[timeFldIdx].IndexInRecord].Isn
                                         == fld.PartOfDateTime)
                                         break;
                                 }
 
                                 string strDateVal, strTimeVal;
                                 strDateVal = (string)dbCrsr.CurrentRecord.GetValue(i);
-                                strTimeVal = (string)dbCrsr.CurrentRecord.GetValue(index1);
+                                strTimeVal = (string)dbCrsr.CurrentRecord.GetValue(timeFldIdx);
                                 Sql3DateTimeToInternal(strDateVal, strTimeVal, out dbTypeConvertedVal, fld.Length);
                             }
                             else if (fld.Storage == FldStorage.FLD_TIME)
