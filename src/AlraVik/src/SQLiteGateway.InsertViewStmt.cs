@@ -13,7 +13,7 @@ namespace AlraVik.src
         public void BuildExtraFieldsStmt(GatewayAdapterCursor db_crsr, string charPrefix)
         {
             GatewayCursor gwCursor;
-            int fldIdx = 0;
+            int segIdx = 0;
             DBKey k;
             DBSegment seg;
             String prefixSrt = String.Empty;
@@ -31,7 +31,6 @@ namespace AlraVik.src
             if (charPrefix != null)
             {
                 prefixLen = SQL3PrefixBuf.Length;
-                prefix = SQL3PrefixBuf;
                 prefix = String.Format("{0}.", charPrefix);
             } 
             else
@@ -40,11 +39,11 @@ namespace AlraVik.src
             k = db_crsr.Definition.Key;
             if (k != null && dbd != null && dbd.IsView)
             {
-                fldIdx = 0;
-                for (; fldIdx < k.Segments.Count; fldIdx++)
+                segIdx = 0;
+                for (; segIdx < k.Segments.Count; segIdx++)
                 {
 
-                    seg = k.Segments[fldIdx];
+                    seg = k.Segments[segIdx];
                     if (!Sql3IsDbCrsrField(db_crsr, seg.Field))
                     {
                         if (seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0)
@@ -73,11 +72,11 @@ namespace AlraVik.src
                         this.Sql3MakeDbpoSegArray(db_crsr);
 
                     k = gwCursor.PosKey;
-                    fldIdx = 0;
-                    for (; fldIdx < k.Segments.Count; fldIdx++)
+                    segIdx = 0;
+                    for (; segIdx < k.Segments.Count; segIdx++)
                     {
-                        seg = k.Segments[fldIdx];
-                        if (gwCursor.KeyArray[fldIdx] >= db_crsr.Definition.FieldsDefinition.Count)
+                        seg = k.Segments[segIdx];
+                        if (gwCursor.KeyArray[segIdx] >= db_crsr.Definition.FieldsDefinition.Count)
                         {
 
                             if (seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0)
@@ -128,7 +127,7 @@ namespace AlraVik.src
             SQL3Dbd dbd;
             DBField field = null;
             int fldIdx = 0;
-            string flds = string.Empty;
+            string fldname = string.Empty;
             bool first = true;
             List<DBField> fields = dbCrsr.Definition.FieldsDefinition;
             Int16 fldCount = 0;
@@ -150,14 +149,14 @@ namespace AlraVik.src
                             if (!Sql3CheckDbtype(field, "TIMESTAMP"))
                             {
 
-                                flds = field.DbName;
+                                fldname = field.DbName;
                                 if (first)
                                     first = false;
                                 else
                                 {
                                     this.Statement += ", ";
                                 }
-                                this.Statement += String.Format("{0} ", flds);
+                                this.Statement += String.Format("{0} ", fldname);
 
                                 fldCount++;
                             }
@@ -212,7 +211,7 @@ namespace AlraVik.src
             Int16 colSrtLen = 0;
             DataSourceDefinition dSrc = dbCrsr.Definition.DataSourceDefinition;
             DBField field;
-            int fldIdx = 0;
+            int segIdx = 0;
 
             GatewayCursor gwCursor;
             this.GatewayCursorTbl.TryGetValue(dbCrsr, out gwCursor);
@@ -238,15 +237,15 @@ namespace AlraVik.src
 
             gwCursor.DbPosBuf = dbPos.Get();
 
-            fldIdx = 0;
+            segIdx = 0;
             k = gwCursor.PosKey;
             Logger.Instance.WriteDevToLog(String.Format("BuildWhereViewStmt(): Regular file, segs = {0}", k.Segments.Count));
-            for (; fldIdx < k.Segments.Count; fldIdx++)
+            for (; segIdx < k.Segments.Count; segIdx++)
             {
                 colSrtLen = BitConverter.ToInt16(GetBytes(gwCursor.DbPosBuf, dbPosBufPos, sizeof(short)), 0);
                 dbPosBufPos += sizeof(short);
 
-                seg = k.Segments[fldIdx];
+                seg = k.Segments[segIdx];
                 field = seg.Field;
 
                 if (field.Storage == FldStorage.FLD_TIME && field.PartOfDateTime != 0)
