@@ -88,7 +88,7 @@ namespace AlraVik.src
                             data = gCrsrData.Output.SqlVars[gCrsrData.KeyArray[seg_idx]].SqlData;
 
                         // if this is an insert and this field from the buffer is an autoincrement then place in last_ai_value
-                        if ((object)(segment.Field) == sql3Dbd.identityFld && isInsert == true)
+                        if (segment.Field == sql3Dbd.identityFld && isInsert == true)
                             Sql3GetNewIdentity(dbCrsr, (string)data, segment.Field, segment.Field.Length);
 
                         if( Logger.Instance.LogLevel >= Logger.LogLevels.Development )
@@ -159,12 +159,12 @@ namespace AlraVik.src
                             {
                                 if (fld.Storage == FldStorage.ALPHA_LSTRING)
                                     slen++;
-                                byte[] bytes = ConvertBytes((Object)slen);
+                                byte[] bytes = ConvertBytes(slen);
                                 CopyBytes(bytes, dbpos_buf, pos);
                                 pos += 2;
                                 if (Sql3FieldInfoFlag(dbh, segment.Field, "MAGICKEY"))
                                 {
-                                    bytes = ConvertBytes((Object)magicKey);
+                                    bytes = ConvertBytes(magicKey);
                                     CopyBytes(bytes, dbpos_buf, pos);
                                 }
                                 else
@@ -309,20 +309,20 @@ namespace AlraVik.src
             Sql3Stmt pSQL3Stmt = null;
             DBKey sortkey = null;
             DBKey poskey = null;
-            bool keyHasDesc = false;
+            bool keyIsUnique = false;
             bool keyIsNullable = false;
             SQL3Connection connection = null;
             int sqldaPos = 0;
             int ret_val = 0;
             int endvar = 0;
             int nNullVars = 0;
-            int countDbFlds = 0;
+            int nullSegsCnt = 0;
             string viewOrZero = "";
             String prefix = String.Empty;
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out gCrsrData);
             DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out sql3Dbd);
-            connection = (SQL3Connection)ConnectionTbl[sql3Dbd.DatabaseName];
+            connection = ConnectionTbl[sql3Dbd.DatabaseName];
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): >>>>> database = %S, table name = %S, last_pos = %d",
                 connection.DbName, sql3Dbd.FullName, lastPos));
@@ -351,22 +351,22 @@ namespace AlraVik.src
             if (dbCrsr.Definition.Key != null)
             {
                 sortkey = dbCrsr.Definition.Key;
-                keyHasDesc = sortkey.CheckMask(KeyMasks.KEY_UNIQUE);
+                keyIsUnique = sortkey.CheckMask(KeyMasks.KEY_UNIQUE);
                 keyIsNullable = CheckKeyNullable(dbCrsr, true);
 
                 if (!sql3Dbd.IsView)
                 {
-                    if (keyHasDesc == true && keyIsNullable == false)
+                    if (keyIsUnique == true && keyIsNullable == false)
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
                     else
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count + 1);
                 }
                 else  // it's a view
                 {
-                    if (keyHasDesc == true && keyIsNullable == false)
+                    if (keyIsUnique == true && keyIsNullable == false)
                         gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
                     else
-                        if (keyHasDesc == true)
+                        if (keyIsUnique == true)
                     {
                         if (sortkey == poskey)
                             gCrsrData.Key.SQL3SqldaAlloc(sortkey.Segments.Count);
@@ -454,11 +454,11 @@ namespace AlraVik.src
                 {
                     if (sql3Dbd.IsView)
                     {
-                        countDbFlds = Sql3NullSegsCountInDbpos(dbCrsr, lastPos ? gCrsrData.LastPos : dbCrsr.Definition.StartPosition);
+                        nullSegsCnt = Sql3NullSegsCountInDbpos(dbCrsr, lastPos ? gCrsrData.LastPos : dbCrsr.Definition.StartPosition);
                         if (lastPos)
-                            endvar -= countDbFlds;
+                            endvar -= nullSegsCnt;
                         else
-                            endvar -= countDbFlds;
+                            endvar -= nullSegsCnt;
 
                         pSQL3Cursor.InputSqlda.SQL3SqldaAlloc(endvar + joinRngs);
 
@@ -505,13 +505,13 @@ namespace AlraVik.src
                 /* execute, skip over nulls in the output, and check that only one row has been fetched */
                 ret_val = this.SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], pSQL3Stmt, pSQL3Cursor);
 
-                if (ret_val == 0 && Logger.Instance.LogLevel >= Logger.LogLevels.Support)
+                if (ret_val == (int)SQLiteErrorCode.SQL3_OK && Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(pSQL3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, pSQL3Cursor.InputSqlda, pSQL3Stmt, false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}", pSQL3Stmt.StmtWithValues), true);
                 }
 
-                if (ret_val == 0)
+                if (ret_val == (int)SQLiteErrorCode.SQL3_OK)
                 {
                     ret_val = this.SQLiteLow.LibFetch(pSQL3Cursor, gCrsrData.Key);
 
@@ -526,7 +526,7 @@ namespace AlraVik.src
                     gCrsrData.Key.Sqln += nNullVars;
 
                     if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
-                       && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
+                       && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == (int)SQLiteErrorCode.SQL3_OK)
                         SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
                     if (pSQL3Stmt.IsOpen)
@@ -548,7 +548,7 @@ namespace AlraVik.src
             }
 
             if (Logger.Instance.LogLevel >= Logger.LogLevels.Development
-                && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == 0)
+                && Logger.Instance.LogLevel != Logger.LogLevels.Basic && ret_val == (int)SQLiteErrorCode.SQL3_OK)
                 SQLLogging.SQL3LogSqlda(gCrsrData.Key, "output sqlda for the sortkey");
 
             Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): <<<<< retcode = {0}", mainRet));
@@ -722,7 +722,7 @@ namespace AlraVik.src
 
             DbdTbl.TryGetValue(dbh, out Sql3Dbd);
             Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): >>>>>");
-            connection = (SQL3Connection)ConnectionTbl[Sql3Dbd.DatabaseName];
+            connection = ConnectionTbl[Sql3Dbd.DatabaseName];
             /* fill in value sqldata */
             for (i = 0; i < dbCrsr.Definition.FieldsDefinition.Count; i++)
             {
@@ -750,17 +750,17 @@ namespace AlraVik.src
                         {
                             if (fld.PartOfDateTime != 0)
                             {
-                                int index1;
-                                for (index1 = 0; index1 < dbCrsr.Definition.FieldsDefinition.Count; index1++)
+                                int timeFldIdx;
+                                for (timeFldIdx = 0; timeFldIdx < dbCrsr.Definition.FieldsDefinition.Count; timeFldIdx++)
                                 {
-                                    if (dbh.Fields[dbCrsr.Definition.FieldsDefinition[index1].IndexInRecord].Isn
+                                    if (dbh.Fields[dbCrsr.Definition.FieldsDefinition[timeFldIdx].IndexInRecord].Isn
                                         == fld.PartOfDateTime)
                                         break;
                                 }
 
                                 string strDateVal, strTimeVal;
                                 strDateVal = (string)dbCrsr.CurrentRecord.GetValue(i);
-                                strTimeVal = (string)dbCrsr.CurrentRecord.GetValue(index1);
+                                strTimeVal = (string)dbCrsr.CurrentRecord.GetValue(timeFldIdx);
                                 Sql3DateTimeToInternal(strDateVal, strTimeVal, out dbTypeConvertedVal, fld.Length);
                             }
                             else if (fld.Storage == FldStorage.FLD_TIME)
@@ -802,7 +802,7 @@ namespace AlraVik.src
             }
             if (pkeyFlag == true && retCode == (int)SQLiteErrorCode.SQL3_DONE)
             {
-                retCode = 44;
+                retCode = (int)SQLiteErrorCode.SQL3_DUPLICATE;
             }
             Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): <<<<<");
             return retCode;
