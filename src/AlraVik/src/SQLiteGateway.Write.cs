@@ -120,7 +120,7 @@ namespace AlraVik.src
                             gatewayCursor.StmtUpdate = this.Statement;
                             sql3Stmt.Buf = this.Statement;
                         }
-                        if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                        if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                         {
                             SQLLogging.SQL3LogSqlda(gatewayCursor.Update, "parameter sqlda for update");
                         }
@@ -138,7 +138,7 @@ namespace AlraVik.src
                 {
                     rc = SQLiteLow.LibExecuteWithParams(gatewayCursor.Update, sql3Stmt, ConnectionTbl[sql3Dbd.DatabaseName], out recs, DatabaseOperations.Update);
                 }
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(sql3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.Update, sql3Stmt, false);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
@@ -265,7 +265,7 @@ namespace AlraVik.src
                 sqlVar = 0;
 
                 sqlVar = gatewayCursor.SearchKey.SQL3SqldaFromDbpos(dbCrsr, sqlVar, dbCrsr.Definition.CurrentPosition, false, false);
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Development)
                 {
                     SQLLogging.SQL3LogSqlda(gatewayCursor.SearchKey, "parameter sqlda for delete");
                 }
@@ -284,7 +284,7 @@ namespace AlraVik.src
             {
                 rc = SQLiteLow.LibExecuteWithParams(gatewayCursor.SearchKey, sql3Stmt, ConnectionTbl[sql3Dbd.DatabaseName], out recs, DatabaseOperations.Delete);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(sql3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.SearchKey, sql3Stmt, false);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
@@ -435,12 +435,12 @@ namespace AlraVik.src
                 // bit for INTEGER PRIMARY KEY, but 64 bit for ROWID
                 rc = Sql3InsertValuesAndExec(dbCrsr, sql3Stmt, gatewayCursor.Input, out res);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                 {
                     SQLLogging.SQL3LogSqlda(gatewayCursor.Input, "parameter sqlda for Insert");
                 }
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(gatewayCursor.StmtInsert, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.Input, sql3Stmt, true);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
