@@ -408,7 +408,7 @@ namespace AlraVik.src
 		}
 		private int BeginTransactionIfNeeded(SQL3Connection sql3Connection)
 		{
-			int result = 0;
+			int result = (int)SQLiteErrorCode.SQL3_OK;
 			if (TransToOpen && !sql3Connection.InTransaction)
 			{
 				if (SQLiteLow.LibBeginTransaction(sql3Connection) != (int)SQLiteErrorCode.SQL3_OK)

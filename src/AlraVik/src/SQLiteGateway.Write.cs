@@ -18,7 +18,7 @@ namespace AlraVik.src
             DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out SQL3Dbd sql3Dbd);
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             int i = 0;
             bool posFldUpdated = false;
             SQL3Connection sql3Connection = null;
@@ -205,7 +205,7 @@ namespace AlraVik.src
             Logger.Instance.WriteSupportToLog("CrsrDelete() >>>>>", true);
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             int recs;
 
             bool rebuildStmt = true;
@@ -346,7 +346,7 @@ namespace AlraVik.src
             Sql3Stmt sql3Stmt = null;
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             SQL3Connection sql3Connection = null;
             bool insertNullInd = false;
             long res = 0;
@@ -450,7 +450,7 @@ namespace AlraVik.src
             if (rc == (int)SQLiteErrorCode.SQL3_DONE || rc == (int)SQLiteErrorCode.SQL3_DUPLICATE)
             {
                 // determine rowid
-                if (this.ServerErrCode == 0)
+                if (this.ServerErrCode == (int)SQLiteErrorCode.SQL3_OK)
                 {
                     if (this.Sql3LibTotalChanges(sql3Connection) > 0 && !sql3dbd.IsView)
                     {
