@@ -377,7 +377,6 @@ namespace AlraVik.src
 
             if (!gatewayCursor.InsertAllowed)
             {
-                LastErr = string.Empty;
                 LastErr = "SQLite: Insert failed, not all position key segments in magic data view";
                 Logger.Instance.WriteSupportToLog("CrsrInsert(): <<<<< Not all position key segments in magic data view, insert failed\n", true);
                 return GatewayErrorCode.DATABASE_ERROR;
@@ -398,7 +397,6 @@ namespace AlraVik.src
                 }
                 gatewayCursor.StmtInsert = this.Statement;
 
-                sql3Stmt.Buf = string.Empty;
                 sql3Stmt.Buf = this.Statement;
 
                 if (gatewayCursor.Input != null)
@@ -492,7 +490,6 @@ namespace AlraVik.src
                     break;
                 case (int)SQLiteErrorCode.SQL3_FULL:
                     ret = GatewayErrorCode.DATABASE_ERROR;
-                    this.LastErr = string.Empty;
                     this.LastErr = "SQL3 Gateway: Insufficient Memory Error.";
                     break;
                 case (int)SQLiteErrorCode.SQL3_CONSTRAINT:
