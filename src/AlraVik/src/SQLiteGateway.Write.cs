@@ -25,7 +25,7 @@ namespace AlraVik.src
             int[] isSet;
             bool rebuildStmt = true;
             bool crsrNullInd = false;
-            int bufpos = 0;
+            int uniqueKey = 0;
             Sql3Stmt sql3Stmt = null;
             int recs = 0;
 
@@ -156,7 +156,7 @@ namespace AlraVik.src
             {
                 // MAGIC position key has been changed, build the position only if no error !!!!
                 Logger.Instance.WriteDevToLog("CrsrUpdate(): dbpos changed, building new dbpos");
-                this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, bufpos, false);
+                this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, uniqueKey, false);
             }
 
             // lets map the SQLite error codes to Magic error codes
@@ -349,7 +349,7 @@ namespace AlraVik.src
             GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             SQL3Connection sql3Connection = null;
             bool insertNullInd = false;
-            long res = 0;
+            long uniqueKey = 0;
             int rowidFldLen;
             int bufpos;
             int value;
@@ -431,7 +431,7 @@ namespace AlraVik.src
             {
                 // we have to distinguish between LastInsertRowId and value as limit for rowid is 32
                 // bit for INTEGER PRIMARY KEY, but 64 bit for ROWID
-                rc = Sql3InsertValuesAndExec(dbCrsr, sql3Stmt, gatewayCursor.Input, out res);
+                rc = Sql3InsertValuesAndExec(dbCrsr, sql3Stmt, gatewayCursor.Input, out uniqueKey);
 
                 if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                 {
@@ -471,7 +471,7 @@ namespace AlraVik.src
                     }
                     else
                     {
-                        this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, res, true);
+                        this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, uniqueKey, true);
                     }
                 }
             }
