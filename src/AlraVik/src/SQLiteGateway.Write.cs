@@ -352,7 +352,7 @@ namespace AlraVik.src
             long uniqueKey = 0;
             int rowidFldLen;
             int bufpos;
-            int value;
+            int rowid;
 
             Logger.Instance.WriteSupportToLog("CrsrInsert(): >>>>>", true);
 
@@ -457,8 +457,8 @@ namespace AlraVik.src
 
                         rowidFldLen = 4;
                         bufpos = this.CopyBytes(BitConverter.GetBytes(rowidFldLen), gatewayCursor.DbPosBuf, 0);
-                        value = int.Parse(gatewayCursor.Input.SqlVars[gatewayCursor.Input.Sqld - 1].SqlData.ToString());
-                        this.CopyBytes(BitConverter.GetBytes(value), gatewayCursor.DbPosBuf, bufpos);
+                        rowid = int.Parse(gatewayCursor.Input.SqlVars[gatewayCursor.Input.Sqld - 1].SqlData.ToString());
+                        this.CopyBytes(BitConverter.GetBytes(rowid), gatewayCursor.DbPosBuf, bufpos);
 
                         // set dbpos
                         dbCrsr.Definition.CurrentPosition.Set(gatewayCursor.DbPosBuf);
