@@ -87,7 +87,6 @@ namespace AlraVik.src
 			GatewayErrorCode result = GatewayErrorCode.NO_ERRORS;
 			SQL3Dbd sql3Dbd = new SQL3Dbd();
 			SQL3Connection sql3Connect = null;
-			string statement = string.Empty;
 
 			string sourceFileName = sourceDbh.Name;
 			string destinationFileName = destinationDbh.Name;
