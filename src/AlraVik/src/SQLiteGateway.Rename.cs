@@ -87,7 +87,6 @@ namespace AlraVik.src
 			GatewayErrorCode result = GatewayErrorCode.NO_ERRORS;
 			SQL3Dbd sql3Dbd = new SQL3Dbd();
 			SQL3Connection sql3Connect = null;
-			string statement = string.Empty;
 
 			string sourceFileName = sourceDbh.Name;
 			string destinationFileName = destinationDbh.Name;
@@ -408,7 +407,7 @@ namespace AlraVik.src
 		}
 		private int BeginTransactionIfNeeded(SQL3Connection sql3Connection)
 		{
-			int result = 0;
+			int result = (int)SQLiteErrorCode.SQL3_OK;
 			if (TransToOpen && !sql3Connection.InTransaction)
 			{
 				if (SQLiteLow.LibBeginTransaction(sql3Connection) != (int)SQLiteErrorCode.SQL3_OK)

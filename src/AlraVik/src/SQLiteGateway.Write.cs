@@ -18,14 +18,14 @@ namespace AlraVik.src
             DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out SQL3Dbd sql3Dbd);
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             int i = 0;
             bool posFldUpdated = false;
             SQL3Connection sql3Connection = null;
             int[] isSet;
             bool rebuildStmt = true;
             bool crsrNullInd = false;
-            int bufpos = 0;
+            int uniqueKey = 0;
             Sql3Stmt sql3Stmt = null;
             int recs = 0;
 
@@ -120,7 +120,7 @@ namespace AlraVik.src
                             gatewayCursor.StmtUpdate = this.Statement;
                             sql3Stmt.Buf = this.Statement;
                         }
-                        if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                        if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                         {
                             SQLLogging.SQL3LogSqlda(gatewayCursor.Update, "parameter sqlda for update");
                         }
@@ -138,7 +138,7 @@ namespace AlraVik.src
                 {
                     rc = SQLiteLow.LibExecuteWithParams(gatewayCursor.Update, sql3Stmt, ConnectionTbl[sql3Dbd.DatabaseName], out recs, DatabaseOperations.Update);
                 }
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(sql3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.Update, sql3Stmt, false);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
@@ -156,7 +156,7 @@ namespace AlraVik.src
             {
                 // MAGIC position key has been changed, build the position only if no error !!!!
                 Logger.Instance.WriteDevToLog("CrsrUpdate(): dbpos changed, building new dbpos");
-                this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, bufpos, false);
+                this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, uniqueKey, false);
             }
 
             // lets map the SQLite error codes to Magic error codes
@@ -205,7 +205,7 @@ namespace AlraVik.src
             Logger.Instance.WriteSupportToLog("CrsrDelete() >>>>>", true);
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             int recs;
 
             bool rebuildStmt = true;
@@ -265,7 +265,7 @@ namespace AlraVik.src
                 sqlVar = 0;
 
                 sqlVar = gatewayCursor.SearchKey.SQL3SqldaFromDbpos(dbCrsr, sqlVar, dbCrsr.Definition.CurrentPosition, false, false);
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Development)
                 {
                     SQLLogging.SQL3LogSqlda(gatewayCursor.SearchKey, "parameter sqlda for delete");
                 }
@@ -284,7 +284,7 @@ namespace AlraVik.src
             {
                 rc = SQLiteLow.LibExecuteWithParams(gatewayCursor.SearchKey, sql3Stmt, ConnectionTbl[sql3Dbd.DatabaseName], out recs, DatabaseOperations.Delete);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(sql3Stmt.Buf, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.SearchKey, sql3Stmt, false);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
@@ -346,13 +346,13 @@ namespace AlraVik.src
             Sql3Stmt sql3Stmt = null;
 
             int rc = 0;
-            GatewayErrorCode ret = 0;
+            GatewayErrorCode ret = GatewayErrorCode.NO_ERRORS;
             SQL3Connection sql3Connection = null;
             bool insertNullInd = false;
-            long res = 0;
+            long uniqueKey = 0;
             int rowidFldLen;
             int bufpos;
-            int value;
+            int rowid;
 
             Logger.Instance.WriteSupportToLog("CrsrInsert(): >>>>>", true);
 
@@ -377,7 +377,6 @@ namespace AlraVik.src
 
             if (!gatewayCursor.InsertAllowed)
             {
-                LastErr = string.Empty;
                 LastErr = "SQLite: Insert failed, not all position key segments in magic data view";
                 Logger.Instance.WriteSupportToLog("CrsrInsert(): <<<<< Not all position key segments in magic data view, insert failed\n", true);
                 return GatewayErrorCode.DATABASE_ERROR;
@@ -398,7 +397,6 @@ namespace AlraVik.src
                 }
                 gatewayCursor.StmtInsert = this.Statement;
 
-                sql3Stmt.Buf = string.Empty;
                 sql3Stmt.Buf = this.Statement;
 
                 if (gatewayCursor.Input != null)
@@ -433,14 +431,14 @@ namespace AlraVik.src
             {
                 // we have to distinguish between LastInsertRowId and value as limit for rowid is 32
                 // bit for INTEGER PRIMARY KEY, but 64 bit for ROWID
-                rc = Sql3InsertValuesAndExec(dbCrsr, sql3Stmt, gatewayCursor.Input, out res);
+                rc = Sql3InsertValuesAndExec(dbCrsr, sql3Stmt, gatewayCursor.Input, out uniqueKey);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                 {
                     SQLLogging.SQL3LogSqlda(gatewayCursor.Input, "parameter sqlda for Insert");
                 }
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     this.SQL3StmtBuildWithValues(gatewayCursor.StmtInsert, dbCrsr.Definition.DataSourceDefinition, gatewayCursor.Input, sql3Stmt, true);
                     Logger.Instance.WriteSupportToLog(string.Format("\tSTMT: {0}", sql3Stmt.StmtWithValues), true);
@@ -450,7 +448,7 @@ namespace AlraVik.src
             if (rc == (int)SQLiteErrorCode.SQL3_DONE || rc == (int)SQLiteErrorCode.SQL3_DUPLICATE)
             {
                 // determine rowid
-                if (this.ServerErrCode == 0)
+                if (this.ServerErrCode == (int)SQLiteErrorCode.SQL3_OK)
                 {
                     if (this.Sql3LibTotalChanges(sql3Connection) > 0 && !sql3dbd.IsView)
                     {
@@ -459,8 +457,8 @@ namespace AlraVik.src
 
                         rowidFldLen = 4;
                         bufpos = this.CopyBytes(BitConverter.GetBytes(rowidFldLen), gatewayCursor.DbPosBuf, 0);
-                        value = int.Parse(gatewayCursor.Input.SqlVars[gatewayCursor.Input.Sqld - 1].SqlData.ToString());
-                        this.CopyBytes(BitConverter.GetBytes(value), gatewayCursor.DbPosBuf, bufpos);
+                        rowid = int.Parse(gatewayCursor.Input.SqlVars[gatewayCursor.Input.Sqld - 1].SqlData.ToString());
+                        this.CopyBytes(BitConverter.GetBytes(rowid), gatewayCursor.DbPosBuf, bufpos);
 
                         // set dbpos
                         dbCrsr.Definition.CurrentPosition.Set(gatewayCursor.DbPosBuf);
@@ -473,7 +471,7 @@ namespace AlraVik.src
                     }
                     else
                     {
-                        this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, res, true);
+                        this.SQL3DbposBuildFromBuf(dbCrsr.Definition.CurrentPosition, dbCrsr, uniqueKey, true);
                     }
                 }
             }
@@ -492,7 +490,6 @@ namespace AlraVik.src
                     break;
                 case (int)SQLiteErrorCode.SQL3_FULL:
                     ret = GatewayErrorCode.DATABASE_ERROR;
-                    this.LastErr = string.Empty;
                     this.LastErr = "SQL3 Gateway: Insufficient Memory Error.";
                     break;
                 case (int)SQLiteErrorCode.SQL3_CONSTRAINT:
