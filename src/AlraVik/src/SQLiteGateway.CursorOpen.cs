@@ -41,7 +41,7 @@ namespace AlraVik.src
 					sql3Dbd.IsView) ) // a db view=> calculate StartPosition by row position
 			{
 				retCode = Sql3GetKeyForStartPos(dbCrsr, lastPos);
-				if (retCode == 101) // record not found
+				if (retCode == (int)SQLiteErrorCode.SQL3_DONE) // record not found
 					return retCode;
 			}
 			if (isCRange) // is it a range cursor ?
@@ -149,7 +149,7 @@ namespace AlraVik.src
 
 		public int StartPosReopen(GatewayAdapterCursor dbCrsr, bool dirOrig)
 		{
-			int retCode = 101; // record not found
+			int retCode = (int)SQLiteErrorCode.SQL3_DONE; // record not found
 			bool isCRange = (dbCrsr.Ranges.Count > 0 || dbCrsr.SqlRng != null); // is it a range cursor ?
 			bool forward = !dbCrsr.Definition.StartPosition.IsZero;
 			string rowidField = string.Empty;

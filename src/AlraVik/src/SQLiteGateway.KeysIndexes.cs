@@ -662,7 +662,7 @@ namespace AlraVik.src
 
       public int AddIndex(SQL3Dbd sql3Dbd, int idx, bool clusteredIndex, IndexingMode create, bool primaryKeyOnly)
       {
-         const int NO_RECORD = 101;
+         const int NO_RECORD = (int)SQLiteErrorCode.SQL3_DONE;
          int errCode = 0;
          String fld1Name;
          int segNumber;
