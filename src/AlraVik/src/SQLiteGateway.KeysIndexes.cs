@@ -179,7 +179,7 @@ namespace AlraVik.src
       }
 
       public long SQL3UpdateWhereFromDbpos(GatewayAdapterCursor db_crsr, DbPos dbPos, string stmt, int stmtSizeInChars, long pos)
-      { return (long)0; }
+      { return 0; }
       
       public void SQL3SqldaGetKey(GatewayAdapterCursor dbCrsr, DBKey sortkey, List<Sql3SqlVar> sqlVar, bool setValue)
       {
