@@ -619,7 +619,7 @@ namespace AlraVik.src
       }
 
 
-      public int AddIndexes(SQL3Dbd sql3Dbd, IndexingMode create, bool primaryKeyOnly)
+      public int AddIndexes(SQL3Dbd sql3Dbd, IndexingMode indexingMode, bool primaryKeyOnly)
       {
          int errCode = 0;
          int i = 0;
@@ -647,7 +647,7 @@ namespace AlraVik.src
                   {
                      Statement = String.Empty;
                   }
-                  errCode = AddIndex(sql3Dbd, i, (i == clusteredIndexIdx), create, primaryKeyOnly);
+                  errCode = AddIndex(sql3Dbd, i, (i == clusteredIndexIdx), indexingMode, primaryKeyOnly);
                }
                if (errCode != 0)
                {
@@ -660,7 +660,7 @@ namespace AlraVik.src
          return (errCode);
       }
 
-      public int AddIndex(SQL3Dbd sql3Dbd, int idx, bool clusteredIndex, IndexingMode create, bool primaryKeyOnly)
+      public int AddIndex(SQL3Dbd sql3Dbd, int idx, bool clusteredIndex, IndexingMode indexingMode, bool primaryKeyOnly)
       {
          const int NO_RECORD = (int)SQLiteErrorCode.SQL3_DONE;
          int errCode = 0;
@@ -677,8 +677,8 @@ namespace AlraVik.src
 
          Logger.Instance.WriteDevToLog(String.Format("AddIndex(): >>>>> number = {0}", idx));
       
-         if ((key.CheckMask(KeyMasks.KEY_CONSTRAINT) && create == IndexingMode.CREATE_MODE) ||
-            (!key.CheckMask(KeyMasks.KEY_CONSTRAINT) && ((create == IndexingMode.REINDEX_OPEN_MODE) || (create == IndexingMode.CREATE_MODE))))
+         if ((key.CheckMask(KeyMasks.KEY_CONSTRAINT) && indexingMode == IndexingMode.CREATE_MODE) ||
+            (!key.CheckMask(KeyMasks.KEY_CONSTRAINT) && ((indexingMode == IndexingMode.REINDEX_OPEN_MODE) || (indexingMode == IndexingMode.CREATE_MODE))))
          {
             if ((key.CheckMask(KeyMasks.KEY_PRIM) & primaryKeyOnly)) 
             {
