@@ -465,7 +465,7 @@ namespace AlraVik.src
          String defaultValue;
          bool hasDefault;
          SQL3Connection SQLCON;
-         int defulatValueLength;
+         int defaultValueLength;
          const String NO_DEFAULT = "NO DEFAULT";
          Boolean firstField = true;
 
@@ -519,14 +519,14 @@ namespace AlraVik.src
 
                if (String.IsNullOrEmpty(pFld.DbDefaultValue))
                {
-                  defulatValueLength = 0;
+                  defaultValueLength = 0;
                } 
                else
                {
-                  defulatValueLength = pFld.DbDefaultValue.Length;
+                  defaultValueLength = pFld.DbDefaultValue.Length;
                }
                
-               if (defulatValueLength > 0)
+               if (defaultValueLength > 0)
                {
                   hasDefault = true;
                   defaultValue = pFld.DbDefaultValue;
@@ -534,7 +534,7 @@ namespace AlraVik.src
                
                   if (!String.IsNullOrEmpty(defaultValue))
                   {
-                     if (defulatValueLength <= NO_DEFAULT.Length)
+                     if (defaultValueLength <= NO_DEFAULT.Length)
                      {
                         if (defaultValue.ToUpper() == NO_DEFAULT)
                         {
