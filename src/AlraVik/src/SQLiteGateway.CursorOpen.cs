@@ -416,7 +416,7 @@ namespace AlraVik.src
 			string andClause = "AND";
 			string stmtOrderBy = string.Empty;
 			bool stmtChanged = false;
-			bool noParams= false;
+			bool whereExist= false;
 			int outer_join;
 			int nAssignments = 0;
 			GatewayCursorTbl.TryGetValue(db_crsr, out gatewayCursor);
@@ -496,7 +496,7 @@ namespace AlraVik.src
 					whereClause = string.Empty;
 				}
 				else
-					noParams = true;
+					whereExist = true;
 
 				Logger.Instance.WriteDevToLog(String.Format("RangeOpen(): crsr->rngs = {0}", gatewayCursor.Rngs));
 				gatewayCursor.StmtRanges = this.Statement;
@@ -535,7 +535,7 @@ namespace AlraVik.src
 						Statement += String.Format(" {0}{1} ", string.IsNullOrEmpty(rowidField) ? "" : ",", rowidField);
 				}
 				Statement += String.Format(" FROM {0} ", gatewayCursor.StmtAllTablesWithOtimizer);
-				if (noParams)
+				if (whereExist)
 				{
 					Statement += String.Format("{0} {1} {2} {3} ", whereClause, gatewayCursor.StmtRanges, andClause, gatewayCursor.StmtJoinCond);
 				}
@@ -543,11 +543,11 @@ namespace AlraVik.src
 				if (!String.IsNullOrEmpty(gatewayCursor.StmtSqlRng) &&
 					gatewayCursor.StmtSqlRng.Trim().Length != 0)
 				{
-					if (noParams)
+					if (whereExist)
 						Statement += String.Format(" AND ({0}) ", gatewayCursor.StmtSqlRng);
 					else
 						Statement += String.Format(" WHERE ({0}) ", gatewayCursor.StmtSqlRng);
-					noParams = true;
+					whereExist = true;
 				}
 
 				if (stmtOrderBy != null)
