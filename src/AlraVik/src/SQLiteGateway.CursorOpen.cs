@@ -343,7 +343,7 @@ namespace AlraVik.src
 			int retCode = 0;
 			GatewayCursor gatewayCursor;
 			SQL3Cursor sql3Csr;
-			Sql3Stmt readCsr = null;
+			Sql3Stmt readStmt = null;
 			SQL3Dbd sql3Dbd = null;
 			string stmtOrderBy = null;
 			GatewayCursorTbl.TryGetValue(dbCrsr, out gatewayCursor);
@@ -354,18 +354,18 @@ namespace AlraVik.src
 			if (dirOrig)
 			{
 				gatewayCursor.SReadA = Sql3StmtAlloc("sReadA", gatewayCursor.SReadA, sql3Dbd.DatabaseName);
-				readCsr = StmtTbl[gatewayCursor.SReadA];
+				readStmt = StmtTbl[gatewayCursor.SReadA];
 				stmtOrderBy = gatewayCursor.StmtOrderBy;
 			}
 			else
 			{
 				gatewayCursor.sReadD = Sql3StmtAlloc("sReadD", gatewayCursor.sReadD, sql3Dbd.DatabaseName);
-				readCsr = StmtTbl[gatewayCursor.sReadD];
+				readStmt = StmtTbl[gatewayCursor.sReadD];
 				stmtOrderBy = gatewayCursor.StmtOrderByRev;
 			}
 			Logger.Instance.WriteDevToLog("NoStartPosOpen(): no ranges");
-			if (!readCsr.IsPrepared) {
-				sql3Csr.StmtIdx = readCsr.Idx;
+			if (!readStmt.IsPrepared) {
+				sql3Csr.StmtIdx = readStmt.Idx;
 				Statement = String.Format("SELECT {0} ", gatewayCursor.StmtFields);
 				if (!string.IsNullOrEmpty(gatewayCursor.StmtExtraFields) )
 				{
@@ -390,15 +390,15 @@ namespace AlraVik.src
 				}
 				if (stmtOrderBy != null)
 					Statement += String.Format(" ORDER BY {0}", stmtOrderBy);
-				readCsr.Buf = Statement;
+				readStmt.Buf = Statement;
 				sql3Csr.OutputSqlda = gatewayCursor.Output;
-				retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readCsr, sql3Csr);
+				retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readStmt, sql3Csr);
 			}
 			else
 			{
-				sql3Csr.StmtIdx = readCsr.Idx;
-				if (!readCsr.IsOpen)
-					retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readCsr, sql3Csr);
+				sql3Csr.StmtIdx = readStmt.Idx;
+				if (!readStmt.IsOpen)
+					retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readStmt, sql3Csr);
 			}
 			Logger.Instance.WriteDevToLog("NoStartPosOpen(): <<<<<");
 			return retCode;
