@@ -186,7 +186,7 @@ namespace AlraVik.src
          const int TIME_BIND = -2;
          const int NO_DATE_TIME_BIND = -1;
          const int SQL_FREE = 3;
-         GatewayCursor SQLCRSR;
+         GatewayCursor gatewayCursor;
          int i = 0;
          short pSqlVarIdx = 0;
          DBField pDmlFld = null;
@@ -200,7 +200,7 @@ namespace AlraVik.src
          String name;
          bool movedTillFileStatus = false;
 
-         GatewayCursorTbl.TryGetValue(dbCrsr, out SQLCRSR);
+         GatewayCursorTbl.TryGetValue(dbCrsr, out gatewayCursor);
          DbdTbl.TryGetValue(pDta, out sql3Dbd);
    
          Logger.Instance.WriteDevToLog("SQL3SqldaGetKey(): >>>>> ");
@@ -210,7 +210,7 @@ namespace AlraVik.src
 
          if (setValue)
          {
-            InitializeCrsrNullIndicator(SQLCRSR, dbCrsr, false, out movedTillFileStatus);
+            InitializeCrsrNullIndicator(gatewayCursor, dbCrsr, false, out movedTillFileStatus);
          }
 
          for (i = 0; i < sortkey.Segments.Count; i++)
@@ -284,7 +284,7 @@ namespace AlraVik.src
    
                int seg_idx = Sql3GetDbCrsrIndex(dbCrsr, seg.Field);
 
-               sqlField.NullIndicator = SQLCRSR.NullIndicator[dbCrsr.GetFieldIndex(seg.Field)];
+               sqlField.NullIndicator = gatewayCursor.NullIndicator[dbCrsr.GetFieldIndex(seg.Field)];
                sqlField.Buf = dbCrsr.CurrentRecord.GetValue(dbCrsr.GetFieldIndex(pDmlFld)); 
             
                if (fldIsDate)
@@ -337,7 +337,7 @@ namespace AlraVik.src
                // special case for view - fld can be find using ALIAS
                if (dbCrsr.CursorType == CursorType.VIEW)
                {
-                  sqlField.NullIndicator = SQLCRSR.NullIndicator[pSqlVarIdx - 1];
+                  sqlField.NullIndicator = gatewayCursor.NullIndicator[pSqlVarIdx - 1];
                }
                else
                {
