@@ -464,14 +464,14 @@ namespace AlraVik.src
          int sqlLength;
          String defaultValue;
          bool hasDefault;
-         SQL3Connection SQLCON;
+         SQL3Connection sql3Con;
          int defaultValueLength;
          const String NO_DEFAULT = "NO DEFAULT";
          Boolean firstField = true;
 
          Logger.Instance.WriteDevToLog(String.Format("FilCreate(): >>>>> table name - {0}", sql3Dbd.FullName));
          
-         SQLCON = ConnectionTbl[sql3Dbd.DatabaseName];
+         sql3Con = ConnectionTbl[sql3Dbd.DatabaseName];
          String sql3Stmt = String.Format("CREATE TABLE {0} (", sql3Dbd.TableName);
          
          sql3Dbd.flds = dataSourceDefinition.Fields.Count;
@@ -602,7 +602,7 @@ namespace AlraVik.src
             error = B_ILL;
          }
          else
-        error = SQLiteLow.LibExecuteStatement(this.Statement, SQLCON); 
+        error = SQLiteLow.LibExecuteStatement(this.Statement, sql3Con); 
    
          Logger.Instance.WriteDevToLog(String.Format("FilCreate(): <<<<< errcode = {0}", error));
          return (error);
