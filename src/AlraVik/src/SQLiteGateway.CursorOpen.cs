@@ -41,7 +41,7 @@ namespace AlraVik.src
 					sql3Dbd.IsView) ) // a db view=> calculate StartPosition by row position
 			{
 				retCode = Sql3GetKeyForStartPos(dbCrsr, lastPos);
-				if (retCode == 101) // record not found
+				if (retCode == (int)SQLiteErrorCode.SQL3_DONE) // record not found
 					return retCode;
 			}
 			if (isCRange) // is it a range cursor ?
@@ -149,7 +149,7 @@ namespace AlraVik.src
 
 		public int StartPosReopen(GatewayAdapterCursor dbCrsr, bool dirOrig)
 		{
-			int retCode = 101; // record not found
+			int retCode = (int)SQLiteErrorCode.SQL3_DONE; // record not found
 			bool isCRange = (dbCrsr.Ranges.Count > 0 || dbCrsr.SqlRng != null); // is it a range cursor ?
 			bool forward = !dbCrsr.Definition.StartPosition.IsZero;
 			string rowidField = string.Empty;
@@ -343,7 +343,7 @@ namespace AlraVik.src
 			int retCode = 0;
 			GatewayCursor gatewayCursor;
 			SQL3Cursor sql3Csr;
-			Sql3Stmt readCsr = null;
+			Sql3Stmt readStmt = null;
 			SQL3Dbd sql3Dbd = null;
 			string stmtOrderBy = null;
 			GatewayCursorTbl.TryGetValue(dbCrsr, out gatewayCursor);
@@ -354,18 +354,18 @@ namespace AlraVik.src
 			if (dirOrig)
 			{
 				gatewayCursor.SReadA = Sql3StmtAlloc("sReadA", gatewayCursor.SReadA, sql3Dbd.DatabaseName);
-				readCsr = StmtTbl[gatewayCursor.SReadA];
+				readStmt = StmtTbl[gatewayCursor.SReadA];
 				stmtOrderBy = gatewayCursor.StmtOrderBy;
 			}
 			else
 			{
 				gatewayCursor.sReadD = Sql3StmtAlloc("sReadD", gatewayCursor.sReadD, sql3Dbd.DatabaseName);
-				readCsr = StmtTbl[gatewayCursor.sReadD];
+				readStmt = StmtTbl[gatewayCursor.sReadD];
 				stmtOrderBy = gatewayCursor.StmtOrderByRev;
 			}
 			Logger.Instance.WriteDevToLog("NoStartPosOpen(): no ranges");
-			if (!readCsr.IsPrepared) {
-				sql3Csr.StmtIdx = readCsr.Idx;
+			if (!readStmt.IsPrepared) {
+				sql3Csr.StmtIdx = readStmt.Idx;
 				Statement = String.Format("SELECT {0} ", gatewayCursor.StmtFields);
 				if (!string.IsNullOrEmpty(gatewayCursor.StmtExtraFields) )
 				{
@@ -390,15 +390,15 @@ namespace AlraVik.src
 				}
 				if (stmtOrderBy != null)
 					Statement += String.Format(" ORDER BY {0}", stmtOrderBy);
-				readCsr.Buf = Statement;
+				readStmt.Buf = Statement;
 				sql3Csr.OutputSqlda = gatewayCursor.Output;
-				retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readCsr, sql3Csr);
+				retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readStmt, sql3Csr);
 			}
 			else
 			{
-				sql3Csr.StmtIdx = readCsr.Idx;
-				if (!readCsr.IsOpen)
-					retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readCsr, sql3Csr);
+				sql3Csr.StmtIdx = readStmt.Idx;
+				if (!readStmt.IsOpen)
+					retCode = SQLiteLow.LibPrepareAndExecute(ConnectionTbl[sql3Dbd.DatabaseName], readStmt, sql3Csr);
 			}
 			Logger.Instance.WriteDevToLog("NoStartPosOpen(): <<<<<");
 			return retCode;
@@ -416,7 +416,7 @@ namespace AlraVik.src
 			string andClause = "AND";
 			string stmtOrderBy = string.Empty;
 			bool stmtChanged = false;
-			bool noParams= false;
+			bool whereExist= false;
 			int outer_join;
 			int nAssignments = 0;
 			GatewayCursorTbl.TryGetValue(db_crsr, out gatewayCursor);
@@ -496,7 +496,7 @@ namespace AlraVik.src
 					whereClause = string.Empty;
 				}
 				else
-					noParams = true;
+					whereExist = true;
 
 				Logger.Instance.WriteDevToLog(String.Format("RangeOpen(): crsr->rngs = {0}", gatewayCursor.Rngs));
 				gatewayCursor.StmtRanges = this.Statement;
@@ -535,7 +535,7 @@ namespace AlraVik.src
 						Statement += String.Format(" {0}{1} ", string.IsNullOrEmpty(rowidField) ? "" : ",", rowidField);
 				}
 				Statement += String.Format(" FROM {0} ", gatewayCursor.StmtAllTablesWithOtimizer);
-				if (noParams)
+				if (whereExist)
 				{
 					Statement += String.Format("{0} {1} {2} {3} ", whereClause, gatewayCursor.StmtRanges, andClause, gatewayCursor.StmtJoinCond);
 				}
@@ -543,11 +543,11 @@ namespace AlraVik.src
 				if (!String.IsNullOrEmpty(gatewayCursor.StmtSqlRng) &&
 					gatewayCursor.StmtSqlRng.Trim().Length != 0)
 				{
-					if (noParams)
+					if (whereExist)
 						Statement += String.Format(" AND ({0}) ", gatewayCursor.StmtSqlRng);
 					else
 						Statement += String.Format(" WHERE ({0}) ", gatewayCursor.StmtSqlRng);
-					noParams = true;
+					whereExist = true;
 				}
 
 				if (stmtOrderBy != null)

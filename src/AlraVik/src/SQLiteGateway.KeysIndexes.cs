@@ -179,14 +179,14 @@ namespace AlraVik.src
       }
 
       public long SQL3UpdateWhereFromDbpos(GatewayAdapterCursor db_crsr, DbPos dbPos, string stmt, int stmtSizeInChars, long pos)
-      { return (long)0; }
+      { return 0; }
       
       public void SQL3SqldaGetKey(GatewayAdapterCursor dbCrsr, DBKey sortkey, List<Sql3SqlVar> sqlVar, bool setValue)
       {
          const int TIME_BIND = -2;
          const int NO_DATE_TIME_BIND = -1;
          const int SQL_FREE = 3;
-         GatewayCursor SQLCRSR;
+         GatewayCursor gatewayCursor;
          int i = 0;
          short pSqlVarIdx = 0;
          DBField pDmlFld = null;
@@ -200,7 +200,7 @@ namespace AlraVik.src
          String name;
          bool movedTillFileStatus = false;
 
-         GatewayCursorTbl.TryGetValue(dbCrsr, out SQLCRSR);
+         GatewayCursorTbl.TryGetValue(dbCrsr, out gatewayCursor);
          DbdTbl.TryGetValue(pDta, out sql3Dbd);
    
          Logger.Instance.WriteDevToLog("SQL3SqldaGetKey(): >>>>> ");
@@ -210,7 +210,7 @@ namespace AlraVik.src
 
          if (setValue)
          {
-            InitializeCrsrNullIndicator(SQLCRSR, dbCrsr, false, out movedTillFileStatus);
+            InitializeCrsrNullIndicator(gatewayCursor, dbCrsr, false, out movedTillFileStatus);
          }
 
          for (i = 0; i < sortkey.Segments.Count; i++)
@@ -284,7 +284,7 @@ namespace AlraVik.src
    
                int seg_idx = Sql3GetDbCrsrIndex(dbCrsr, seg.Field);
 
-               sqlField.NullIndicator = SQLCRSR.NullIndicator[dbCrsr.GetFieldIndex(seg.Field)];
+               sqlField.NullIndicator = gatewayCursor.NullIndicator[dbCrsr.GetFieldIndex(seg.Field)];
                sqlField.Buf = dbCrsr.CurrentRecord.GetValue(dbCrsr.GetFieldIndex(pDmlFld)); 
             
                if (fldIsDate)
@@ -337,7 +337,7 @@ namespace AlraVik.src
                // special case for view - fld can be find using ALIAS
                if (dbCrsr.CursorType == CursorType.VIEW)
                {
-                  sqlField.NullIndicator = SQLCRSR.NullIndicator[pSqlVarIdx - 1];
+                  sqlField.NullIndicator = gatewayCursor.NullIndicator[pSqlVarIdx - 1];
                }
                else
                {
@@ -464,14 +464,14 @@ namespace AlraVik.src
          int sqlLength;
          String defaultValue;
          bool hasDefault;
-         SQL3Connection SQLCON;
-         int defulatValueLength;
+         SQL3Connection sql3Con;
+         int defaultValueLength;
          const String NO_DEFAULT = "NO DEFAULT";
          Boolean firstField = true;
 
          Logger.Instance.WriteDevToLog(String.Format("FilCreate(): >>>>> table name - {0}", sql3Dbd.FullName));
          
-         SQLCON = ConnectionTbl[sql3Dbd.DatabaseName];
+         sql3Con = ConnectionTbl[sql3Dbd.DatabaseName];
          String sql3Stmt = String.Format("CREATE TABLE {0} (", sql3Dbd.TableName);
          
          sql3Dbd.flds = dataSourceDefinition.Fields.Count;
@@ -519,14 +519,14 @@ namespace AlraVik.src
 
                if (String.IsNullOrEmpty(pFld.DbDefaultValue))
                {
-                  defulatValueLength = 0;
+                  defaultValueLength = 0;
                } 
                else
                {
-                  defulatValueLength = pFld.DbDefaultValue.Length;
+                  defaultValueLength = pFld.DbDefaultValue.Length;
                }
                
-               if (defulatValueLength > 0)
+               if (defaultValueLength > 0)
                {
                   hasDefault = true;
                   defaultValue = pFld.DbDefaultValue;
@@ -534,7 +534,7 @@ namespace AlraVik.src
                
                   if (!String.IsNullOrEmpty(defaultValue))
                   {
-                     if (defulatValueLength <= NO_DEFAULT.Length)
+                     if (defaultValueLength <= NO_DEFAULT.Length)
                      {
                         if (defaultValue.ToUpper() == NO_DEFAULT)
                         {
@@ -602,7 +602,7 @@ namespace AlraVik.src
             error = B_ILL;
          }
          else
-        error = SQLiteLow.LibExecuteStatement(this.Statement, SQLCON); 
+        error = SQLiteLow.LibExecuteStatement(this.Statement, sql3Con); 
    
          Logger.Instance.WriteDevToLog(String.Format("FilCreate(): <<<<< errcode = {0}", error));
          return (error);
@@ -619,7 +619,7 @@ namespace AlraVik.src
       }
 
 
-      public int AddIndexes(SQL3Dbd sql3Dbd, IndexingMode create, bool primaryKeyOnly)
+      public int AddIndexes(SQL3Dbd sql3Dbd, IndexingMode indexingMode, bool primaryKeyOnly)
       {
          int errCode = 0;
          int i = 0;
@@ -647,7 +647,7 @@ namespace AlraVik.src
                   {
                      Statement = String.Empty;
                   }
-                  errCode = AddIndex(sql3Dbd, i, (i == clusteredIndexIdx), create, primaryKeyOnly);
+                  errCode = AddIndex(sql3Dbd, i, (i == clusteredIndexIdx), indexingMode, primaryKeyOnly);
                }
                if (errCode != 0)
                {
@@ -660,9 +660,9 @@ namespace AlraVik.src
          return (errCode);
       }
 
-      public int AddIndex(SQL3Dbd sql3Dbd, int idx, bool clusteredIndex, IndexingMode create, bool primaryKeyOnly)
+      public int AddIndex(SQL3Dbd sql3Dbd, int idx, bool clusteredIndex, IndexingMode indexingMode, bool primaryKeyOnly)
       {
-         const int NO_RECORD = 101;
+         const int NO_RECORD = (int)SQLiteErrorCode.SQL3_DONE;
          int errCode = 0;
          String fld1Name;
          int segNumber;
@@ -677,8 +677,8 @@ namespace AlraVik.src
 
          Logger.Instance.WriteDevToLog(String.Format("AddIndex(): >>>>> number = {0}", idx));
       
-         if ((key.CheckMask(KeyMasks.KEY_CONSTRAINT) && create == IndexingMode.CREATE_MODE) ||
-            (!key.CheckMask(KeyMasks.KEY_CONSTRAINT) && ((create == IndexingMode.REINDEX_OPEN_MODE) || (create == IndexingMode.CREATE_MODE))))
+         if ((key.CheckMask(KeyMasks.KEY_CONSTRAINT) && indexingMode == IndexingMode.CREATE_MODE) ||
+            (!key.CheckMask(KeyMasks.KEY_CONSTRAINT) && ((indexingMode == IndexingMode.REINDEX_OPEN_MODE) || (indexingMode == IndexingMode.CREATE_MODE))))
          {
             if ((key.CheckMask(KeyMasks.KEY_PRIM) & primaryKeyOnly)) 
             {
