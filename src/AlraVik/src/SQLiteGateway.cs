@@ -21,7 +21,7 @@ namespace AlraVik.src
             bool rangeExist = (dbCrsr.Ranges.Count > 0) || (dbCrsr.SqlRng != null);
             bool doRanges = rangeExist; // decide whether we really have a range or a start pos
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode = 0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Cursor cursor = null;
             DBKey tempKey = null;
             DBKey tempKey2 = null;
@@ -162,10 +162,10 @@ namespace AlraVik.src
             switch (retcode)
             {
                 case 0:  // everything ok
-                    mgRetcode = 0; // Supported
+                    mgRetcode = GatewayErrorCode.NO_ERRORS; // Supported
                     break;
-                case 101:
-                    mgRetcode = (GatewayErrorCode)47; // Supported
+                case (int)SQLiteErrorCode.SQL3_DONE:
+                    mgRetcode = GatewayErrorCode.kEndOfTable; // Supported
                     break;
                 default:
                     if (ServerErrCode > 0)
@@ -188,7 +188,7 @@ namespace AlraVik.src
             bool posExist = !dbCsr.Definition.StartPosition.IsZero;
             bool rangeExist = (dbCsr.Ranges.Count > 0);
             bool doRanges = (dbCsr.Ranges.Count > 0) || (dbCsr.SqlRng != null);
-            GatewayErrorCode retcode = 0;
+            GatewayErrorCode retcode = GatewayErrorCode.NO_ERRORS;
 
             Logger.Instance.WriteSupportToLog("CrsrClose(): >>>>>", logSupport: true);
             // find the gateway cursor entry in list
@@ -236,7 +236,7 @@ namespace AlraVik.src
         {
             GatewayCursor crsr;
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode =0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Dbd db = null;
             bool dir = true;
             bool rangeExist =  ((dbCrsr.Ranges.Count > 0) || (dbCrsr.SqlRng != null));
@@ -372,17 +372,17 @@ namespace AlraVik.src
             switch (retcode)
             {
                 case 0:  // everything ok
-                    mgRetcode = 0;
+                    mgRetcode = GatewayErrorCode.NO_ERRORS;
                     break;
                 case 13:
-                    mgRetcode =  (GatewayErrorCode)7;// Supported
+                    mgRetcode =  GatewayErrorCode.DATABASE_ERROR;// Supported
                     LastErr = "SQL3 Gateway: Insufficient Memory Error.";
                     break;
-                case 5:
-                case 6:
+                case (int)SQLiteErrorCode.SQL3_BUSY:
+                case (int)SQLiteErrorCode.SQL3_LOCKED:
                     mgRetcode = GatewayErrorCode.GENERAL; // Conflict Error (SQL3 Busy Error)
                     break;
-                case 101: // no more rows
+                case (int)SQLiteErrorCode.SQL3_DONE: // no more rows
                     cursor.DoOpen = true;
                     Logger.Instance.WriteDevToLog("CrsrFetch(): no more records, do_open = TRUE, results pending = FALSE");
                     if (cursor.IsStartPos)
@@ -404,7 +404,7 @@ namespace AlraVik.src
                                 
                                 mgRetcode = CrsrFetch(dbCrsr);
                             }
-                            else if (retcode == 101)
+                            else if (retcode == (int)SQLiteErrorCode.SQL3_DONE)
                             {
                                 mgRetcode = GatewayErrorCode.kEndOfTable;
                             }
@@ -424,7 +424,7 @@ namespace AlraVik.src
                         mgRetcode = GatewayErrorCode.kEndOfTable;
                     }
                     break;
-                case 1:
+                case (int)SQLiteErrorCode.SQL3_ERROR:
                     SQLiteLow.LibErrorhandler(conn);
                     mgRetcode = GatewayErrorCode.DATABASE_ERROR;
                     break;
@@ -448,7 +448,7 @@ namespace AlraVik.src
             GatewayCursor crsr;
             SQL3Dbd db = null;
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode = 0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Cursor cursor;
             Sql3Stmt stmt;
             bool statementHasChanged = true; // true if there has been a change in the statement
@@ -732,7 +732,7 @@ namespace AlraVik.src
                     retcode = SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt);
                 }
             }
-            if (ServerErrCode == 5 || ServerErrCode == 6) 
+            if (ServerErrCode == (int)SQLiteErrorCode.SQL3_BUSY || ServerErrCode == (int)SQLiteErrorCode.SQL3_LOCKED) 
                 mgRetcode = GatewayErrorCode.GENERAL;
             if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
                 SQLLogging.SQL3LogSqlda(crsr.Output, " output sqlda for get current");
@@ -742,7 +742,7 @@ namespace AlraVik.src
 
         public GatewayErrorCode CrsrKeyChk(GatewayAdapterCursor db_crsr)
         {
-            return 0;
+            return GatewayErrorCode.NO_ERRORS;
         }
 
 
