@@ -345,7 +345,7 @@ namespace AlraVik.src
 
                 if (retcode == 0)
                 {
-                    if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                    if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                         SQLLogging.SQL3LogSqlda(crsr.Output, "crsr->output - output of fetch");
 
                     // in case of SMARTBLOB, we do a query for each row, so results are not pending
@@ -682,7 +682,7 @@ namespace AlraVik.src
 
                 retcode = SQLiteLow.LibExecuteWithParams(cursor.InputSqlda, stmt, ConnectionTbl[db.DatabaseName],out changes, DatabaseOperations.ExecuteRangeFetch);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(stmt.Buf, dbCrsr.Definition.DataSourceDefinition, cursor.InputSqlda, stmt, isClientCursor:false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}",stmt.StmtWithValues), logSupport: true);
@@ -734,7 +734,7 @@ namespace AlraVik.src
             }
             if (ServerErrCode == (int)SQLiteErrorCode.SQL3_BUSY || ServerErrCode == (int)SQLiteErrorCode.SQL3_LOCKED) 
                 mgRetcode = GatewayErrorCode.GENERAL;
-            if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
+            if (Logger.Instance.LogLevel >= Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
                 SQLLogging.SQL3LogSqlda(crsr.Output, " output sqlda for get current");
             Logger.Instance.WriteSupportToLog(String.Format("CrsrGetCurr(): <<<<< returnCode = {0}\n", mgRetcode), logSupport: true);
             return mgRetcode;
