@@ -24,7 +24,7 @@ namespace AlraVik.src
             GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Cursor cursor = null;
             DBKey tempKey = null;
-            DBKey tempKey2 = null;
+            DBKey savedKey = null;
             SQL3Connection conn = null;
             Sql3Stmt stmt = null;
 
@@ -149,13 +149,13 @@ namespace AlraVik.src
                 else
                 // there is a position
                 {
-                    tempKey2 = dbCrsr.Definition.Key;
-                    if (tempKey2 == null && crsr.PosKey != null)
+                    savedKey = dbCrsr.Definition.Key;
+                    if (savedKey == null && crsr.PosKey != null)
                     {
                         dbCrsr.Definition.Key = crsr.PosKey;
                     }
                     retcode = StartPosOpen(dbCrsr, lastPos: false, dirOrig: dirIsOrig);
-                    dbCrsr.Definition.Key = tempKey2;
+                    dbCrsr.Definition.Key = savedKey;
                 }
             }
 
@@ -238,7 +238,7 @@ namespace AlraVik.src
             int retcode = 0; // return code of the functions
             GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Dbd db = null;
-            bool dir = true;
+            bool dirIsOrig = true;
             bool rangeExist =  ((dbCrsr.Ranges.Count > 0) || (dbCrsr.SqlRng != null));
             bool posExist = !dbCrsr.Definition.StartPosition.IsZero;
             
@@ -246,7 +246,7 @@ namespace AlraVik.src
             Sql3Stmt stmt = null;
             SQL3Connection conn = null;
             DbPos tempDbPos = new DbPos(true);
-            DBKey tempKey = null;
+            DBKey savedKey = null;
 
             // find the gateway cursor entry in list
             GatewayCursorTbl.TryGetValue(dbCrsr, out crsr);
@@ -281,22 +281,22 @@ namespace AlraVik.src
             }
 
             if (dbCrsr.Definition.Direction == Order.kAscending && dbCrsr.Definition.IsFlagSet(CursorProperties.kReverseNatural))
-                dir = false;
+                dirIsOrig = false;
             if (dbCrsr.Definition.Direction == Order.kDescending && !dbCrsr.Definition.IsFlagSet(CursorProperties.kReverseNatural))
-                dir = false;
+                dirIsOrig = false;
             retcode = BeginTransactionIfNeeded(conn);
 
             if (!stmt.IsOpen) // if the cursor is closed, its a first fetch, so we need to open
             {
                 // for open start pos we those variables to do a custom seek 
-                tempKey = dbCrsr.Definition.Key;
-                if (tempKey == null && crsr.PosKey != null)
+                savedKey = dbCrsr.Definition.Key;
+                if (savedKey == null && crsr.PosKey != null)
                 {
                     dbCrsr.Definition.Key = crsr.PosKey;
                 }
                 // open cursor with start pos
-                retcode = StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
-                dbCrsr.Definition.Key = tempKey;
+                retcode = StartPosOpen(dbCrsr, lastPos: true, dirOrig: dirIsOrig);
+                dbCrsr.Definition.Key = savedKey;
                 if (rangeExist)
                     cursor = CursorTbl[crsr.CRange];
                 else
@@ -334,7 +334,7 @@ namespace AlraVik.src
                 if (retcode == -2)
                 {
                     dbCrsr.Definition.StartPosition.Set(crsr.LastPos.Get());
-                    StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
+                    StartPosOpen(dbCrsr, lastPos: true, dirOrig: dirIsOrig);
                     if (rangeExist)
                         cursor = CursorTbl[crsr.CRange];
                     else
@@ -391,13 +391,13 @@ namespace AlraVik.src
                         cursor.StartPosLevel = cursor.StartPosLevel + 1;
                         if (cursor.StartPosLevel < crsr.StrtposCnt)
                         {
-                            tempKey = dbCrsr.Definition.Key;
-                            if (tempKey == null && crsr.PosKey != null)
+                            savedKey = dbCrsr.Definition.Key;
+                            if (savedKey == null && crsr.PosKey != null)
                             {
                                 dbCrsr.Definition.Key = crsr.PosKey;
                             }
-                            retcode = StartPosReopen(dbCrsr, dir);
-                            dbCrsr.Definition.Key = tempKey;
+                            retcode = StartPosReopen(dbCrsr, dirIsOrig);
+                            dbCrsr.Definition.Key = savedKey;
                             if (retcode == 0)
                             {
                                 cursor.DoOpen = false;
