@@ -215,7 +215,7 @@ namespace AlraVik.src
                         Sql3Stmt stmt1 = StmtTbl[crsrTmp.StmtIdx];
                         if (stmt1.IsOpen)
                         {
-                            int retVALUE = SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt1);
+                            SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt1);
                         }
                     }
                 }
@@ -457,7 +457,6 @@ namespace AlraVik.src
             int k;
             bool isOpenTrans = false;
             string stmtExtraTableAlias = null;
-            string stmtExtraTableAlias2 = string.Empty;
             long saveSqln = 0;
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out crsr); // find the gateway client cursor entry in list
@@ -476,7 +475,7 @@ namespace AlraVik.src
 
             crsr.CGcurr = Sql3CursorAlloc("Gcurr", crsr.CGcurr);
             cursor = CursorTbl[crsr.CGcurr];
-            stmtExtraTableAlias = stmtExtraTableAlias2;
+            stmtExtraTableAlias = string.Empty;
             if (dbCrsr.Definition.IsFlagSet(CursorProperties.kLocateLocked))
             {
                 crsr.SGCurrlock = Sql3StmtAlloc("sGcurrlock", crsr.SGCurrlock, db.DatabaseName);
@@ -610,7 +609,6 @@ namespace AlraVik.src
                     // build up the complicated SELECT statement
                     if (dbCrsr.CursorType == CursorType.Exist)
                     {
-                        stmtExtraTableAlias = SQL3PrefixBuf;
                         stmtExtraTableAlias = string.Format("{0}.",crsr.DbhPrefix[0]);
                     }
                     if (!string.IsNullOrEmpty(crsr.StmtExtraFields))
