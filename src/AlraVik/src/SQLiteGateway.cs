@@ -21,10 +21,10 @@ namespace AlraVik.src
             bool rangeExist = (dbCrsr.Ranges.Count > 0) || (dbCrsr.SqlRng != null);
             bool doRanges = rangeExist; // decide whether we really have a range or a start pos
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode = 0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Cursor cursor = null;
             DBKey tempKey = null;
-            DBKey tempKey2 = null;
+            DBKey savedKey = null;
             SQL3Connection conn = null;
             Sql3Stmt stmt = null;
 
@@ -149,23 +149,23 @@ namespace AlraVik.src
                 else
                 // there is a position
                 {
-                    tempKey2 = dbCrsr.Definition.Key;
-                    if (tempKey2 == null && crsr.PosKey != null)
+                    savedKey = dbCrsr.Definition.Key;
+                    if (savedKey == null && crsr.PosKey != null)
                     {
                         dbCrsr.Definition.Key = crsr.PosKey;
                     }
                     retcode = StartPosOpen(dbCrsr, lastPos: false, dirOrig: dirIsOrig);
-                    dbCrsr.Definition.Key = tempKey2;
+                    dbCrsr.Definition.Key = savedKey;
                 }
             }
 
             switch (retcode)
             {
                 case 0:  // everything ok
-                    mgRetcode = 0; // Supported
+                    mgRetcode = GatewayErrorCode.NO_ERRORS; // Supported
                     break;
-                case 101:
-                    mgRetcode = (GatewayErrorCode)47; // Supported
+                case (int)SQLiteErrorCode.SQL3_DONE:
+                    mgRetcode = GatewayErrorCode.kEndOfTable; // Supported
                     break;
                 default:
                     if (ServerErrCode > 0)
@@ -188,7 +188,7 @@ namespace AlraVik.src
             bool posExist = !dbCsr.Definition.StartPosition.IsZero;
             bool rangeExist = (dbCsr.Ranges.Count > 0);
             bool doRanges = (dbCsr.Ranges.Count > 0) || (dbCsr.SqlRng != null);
-            GatewayErrorCode retcode = 0;
+            GatewayErrorCode retcode = GatewayErrorCode.NO_ERRORS;
 
             Logger.Instance.WriteSupportToLog("CrsrClose(): >>>>>", logSupport: true);
             // find the gateway cursor entry in list
@@ -215,7 +215,7 @@ namespace AlraVik.src
                         Sql3Stmt stmt1 = StmtTbl[crsrTmp.StmtIdx];
                         if (stmt1.IsOpen)
                         {
-                            int retVALUE = SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt1);
+                            SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt1);
                         }
                     }
                 }
@@ -236,9 +236,9 @@ namespace AlraVik.src
         {
             GatewayCursor crsr;
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode =0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Dbd db = null;
-            bool dir = true;
+            bool dirIsOrig = true;
             bool rangeExist =  ((dbCrsr.Ranges.Count > 0) || (dbCrsr.SqlRng != null));
             bool posExist = !dbCrsr.Definition.StartPosition.IsZero;
             
@@ -246,7 +246,7 @@ namespace AlraVik.src
             Sql3Stmt stmt = null;
             SQL3Connection conn = null;
             DbPos tempDbPos = new DbPos(true);
-            DBKey tempKey = null;
+            DBKey savedKey = null;
 
             // find the gateway cursor entry in list
             GatewayCursorTbl.TryGetValue(dbCrsr, out crsr);
@@ -281,22 +281,22 @@ namespace AlraVik.src
             }
 
             if (dbCrsr.Definition.Direction == Order.kAscending && dbCrsr.Definition.IsFlagSet(CursorProperties.kReverseNatural))
-                dir = false;
+                dirIsOrig = false;
             if (dbCrsr.Definition.Direction == Order.kDescending && !dbCrsr.Definition.IsFlagSet(CursorProperties.kReverseNatural))
-                dir = false;
+                dirIsOrig = false;
             retcode = BeginTransactionIfNeeded(conn);
 
             if (!stmt.IsOpen) // if the cursor is closed, its a first fetch, so we need to open
             {
                 // for open start pos we those variables to do a custom seek 
-                tempKey = dbCrsr.Definition.Key;
-                if (tempKey == null && crsr.PosKey != null)
+                savedKey = dbCrsr.Definition.Key;
+                if (savedKey == null && crsr.PosKey != null)
                 {
                     dbCrsr.Definition.Key = crsr.PosKey;
                 }
                 // open cursor with start pos
-                retcode = StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
-                dbCrsr.Definition.Key = tempKey;
+                retcode = StartPosOpen(dbCrsr, lastPos: true, dirOrig: dirIsOrig);
+                dbCrsr.Definition.Key = savedKey;
                 if (rangeExist)
                     cursor = CursorTbl[crsr.CRange];
                 else
@@ -334,7 +334,7 @@ namespace AlraVik.src
                 if (retcode == -2)
                 {
                     dbCrsr.Definition.StartPosition.Set(crsr.LastPos.Get());
-                    StartPosOpen(dbCrsr, lastPos: true, dirOrig: dir);
+                    StartPosOpen(dbCrsr, lastPos: true, dirOrig: dirIsOrig);
                     if (rangeExist)
                         cursor = CursorTbl[crsr.CRange];
                     else
@@ -345,7 +345,7 @@ namespace AlraVik.src
 
                 if (retcode == 0)
                 {
-                    if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
+                    if (Logger.Instance.LogLevel >= Logger.LogLevels.Development && Logger.Instance.LogLevel != Logger.LogLevels.Basic)
                         SQLLogging.SQL3LogSqlda(crsr.Output, "crsr->output - output of fetch");
 
                     // in case of SMARTBLOB, we do a query for each row, so results are not pending
@@ -372,17 +372,17 @@ namespace AlraVik.src
             switch (retcode)
             {
                 case 0:  // everything ok
-                    mgRetcode = 0;
+                    mgRetcode = GatewayErrorCode.NO_ERRORS;
                     break;
                 case 13:
-                    mgRetcode =  (GatewayErrorCode)7;// Supported
+                    mgRetcode =  GatewayErrorCode.DATABASE_ERROR;// Supported
                     LastErr = "SQL3 Gateway: Insufficient Memory Error.";
                     break;
-                case 5:
-                case 6:
+                case (int)SQLiteErrorCode.SQL3_BUSY:
+                case (int)SQLiteErrorCode.SQL3_LOCKED:
                     mgRetcode = GatewayErrorCode.GENERAL; // Conflict Error (SQL3 Busy Error)
                     break;
-                case 101: // no more rows
+                case (int)SQLiteErrorCode.SQL3_DONE: // no more rows
                     cursor.DoOpen = true;
                     Logger.Instance.WriteDevToLog("CrsrFetch(): no more records, do_open = TRUE, results pending = FALSE");
                     if (cursor.IsStartPos)
@@ -391,20 +391,20 @@ namespace AlraVik.src
                         cursor.StartPosLevel = cursor.StartPosLevel + 1;
                         if (cursor.StartPosLevel < crsr.StrtposCnt)
                         {
-                            tempKey = dbCrsr.Definition.Key;
-                            if (tempKey == null && crsr.PosKey != null)
+                            savedKey = dbCrsr.Definition.Key;
+                            if (savedKey == null && crsr.PosKey != null)
                             {
                                 dbCrsr.Definition.Key = crsr.PosKey;
                             }
-                            retcode = StartPosReopen(dbCrsr, dir);
-                            dbCrsr.Definition.Key = tempKey;
+                            retcode = StartPosReopen(dbCrsr, dirIsOrig);
+                            dbCrsr.Definition.Key = savedKey;
                             if (retcode == 0)
                             {
                                 cursor.DoOpen = false;
                                 
                                 mgRetcode = CrsrFetch(dbCrsr);
                             }
-                            else if (retcode == 101)
+                            else if (retcode == (int)SQLiteErrorCode.SQL3_DONE)
                             {
                                 mgRetcode = GatewayErrorCode.kEndOfTable;
                             }
@@ -424,7 +424,7 @@ namespace AlraVik.src
                         mgRetcode = GatewayErrorCode.kEndOfTable;
                     }
                     break;
-                case 1:
+                case (int)SQLiteErrorCode.SQL3_ERROR:
                     SQLiteLow.LibErrorhandler(conn);
                     mgRetcode = GatewayErrorCode.DATABASE_ERROR;
                     break;
@@ -448,7 +448,7 @@ namespace AlraVik.src
             GatewayCursor crsr;
             SQL3Dbd db = null;
             int retcode = 0; // return code of the functions
-            GatewayErrorCode mgRetcode = 0;
+            GatewayErrorCode mgRetcode = GatewayErrorCode.NO_ERRORS;
             SQL3Cursor cursor;
             Sql3Stmt stmt;
             bool statementHasChanged = true; // true if there has been a change in the statement
@@ -457,7 +457,6 @@ namespace AlraVik.src
             int k;
             bool isOpenTrans = false;
             string stmtExtraTableAlias = null;
-            string stmtExtraTableAlias2 = string.Empty;
             long saveSqln = 0;
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out crsr); // find the gateway client cursor entry in list
@@ -476,7 +475,7 @@ namespace AlraVik.src
 
             crsr.CGcurr = Sql3CursorAlloc("Gcurr", crsr.CGcurr);
             cursor = CursorTbl[crsr.CGcurr];
-            stmtExtraTableAlias = stmtExtraTableAlias2;
+            stmtExtraTableAlias = string.Empty;
             if (dbCrsr.Definition.IsFlagSet(CursorProperties.kLocateLocked))
             {
                 crsr.SGCurrlock = Sql3StmtAlloc("sGcurrlock", crsr.SGCurrlock, db.DatabaseName);
@@ -610,7 +609,6 @@ namespace AlraVik.src
                     // build up the complicated SELECT statement
                     if (dbCrsr.CursorType == CursorType.Exist)
                     {
-                        stmtExtraTableAlias = SQL3PrefixBuf;
                         stmtExtraTableAlias = string.Format("{0}.",crsr.DbhPrefix[0]);
                     }
                     if (!string.IsNullOrEmpty(crsr.StmtExtraFields))
@@ -682,7 +680,7 @@ namespace AlraVik.src
 
                 retcode = SQLiteLow.LibExecuteWithParams(cursor.InputSqlda, stmt, ConnectionTbl[db.DatabaseName],out changes, DatabaseOperations.ExecuteRangeFetch);
 
-                if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Support)
+                if (Logger.Instance.LogLevel >= Logger.LogLevels.Support)
                 {
                     SQL3StmtBuildWithValues(stmt.Buf, dbCrsr.Definition.DataSourceDefinition, cursor.InputSqlda, stmt, isClientCursor:false);
                     Logger.Instance.WriteSupportToLog(String.Format("\tSTMT: {0}",stmt.StmtWithValues), logSupport: true);
@@ -732,9 +730,9 @@ namespace AlraVik.src
                     retcode = SQLiteLow.LibClose(ConnectionTbl[db.DatabaseName], stmt);
                 }
             }
-            if (ServerErrCode == 5 || ServerErrCode == 6) 
+            if (ServerErrCode == (int)SQLiteErrorCode.SQL3_BUSY || ServerErrCode == (int)SQLiteErrorCode.SQL3_LOCKED) 
                 mgRetcode = GatewayErrorCode.GENERAL;
-            if ((int)Logger.Instance.LogLevel >= (int)Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
+            if (Logger.Instance.LogLevel >= Logger.LogLevels.Development  && Logger.Instance.LogLevel != Logger.LogLevels.Basic &&retcode==0)
                 SQLLogging.SQL3LogSqlda(crsr.Output, " output sqlda for get current");
             Logger.Instance.WriteSupportToLog(String.Format("CrsrGetCurr(): <<<<< returnCode = {0}\n", mgRetcode), logSupport: true);
             return mgRetcode;
@@ -742,7 +740,7 @@ namespace AlraVik.src
 
         public GatewayErrorCode CrsrKeyChk(GatewayAdapterCursor db_crsr)
         {
-            return 0;
+            return GatewayErrorCode.NO_ERRORS;
         }
 
 
