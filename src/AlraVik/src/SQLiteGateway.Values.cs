@@ -721,9 +721,7 @@ namespace AlraVik.src
 			{
 				Sql3SqlVar sv = cursor.OutputSqlda.SqlVars[v];
 				DBField fld = flds[blobIdx[v]];
-				DateType dateType;
-				Sql3GetBlobType(fld, out sv.DataSourceType, out sv.SqlLen, out sv.SqlType, out dateType, out sv.typeAffinity);
-				sv.dateType = dateType;
+				Sql3GetBlobType(fld, out sv.DataSourceType, out sv.SqlLen, out sv.SqlType, out sv.dateType, out sv.typeAffinity);
 				sv.SqlName = fld.DbName;
 				sv.Fld = fld;
 				sv.IsBlob = true;
