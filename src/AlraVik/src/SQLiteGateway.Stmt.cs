@@ -267,7 +267,7 @@ namespace AlraVik.src
 				Sql3SqlVar rowidVar = output.SqlVars[output.Sqld - 1];
 				int rowid = Convert.ToInt32(rowidVar.SqlData);
 
-				pos = CopyBytes(BitConverter.GetBytes((int)4), dbposBuf, 0);
+				pos = CopyBytes(BitConverter.GetBytes(4), dbposBuf, 0);
 				CopyBytes(BitConverter.GetBytes(rowid), dbposBuf, pos);
 				Logger.Instance.WriteDevToLog(String.Format("BuildDbPos(): rowid = {0}", rowid));
 			}
@@ -317,7 +317,7 @@ namespace AlraVik.src
 						slen = (short)fld.Length;
 						if (fld.Storage == FldStorage.ALPHA_LSTRING)
 							slen++;
-						CopyBytes(ConvertBytes((Object)slen), dbposBuf, pos);
+						CopyBytes(ConvertBytes(slen), dbposBuf, pos);
 						pos += 2;
 						CopyBytes(ConvertBytes(Sql3FetchedToRecordValue(fld, column.SqlData)), dbposBuf, pos);
 						pos += slen;
@@ -483,7 +483,7 @@ namespace AlraVik.src
 			return string.Empty;
 		}
 
-		// a fetched value in the record's form (decisions "Values"), the form SQL3DbposBuildFromBuf writes
+		// a fetched value in the record's form, the form SQL3DbposBuildFromBuf writes
 		private static object Sql3FetchedToRecordValue(DBField fld, object data)
 		{
 			switch (fld.Storage)
