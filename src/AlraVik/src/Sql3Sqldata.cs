@@ -273,7 +273,7 @@ namespace AlraVik.src
 		}
 
 		// CrsrInsert's input: a var per field that BuildInsertStmt gives a '?' (the record's value as an SQL
-		// value), then for a table the last var, which has no '?' and takes the new rowid (VR:452)
+		// value), then for a table the last var, which has no '?' and takes the new rowid
 		public void SQL3SqldaInput(GatewayAdapterCursor dbCrsr, bool prepared)
 		{
 			SQL3Dbd dbd;
