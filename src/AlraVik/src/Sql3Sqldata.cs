@@ -164,8 +164,8 @@ namespace AlraVik.src
 			return gc.SqlRngs;
 		}
 
-		// copies the vars that are not NULL into sqlVars from idx on; returns how many
-		public int SQL3SqldaNoNullCopy(List<Sql3SqlVar> sqlVars, int idx)
+		// copies the vars that are not NULL into toVars from idx on; returns how many
+		public int SQL3SqldaNoNullCopy(List<Sql3SqlVar> toVars, int idx)
 		{
 			int cnt = 0;
 			Logger.Instance.WriteDevToLog(String.Format("SQL3SqldaNoNullCopy(): >>>>> sqld = {0}, to {1}", Sqld, idx));
@@ -173,9 +173,9 @@ namespace AlraVik.src
 			{
 				if (SqlVars[i].NullIndicator == Sql3BufNullStates.NULL_IS)
 					continue;
-				while (sqlVars.Count <= idx + cnt)
-					sqlVars.Add(NewVar());
-				CopyVar(SqlVars[i], sqlVars[idx + cnt]);
+				while (toVars.Count <= idx + cnt)
+					toVars.Add(NewVar());
+				CopyVar(SqlVars[i], toVars[idx + cnt]);
 				cnt++;
 			}
 			Logger.Instance.WriteDevToLog(String.Format("SQL3SqldaNoNullCopy(): <<<<< copied = {0}", cnt));
