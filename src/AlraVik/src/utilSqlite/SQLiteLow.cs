@@ -379,11 +379,11 @@ namespace AlraVik.src.utilSqlite
 			int marks = CountMarks(cmd.CommandText);
 			for (int i = 0; i < sqlda.Sqld && i < sqlda.SqlVars.Count && cmd.Parameters.Count < marks; i++)
 			{
-				Sql3SqlVar var = sqlda.SqlVars[i];
-				if (var.PartOfDateTime == -2)
+				Sql3SqlVar sqlVar = sqlda.SqlVars[i];
+				if (sqlVar.PartOfDateTime == -2)
 					continue;
 				SQLiteParameter param = new SQLiteParameter();
-				param.Value = (var.NullIndicator == Sql3BufNullStates.NULL_IS || var.SqlData == null) ? DBNull.Value : var.SqlData;
+				param.Value = (sqlVar.NullIndicator == Sql3BufNullStates.NULL_IS || sqlVar.SqlData == null) ? DBNull.Value : sqlVar.SqlData;
 				cmd.Parameters.Add(param);
 			}
 		}
@@ -430,36 +430,36 @@ namespace AlraVik.src.utilSqlite
 			}
 		}
 
-		// column i into var, converted to the var's SqlType
-		private static void ReadColumn(SQLiteDataReader reader, int i, Sql3SqlVar var)
+		// column i into sqlVar, converted to the var's SqlType
+		private static void ReadColumn(SQLiteDataReader reader, int i, Sql3SqlVar sqlVar)
 		{
 			object raw = RawValue(reader, i);
-			var.NullIndicator = raw == null ? Sql3BufNullStates.NULL_IS : (Sql3BufNullStates)0;
+			sqlVar.NullIndicator = raw == null ? Sql3BufNullStates.NULL_IS : (Sql3BufNullStates)0;
 			if (raw == null)
 			{
-				var.SqlData = null;
+				sqlVar.SqlData = null;
 				return;
 			}
-			switch (var.SqlType)
+			switch (sqlVar.SqlType)
 			{
 				case Sql3Type.SQL3TYPE_I2:
 				case Sql3Type.SQL3TYPE_I4:
 				case Sql3Type.SQL3TYPE_I8:
 				case Sql3Type.SQL3TYPE_ROWID:
 				case Sql3Type.SQL3TYPE_BOOL:
-					var.SqlData = ToLong(raw);
+					sqlVar.SqlData = ToLong(raw);
 					break;
 				case Sql3Type.SQL3TYPE_R8:
 				case Sql3Type.SQL3TYPE_DECIMAL:
 				case Sql3Type.SQL3TYPE_NUMERIC:
 					// the number as read (long or double, an integer keeps its digits), the text when kept as text
-					var.SqlData = raw is byte[] ? ToText(raw) : raw;
+					sqlVar.SqlData = raw is byte[] ? ToText(raw) : raw;
 					break;
 				case Sql3Type.SQL3TYPE_BLOB:
-					var.SqlData = raw is byte[] ? raw : Encoding.UTF8.GetBytes(ToText(raw));
+					sqlVar.SqlData = raw is byte[] ? raw : Encoding.UTF8.GetBytes(ToText(raw));
 					break;
 				default:
-					var.SqlData = ToText(raw);
+					sqlVar.SqlData = ToText(raw);
 					break;
 			}
 		}
