@@ -238,7 +238,7 @@ namespace AlraVik.src
 					else
 						Statement += String.Format(",{0}", gatewayCursor.StmtExtraFields);
 				}
-				Statement += String.Format("{0} FROM {1}", rowidField, gatewayCursor.StmtAllTablesWithOtimizer);
+				Statement += String.Format("{0} FROM {1}", rowidField, gatewayCursor.StmtAllTablesWithOptimizer);
 				whereExist = false;
 				if (!gatewayCursor.StmtStartpos[sql3Csr.StartPosLevel].Equals("NULLWHERE"))
 				{
@@ -359,8 +359,8 @@ namespace AlraVik.src
 			}
 			else
 			{
-				gatewayCursor.sReadD = Sql3StmtAlloc("sReadD", gatewayCursor.sReadD, sql3Dbd.DatabaseName);
-				readStmt = StmtTbl[gatewayCursor.sReadD];
+				gatewayCursor.SReadD = Sql3StmtAlloc("sReadD", gatewayCursor.SReadD, sql3Dbd.DatabaseName);
+				readStmt = StmtTbl[gatewayCursor.SReadD];
 				stmtOrderBy = gatewayCursor.StmtOrderByRev;
 			}
 			Logger.Instance.WriteDevToLog("NoStartPosOpen(): no ranges");
@@ -382,7 +382,7 @@ namespace AlraVik.src
 					else if (dbCrsr.CursorType != CursorType.Exist)
 						Statement += String.Format(", {0}", "rowid");
 				}
-				Statement += String.Format(" FROM {0}", gatewayCursor.StmtAllTablesWithOtimizer);
+				Statement += String.Format(" FROM {0}", gatewayCursor.StmtAllTablesWithOptimizer);
 				if (dbCrsr.CursorType == CursorType.Exist &&
 					gatewayCursor.StmtJoinCond != null)
 				{
@@ -534,7 +534,7 @@ namespace AlraVik.src
 						// join. each table has its own subfield rowid.
 						Statement += String.Format(" {0}{1} ", string.IsNullOrEmpty(rowidField) ? "" : ",", rowidField);
 				}
-				Statement += String.Format(" FROM {0} ", gatewayCursor.StmtAllTablesWithOtimizer);
+				Statement += String.Format(" FROM {0} ", gatewayCursor.StmtAllTablesWithOptimizer);
 				if (whereExist)
 				{
 					Statement += String.Format("{0} {1} {2} {3} ", whereClause, gatewayCursor.StmtRanges, andClause, gatewayCursor.StmtJoinCond);

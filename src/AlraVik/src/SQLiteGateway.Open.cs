@@ -172,7 +172,7 @@ namespace AlraVik.src
 			// FROM text
 			gc.StmtAllTables = dbd.FullName;
 			gc.StmtAllTablesUpdLock = dbd.FullName;
-			gc.StmtAllTablesWithOtimizer = dbd.FullName;
+			gc.StmtAllTablesWithOptimizer = dbd.FullName;
 
 			// extra fields: key fields not among the cursor's fields, rowid for a table (a view's KeyArray is made here too)
 			extraCnt = CountExtraFlds(dbCrsr);
@@ -256,7 +256,7 @@ namespace AlraVik.src
 				return GatewayErrorCode.kInvalidCursorHandle;
 			}
 
-			int[] stmts = { gc.SReadA, gc.sReadD, gc.SRngA, gc.SRngD, gc.SStrt, gc.SGCurr, gc.SGCurrlock, gc.SGKey, gc.SInsert, gc.SUpdate, gc.SDelete };
+			int[] stmts = { gc.SReadA, gc.SReadD, gc.SRngA, gc.SRngD, gc.SStrt, gc.SGCurr, gc.SGCurrlock, gc.SGKey, gc.SInsert, gc.SUpdate, gc.SDelete };
 			foreach (int idx in stmts)
 			{
 				if (idx == 9999)

@@ -117,11 +117,11 @@ namespace AlraVik.src
 	{
 		// cursor and statement handles (9999 = not allocated)
 		public int CRange = 9999, CRead = 9999, CGcurr = 9999, CGkey = 9999, CInsert = 9999;
-		public int SReadA = 9999, sReadD = 9999, SRngA = 9999, SRngD = 9999, SStrt = 9999, SGCurr = 9999,
+		public int SReadA = 9999, SReadD = 9999, SRngA = 9999, SRngD = 9999, SStrt = 9999, SGCurr = 9999,
 			SGCurrlock = 9999, SGKey = 9999, SInsert = 9999, SUpdate = 9999, SDelete = 9999;
 
 		// statement parts
-		public string StmtFields, StmtExtraFields, StmtAllTables, StmtAllTablesUpdLock, StmtAllTablesWithOtimizer;
+		public string StmtFields, StmtExtraFields, StmtAllTables, StmtAllTablesUpdLock, StmtAllTablesWithOptimizer;
 		public string StmtOrderBy, StmtOrderByRev, StmtRanges, StmtJoinRanges, StmtJoinCond, StmtSqlRng;
 		public string StmtWhereKey, StmtKeyFields, StmtUpdate, StmtDelete, StmtInsert;
 		public string[] StmtStartpos;
