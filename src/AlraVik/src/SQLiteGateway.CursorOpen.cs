@@ -284,7 +284,7 @@ namespace AlraVik.src
 						// so we must reduce number of properties.
 						for (short j = 0; j < i; j++)
 						{
-							if (gatewayCursor.Key.SqlVars[j].PartOfDateTime == -2)
+							if (gatewayCursor.Key.SqlVars[j].PartOfDateTime == Sql3Sqldata.TIME_BIND)
 								startPosStmtCurr--;
 						}
 						gatewayCursor.StartPos.Sqld = SQL3StartposCountParams(dbCrsr, startPosStmtCurr);
@@ -307,7 +307,7 @@ namespace AlraVik.src
 						// so we must reduce number of properties.
 						for (short j = 0; j < i; j++)
 						{
-							if (gatewayCursor.Key.SqlVars[j].PartOfDateTime == -2)
+							if (gatewayCursor.Key.SqlVars[j].PartOfDateTime == Sql3Sqldata.TIME_BIND)
 								startPosStmtCurr--;
 						}
 						gatewayCursor.StartPos.Sqld = SQL3StartposCountParams(dbCrsr, startPosStmtCurr);

@@ -574,13 +574,13 @@ namespace AlraVik.src
             cnt = 0;
             while (i < endvar)
             {
-                if (gCrsrData.Key.SqlVars[cnt].PartOfDateTime != -2)
+                if (gCrsrData.Key.SqlVars[cnt].PartOfDateTime != Sql3Sqldata.TIME_BIND)
                     i++;
                 if (gCrsrData.Key.SqlVars[cnt].NullIndicator != Sql3BufNullStates.NULL_IS)
                     count++;
                 cnt++;
             }
-            if (endvar > 0 && cnt < gCrsrData.Key.Sqld && gCrsrData.Key.SqlVars[cnt].PartOfDateTime == -2
+            if (endvar > 0 && cnt < gCrsrData.Key.Sqld && gCrsrData.Key.SqlVars[cnt].PartOfDateTime == Sql3Sqldata.TIME_BIND
                  && gCrsrData.Key.SqlVars[cnt].NullIndicator != Sql3BufNullStates.NULL_IS)
                 count++;
             Logger.Instance.WriteDevToLog(String.Format("SQL3StartposCountParams(): <<<<< cnt = {0}", count));
@@ -802,7 +802,7 @@ namespace AlraVik.src
             }
             if (pkeyFlag == true && retCode == (int)SQLiteErrorCode.SQL3_DONE)
             {
-                retCode = (int)SQLiteErrorCode.SQL3_DUPLICATE;
+                retCode = (int)SQLiteErrorCode.SQL3_DONE_PKEY;
             }
             Logger.Instance.WriteDevToLog("Sql3InsertValuesAndExec(): <<<<<");
             return retCode;

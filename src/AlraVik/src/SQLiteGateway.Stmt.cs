@@ -333,7 +333,7 @@ namespace AlraVik.src
 		/// <summary>
 		/// Builds the statement text with each `?` replaced by its value (text quoted, NULL for nulls), for the
 		/// support log, into stmt.StmtWithValues. The values are the sqlda's vars in order, skipping the time halves
-		/// of date+time pairs (vars with PartOfDateTime == -2 have no `?`); a `?` with no var left stays.
+		/// of date+time pairs (vars with PartOfDateTime == Sql3Sqldata.TIME_BIND have no `?`); a `?` with no var left stays.
 		/// </summary>
 		/// <param name="buf">the statement</param>
 		/// <param name="dsd">the table</param>
@@ -361,7 +361,7 @@ namespace AlraVik.src
 				}
 				else if (c == '?' && !inQuotes)
 				{
-					while (varIdx < vars && sqlda.SqlVars[varIdx].PartOfDateTime == -2)
+					while (varIdx < vars && sqlda.SqlVars[varIdx].PartOfDateTime == Sql3Sqldata.TIME_BIND)
 						varIdx++;
 					if (varIdx < vars)
 					{

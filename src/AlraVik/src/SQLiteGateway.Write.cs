@@ -445,7 +445,7 @@ namespace AlraVik.src
                 }
             }
 
-            if (rc == (int)SQLiteErrorCode.SQL3_DONE || rc == (int)SQLiteErrorCode.SQL3_DUPLICATE)
+            if (rc == (int)SQLiteErrorCode.SQL3_DONE || rc == (int)SQLiteErrorCode.SQL3_DONE_PKEY)
             {
                 // determine rowid
                 if (this.ServerErrCode == (int)SQLiteErrorCode.SQL3_OK)

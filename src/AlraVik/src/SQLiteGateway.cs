@@ -374,7 +374,7 @@ namespace AlraVik.src
                 case 0:  // everything ok
                     mgRetcode = GatewayErrorCode.NO_ERRORS;
                     break;
-                case 13:
+                case (int)SQLiteErrorCode.SQL3_FULL:
                     mgRetcode =  GatewayErrorCode.DATABASE_ERROR;// Supported
                     LastErr = "SQL3 Gateway: Insufficient Memory Error.";
                     break;

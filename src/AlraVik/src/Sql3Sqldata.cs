@@ -12,8 +12,8 @@ namespace AlraVik.src
 	// the sqlda's conversions: host record, ranges and positions to bound values, fetched values to the record
 	public partial class Sql3Sqldata
 	{
-		const int TIME_BIND = -2;           // the time half of a date+time pair: a var with no '?'
-		const int NO_DATE_TIME_BIND = -1;
+		internal const int TIME_BIND = -2;           // the time half of a date+time pair: a var with no '?'
+		internal const int NO_DATE_TIME_BIND = -1;
 		const int SQL_FREE = 3;
 
 		// n fresh vars
@@ -659,7 +659,7 @@ namespace AlraVik.src
 			DataSourceType = Convert.ToString(Sql3Type.SQL3TYPE_ROWID);
 			IsBlob = false;
 			Fld = null;
-			PartOfDateTime = -1;
+			PartOfDateTime = Sql3Sqldata.NO_DATE_TIME_BIND;
 			NullIndicator = (Sql3BufNullStates)0;
 			Logger.Instance.WriteDevToLog("SQL3SqlvarTid(): rowid var");
 		}

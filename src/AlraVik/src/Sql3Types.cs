@@ -17,7 +17,7 @@ namespace AlraVik.src
 		SQL3_IOERR = 10,
 		SQL3_FULL = 13,
 		SQL3_CONSTRAINT = 19,
-		SQL3_DUPLICATE = 44,
+		SQL3_DONE_PKEY = 44,     // an insert done on a table with an INTEGER PRIMARY KEY field
 		SQL3_DONE = 101
 	}
 

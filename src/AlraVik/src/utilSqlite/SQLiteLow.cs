@@ -370,7 +370,7 @@ namespace AlraVik.src.utilSqlite
 		}
 
 		// the sqlda's vars 0..Sqld-1 are the statement's '?' in order; the time half of a date+time pair
-		// (PartOfDateTime == -2) has none. Only as many vars as the statement has '?' are bound.
+		// (PartOfDateTime == Sql3Sqldata.TIME_BIND) has none. Only as many vars as the statement has '?' are bound.
 		private static void Bind(SQLiteCommand cmd, Sql3Sqldata sqlda)
 		{
 			cmd.Parameters.Clear();
@@ -380,7 +380,7 @@ namespace AlraVik.src.utilSqlite
 			for (int i = 0; i < sqlda.Sqld && i < sqlda.SqlVars.Count && cmd.Parameters.Count < marks; i++)
 			{
 				Sql3SqlVar sqlVar = sqlda.SqlVars[i];
-				if (sqlVar.PartOfDateTime == -2)
+				if (sqlVar.PartOfDateTime == Sql3Sqldata.TIME_BIND)
 					continue;
 				SQLiteParameter param = new SQLiteParameter();
 				param.Value = (sqlVar.NullIndicator == Sql3BufNullStates.NULL_IS || sqlVar.SqlData == null) ? DBNull.Value : sqlVar.SqlData;
