@@ -668,7 +668,6 @@ namespace AlraVik.src
          int segNumber;
          DBSegment seg;
          DBKey key = sql3Dbd.DataSourceDefinition.Keys[idx];
-         String sql3Stmt;
          String SQL3_UNIQUE = "UNIQUE";
          String SQL3_NON_UNIQUE = "";
          String keyName = string.Empty;

@@ -41,9 +41,6 @@ namespace AlraVik.src
             TypeAffinity physTypeI;
             Sql3Type dbTypei;
             string strZeroDate = string.Empty;
-            string DateErrorMsg = string.Empty;
-            Sql3SqlVar column = null;
-            TypeAffinity type = TypeAffinity.TYPE_AFFINITY_NONE;
 
             GatewayCursorTbl.TryGetValue(dbCrsr, out gCrsrData);
             DbdTbl.TryGetValue(dbh, out sql3Dbd);
@@ -312,7 +309,6 @@ namespace AlraVik.src
             bool keyIsUnique = false;
             bool keyIsNullable = false;
             SQL3Connection connection = null;
-            int sqldaPos = 0;
             int ret_val = 0;
             int endvar = 0;
             int nNullVars = 0;
@@ -710,7 +706,6 @@ namespace AlraVik.src
             int i = 0;
             List<DBField> fields = dbCrsr.Definition.FieldsDefinition;
             string gatewayName = string.Empty;
-            int index;
             string dbTypeConvertedVal = string.Empty;
             Sql3SqlVar column = null;
             short pos = 0;

@@ -185,8 +185,6 @@ namespace AlraVik.src
         {
             GatewayCursor crsr;
 
-            bool posExist = !dbCsr.Definition.StartPosition.IsZero;
-            bool rangeExist = (dbCsr.Ranges.Count > 0);
             bool doRanges = (dbCsr.Ranges.Count > 0) || (dbCsr.SqlRng != null);
             GatewayErrorCode retcode = GatewayErrorCode.NO_ERRORS;
 
