@@ -109,8 +109,6 @@ namespace AlraVik.src
 		// dbDefinition - the database
 		public GatewayErrorCode CrsrPrepare(GatewayAdapterCursor dbCrsr, DatabaseDefinition dbDefinition)
 		{
-			const int TIME_BIND = -2;
-			const int NO_DATE_TIME_BIND = -1;
 			GatewayCursor gc = new GatewayCursor();
 			SQL3Dbd dbd;
 			DataSourceDefinition dsd = dbCrsr.Definition.DataSourceDefinition;
@@ -186,14 +184,14 @@ namespace AlraVik.src
 			{
 				fld = fields[i];
 				if (fld.Storage == FldStorage.FLD_TIME && fld.PartOfDateTime != 0)
-					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, TIME_BIND);
+					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, Sql3Sqldata.TIME_BIND);
 				else if (fld.PartOfDateTime != 0)
 				{
 					varIdx = Sql3Sqldata.PartnerIndex(fields, fld);
-					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, varIdx >= 0 ? varIdx : NO_DATE_TIME_BIND);
+					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, varIdx >= 0 ? varIdx : Sql3Sqldata.NO_DATE_TIME_BIND);
 				}
 				else
-					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, NO_DATE_TIME_BIND);
+					SqlvarDescribe(dbCrsr, gc.Output.SqlVars[i], fld, Sql3Sqldata.NO_DATE_TIME_BIND);
 			}
 
 			varIdx = fields.Count;
@@ -206,7 +204,7 @@ namespace AlraVik.src
 					{
 						if ((seg.Field.Storage != FldStorage.FLD_TIME || seg.Field.PartOfDateTime == 0) &&
 							!Sql3IsDbCrsrField(dbCrsr, seg.Field))
-							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], seg.Field, NO_DATE_TIME_BIND);
+							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], seg.Field, Sql3Sqldata.NO_DATE_TIME_BIND);
 					}
 				}
 				if (gc.PosKey != null)
@@ -215,7 +213,7 @@ namespace AlraVik.src
 					{
 						fld = gc.PosKey.Segments[i].Field;
 						if (gc.KeyArray[i] >= fields.Count && (fld.Storage != FldStorage.FLD_TIME || fld.PartOfDateTime == 0))
-							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], fld, NO_DATE_TIME_BIND);
+							SqlvarDescribe(dbCrsr, gc.Output.SqlVars[varIdx++], fld, Sql3Sqldata.NO_DATE_TIME_BIND);
 					}
 				}
 			}
