@@ -259,7 +259,8 @@ namespace AlraVik.Tests
 			}
 		}
 
-		// a write while another connection holds the file's write lock: GENERAL (write conflict), SQLite's message
+		// a write while another connection holds the file's write lock: GENERAL (write conflict), SQLite's message;
+		// the lock gone, the row is deleted
 		[Theory]
 		[InlineData("insert")]
 		[InlineData("update")]
@@ -284,6 +285,8 @@ namespace AlraVik.Tests
 				Assert.Equal("database is locked", LastError(host, out code));
 				Assert.Equal(5, code);
 				Assert.Equal(new[] { "1 ann", "2 bob", "3 cid" }, Rows(host, "SELECT id, name FROM people ORDER BY id"));
+				// the lock gone, a delete takes no error of the write before
+				host.Assert(host.Gw.CrsrDelete(crsr));
 			}
 		}
 	}

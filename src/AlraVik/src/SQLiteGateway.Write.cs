@@ -333,6 +333,7 @@ namespace AlraVik.src
                     ret = GatewayErrorCode.DATABASE_ERROR;
                     break;
             }
+            this.ServerErrCode = 0;
 
             Logger.Instance.WriteSupportToLog(string.Format("CrsrDelete(): <<<<< retcode = {0}\n", ret), true);
             return ret;
