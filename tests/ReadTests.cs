@@ -131,6 +131,31 @@ namespace AlraVik.Tests
 			}
 		}
 
+		// a join (Exist) cursor puts the table's prefix on its columns, inside the CAST of a SQL Server BINARY field too:
+		// its ranges read what a plain cursor's read
+		[Fact]
+		public void A_join_cursor_reads_its_ranges_as_a_plain_cursor()
+		{
+			using (Host host = new Host())
+			{
+				DataSourceDefinition table = new DataSourceDefinition { Name = "pics" };
+				Host.Field(table, "id", FldStorage.INTEGER, 4, "INTEGER");
+				DBField img = Host.Field(table, "img", FldStorage.FLD_BLOB, 10, "VARBINARY(10)");
+				img.DataSourceDefinition = DatabaseDefinitionType.sqlServer;
+				GatewayAdapterCursor plain = host.Open(table);
+				host.Assert(host.Insert(plain, 1L, new GatewayBlob("abc", BlobContent.Ansi)));
+				host.Assert(host.Insert(plain, 2L, new GatewayBlob("xyz", BlobContent.Ansi)));
+				GatewayAdapterCursor join = new GatewayAdapterCursor(table) { CursorType = CursorType.Exist };
+				host.Assert(host.Gw.CrsrPrepare(join, host.Db));
+				foreach (RangeData range in new[] { Range(0, 2L, null), Range(1, null, "b") })
+				{
+					plain.Ranges.Add(range);
+					join.Ranges.Add(range);
+					Assert.Equal(Ids(host.Read(plain)), Ids(host.Read(join)));
+				}
+			}
+		}
+
 		// Sql3GetFieldRangeType's types (CONST, BETWEEN, ASCENDING, DESCENDING, NULL; a discarded max date) as BuildRangesStmt words them
 		[Theory]
 		[InlineData(0, 2L, 4L, false, false, 0, "2,3,4")]

@@ -168,7 +168,8 @@ namespace AlraVik.src
 
                     if (fld.Storage == FldStorage.FLD_BLOB && fld.DataSourceDefinition != DatabaseDefinitionType.DB_TYPE_SQLITE && fld.DbType.Contains("BINARY"))
                     {
-                        complname = string.Format("CAST({0} as TEXT)", complname);
+                        complname = string.Format("CAST({0}{1} as TEXT)", prefix_tmp, complname);
+                        prefix_tmp = string.Empty; // the prefix is inside the CAST
                     }
                     else
                     {
@@ -951,7 +952,7 @@ namespace AlraVik.src
 
                                             if (fld.Storage == FldStorage.FLD_BLOB && fld.DataSourceDefinition != DatabaseDefinitionType.DB_TYPE_SQLITE && fld.DbType.Contains("BINARY"))
                                             {
-                                                stmt_tmp = string.Format("CAST({0} as TEXT)", fld_name);
+                                                stmt_tmp = string.Format("CAST({0}{1} as TEXT)", prefix_tmp, fld_name);
                                             }
                                             else 
                                             {
