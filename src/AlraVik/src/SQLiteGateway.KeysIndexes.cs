@@ -27,7 +27,7 @@ namespace AlraVik.src
 
          if (range.Min.Value.Value != null && range.Max.Value.Value != null)
          {
-            if (range.Min.Value.Value.Equals(range.Max.Value.Value) && range.Min.Value.IsNull == range.Min.Value.IsNull)
+            if (range.Min.Value.Value.Equals(range.Max.Value.Value) && range.Min.Value.IsNull == range.Max.Value.IsNull)
             {
                if (!dateFl || datetimeRange != (char)DT_CONSTR.SET_CONSTR || fld.Storage != FldStorage.FLD_DATETIME)
                {
@@ -418,7 +418,7 @@ namespace AlraVik.src
          if (sql3Field.Storage == FldStorage.NumericString && sql3Field.Fld.DataSourceDefinition == DatabaseDefinitionType.sqlServer)
          {
             sql3Field.SqlVar.SqlType = Sql3Type.SQL3TYPE_STR;
-            sql3Field.SqlVar.SqlLen++;
+            fldSignatureSize++;
          }
          
          if (sql3Field.Storage == FldStorage.FLD_TIME && sql3Field.PartOfDateTime == TIME_BIND)

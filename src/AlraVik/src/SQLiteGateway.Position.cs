@@ -320,7 +320,7 @@ namespace AlraVik.src
             DbdTbl.TryGetValue(dbCrsr.Definition.DataSourceDefinition, out sql3Dbd);
             connection = ConnectionTbl[sql3Dbd.DatabaseName];
 
-            Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): >>>>> database = %S, table name = %S, last_pos = %d",
+            Logger.Instance.WriteDevToLog(String.Format("Sql3GetKeyForStartPos(): >>>>> database = {0}, table name = {1}, last_pos = {2}",
                 connection.DbName, sql3Dbd.FullName, lastPos));
 
             /* allocate a cursor entry */

@@ -441,7 +441,7 @@ namespace AlraVik.src
                                     case RANGE_TYPE_SET_TIME_CONST:
                                     case RANGE_TYPE_SET_CONSTR_CONST:
                                         this.Statement += string.Format ("{0}", "(");
-                                        this.Statement += string.Format (prefix_tmp, complname);
+                                        this.Statement += string.Format ("{0}{1} ", prefix_tmp, complname);
                                         this.Statement += string.Format ("IS NULL AND {0}{1} < {2}) ", prefix_tmp, complname, qmarks);
                                         break;
                                 }
@@ -533,7 +533,7 @@ namespace AlraVik.src
 
                                     case RANGE_TYPE_DESCENDING:
                                     case RANGE_TYPE_BETWEEN:
-                                        this.Statement += string.Format ("({0}{1} >= {2}? ", prefix_tmp, complname, qmarks);
+                                        this.Statement += string.Format ("({0}{1} >= {2} ", prefix_tmp, complname, qmarks);
                                         this.Statement += string.Format ("AND {0}{1} < {2}) ", prefix_tmp, complname, qmarks);
                                         cnt++;
                                         break;
